@@ -617,5 +617,268 @@ namespace PelvaNix {
                 return false;
             }
         }
+
+        private bool TryClampChartViewToAxis(ChartArea chartArea, DateTime viewStart, DateTime viewEnd, out DateTime clampedStart, out DateTime clampedEnd)
+        {
+            clampedStart = viewStart;
+            clampedEnd = viewEnd;
+
+            if (chartArea == null || viewEnd <= viewStart)
+            {
+                return false;
+            }
+
+            double startValue = viewStart.ToOADate();
+            double endValue = viewEnd.ToOADate();
+
+            double axisMinimum = chartArea.AxisX.Minimum;
+            double axisMaximum = chartArea.AxisX.Maximum;
+            if (!double.IsNaN(axisMinimum) && !double.IsNaN(axisMaximum) && axisMaximum > axisMinimum)
+            {
+                startValue = Math.Max(startValue, axisMinimum);
+                endValue = Math.Min(endValue, axisMaximum);
+            }
+
+            if (endValue <= startValue)
+            {
+                return false;
+            }
+
+            clampedStart = DateTime.SpecifyKind(DateTime.FromOADate(startValue), DateTimeKind.Local);
+            clampedEnd = DateTime.SpecifyKind(DateTime.FromOADate(endValue), DateTimeKind.Local);
+            return true;
+        }
+
+        private void ApplyVelocityChartView(DateTime? viewStart, DateTime? viewEnd)
+        {
+            if (ChartVlist == null || ChartVlist.IsDisposed)
+            {
+                return;
+            }
+
+            ChartArea chartArea = ChartVlist.ChartAreas.FirstOrDefault();
+            if (chartArea == null)
+            {
+                return;
+            }
+
+            ApplySharedChartTimeAxisBounds(chartArea);
+            List<VxPos> orderedSamples = GetOrderedVelocitySamples();
+
+            syncingSharedTimeAxisView = true;
+            try
+            {
+                if (viewStart.HasValue && viewEnd.HasValue &&
+                    TryClampChartViewToAxis(chartArea, viewStart.Value, viewEnd.Value, out DateTime clampedStart, out DateTime clampedEnd))
+                {
+                    updatingVelocityChartView = true;
+                    try
+                    {
+                        chartArea.AxisX.ScaleView.Zoom(clampedStart.ToOADate(), clampedEnd.ToOADate());
+                    }
+                    finally
+                    {
+                        updatingVelocityChartView = false;
+                    }
+
+                    UpdateVelocityChartSeries(orderedSamples, clampedStart, clampedEnd);
+                }
+                else
+                {
+                    chartArea.AxisX.ScaleView.ZoomReset(0);
+                    chartArea.CursorX.SetCursorPixelPosition(new PointF(0f, 0f), false);
+                    UpdateVelocityChartSeries(orderedSamples, null, null);
+                }
+            }
+            finally
+            {
+                syncingSharedTimeAxisView = false;
+            }
+
+            ChartVlist.Invalidate();
+        }
+
+        private void ApplyDsnChartView(DateTime? viewStart, DateTime? viewEnd)
+        {
+            if (ChartDSN == null || ChartDSN.IsDisposed)
+            {
+                return;
+            }
+
+            ChartArea chartArea = ChartDSN.ChartAreas.FirstOrDefault();
+            if (chartArea == null)
+            {
+                return;
+            }
+
+            ApplySharedChartTimeAxisBounds(chartArea);
+            List<DSNEntry> orderedSamples = GetOrderedDsnSamples();
+
+            syncingSharedTimeAxisView = true;
+            try
+            {
+                if (viewStart.HasValue && viewEnd.HasValue &&
+                    TryClampChartViewToAxis(chartArea, viewStart.Value, viewEnd.Value, out DateTime clampedStart, out DateTime clampedEnd))
+                {
+                    chartArea.AxisX.ScaleView.Zoom(clampedStart.ToOADate(), clampedEnd.ToOADate());
+                    UpdateDsnChartSeries(orderedSamples, clampedStart, clampedEnd);
+                }
+                else
+                {
+                    chartArea.AxisX.ScaleView.ZoomReset(0);
+                    chartArea.CursorX.SetCursorPixelPosition(new PointF(0f, 0f), false);
+                    UpdateDsnChartSeries(orderedSamples, null, null);
+                }
+            }
+            finally
+            {
+                syncingSharedTimeAxisView = false;
+            }
+
+            ChartDSN.Invalidate();
+        }
+
+        private void ApplyTemperatureChartView(DateTime? viewStart, DateTime? viewEnd)
+        {
+            if (ChartPT1list == null || ChartPT1list.IsDisposed)
+            {
+                return;
+            }
+
+            ChartArea chartArea = ChartPT1list.ChartAreas.FirstOrDefault();
+            if (chartArea == null)
+            {
+                return;
+            }
+
+            ApplySharedChartTimeAxisBounds(chartArea);
+
+            syncingSharedTimeAxisView = true;
+            try
+            {
+                if (viewStart.HasValue && viewEnd.HasValue &&
+                    TryClampChartViewToAxis(chartArea, viewStart.Value, viewEnd.Value, out DateTime clampedStart, out DateTime clampedEnd))
+                {
+                    chartArea.AxisX.ScaleView.Zoom(clampedStart.ToOADate(), clampedEnd.ToOADate());
+                }
+                else
+                {
+                    chartArea.AxisX.ScaleView.ZoomReset(0);
+                    chartArea.CursorX.SetCursorPixelPosition(new PointF(0f, 0f), false);
+                }
+            }
+            finally
+            {
+                syncingSharedTimeAxisView = false;
+            }
+
+            ChartPT1list.Invalidate();
+        }
+
+        private void SyncDsnChartToVelocityBounds()
+        {
+            if (ChartVlist == null || ChartVlist.IsDisposed || ChartDSN == null || ChartDSN.IsDisposed)
+            {
+                return;
+            }
+
+            ChartArea velocityArea = ChartVlist.ChartAreas.FirstOrDefault();
+            ChartArea dsnArea = ChartDSN.ChartAreas.FirstOrDefault();
+            if (velocityArea == null || dsnArea == null)
+            {
+                return;
+            }
+
+            if (!ApplySharedChartTimeAxisBounds(dsnArea))
+            {
+                dsnArea.AxisX.Minimum = velocityArea.AxisX.Minimum;
+                dsnArea.AxisX.Maximum = velocityArea.AxisX.Maximum;
+            }
+
+            if (!double.IsNaN(velocityArea.AxisX.ScaleView.ViewMinimum) &&
+                !double.IsNaN(velocityArea.AxisX.ScaleView.ViewMaximum) &&
+                velocityArea.AxisX.ScaleView.ViewMaximum > velocityArea.AxisX.ScaleView.ViewMinimum)
+            {
+                ApplyDsnChartView(
+                    DateTime.SpecifyKind(DateTime.FromOADate(velocityArea.AxisX.ScaleView.ViewMinimum), DateTimeKind.Local),
+                    DateTime.SpecifyKind(DateTime.FromOADate(velocityArea.AxisX.ScaleView.ViewMaximum), DateTimeKind.Local)
+                );
+            }
+            else
+            {
+                ApplyDsnChartView(null, null);
+            }
+        }
+
+        private void SyncTemperatureChartToVelocityBounds()
+        {
+            if (ChartVlist == null || ChartVlist.IsDisposed || ChartPT1list == null || ChartPT1list.IsDisposed)
+            {
+                return;
+            }
+
+            ChartArea velocityArea = ChartVlist.ChartAreas.FirstOrDefault();
+            ChartArea temperatureArea = ChartPT1list.ChartAreas.FirstOrDefault();
+            if (velocityArea == null || temperatureArea == null)
+            {
+                return;
+            }
+
+            if (!ApplySharedChartTimeAxisBounds(temperatureArea))
+            {
+                temperatureArea.AxisX.Minimum = velocityArea.AxisX.Minimum;
+                temperatureArea.AxisX.Maximum = velocityArea.AxisX.Maximum;
+            }
+
+            if (!double.IsNaN(velocityArea.AxisX.ScaleView.ViewMinimum) &&
+                !double.IsNaN(velocityArea.AxisX.ScaleView.ViewMaximum) &&
+                velocityArea.AxisX.ScaleView.ViewMaximum > velocityArea.AxisX.ScaleView.ViewMinimum)
+            {
+                ApplyTemperatureChartView(
+                    DateTime.SpecifyKind(DateTime.FromOADate(velocityArea.AxisX.ScaleView.ViewMinimum), DateTimeKind.Local),
+                    DateTime.SpecifyKind(DateTime.FromOADate(velocityArea.AxisX.ScaleView.ViewMaximum), DateTimeKind.Local)
+                );
+            }
+            else
+            {
+                ApplyTemperatureChartView(null, null);
+            }
+        }
+
+        private (DateTime? viewStart, DateTime? viewEnd) NormalizeVelocityChartRange(DateTime? viewStart, DateTime? viewEnd) {
+            if (!viewStart.HasValue || !viewEnd.HasValue || viewEnd.Value <= viewStart.Value) {
+                return (null, null);
+            }
+
+            var orderedSamples = GetOrderedVelocitySamples();
+            if (!orderedSamples.Any()) {
+                return (viewStart, viewEnd);
+            }
+
+            var minimumRange = GetMinimumVelocityZoomRange(orderedSamples);
+            var normalizedStart = viewStart.Value;
+            var normalizedEnd = viewEnd.Value;
+            if (normalizedEnd - normalizedStart < minimumRange) {
+                var center = normalizedStart + TimeSpan.FromTicks((normalizedEnd - normalizedStart).Ticks / 2);
+                normalizedStart = center - TimeSpan.FromTicks(minimumRange.Ticks / 2);
+                normalizedEnd = center + TimeSpan.FromTicks(minimumRange.Ticks / 2);
+
+                var firstSample = DateTimeOffset.FromUnixTimeMilliseconds((long)orderedSamples.First().timestamp).LocalDateTime;
+                var lastSample = DateTimeOffset.FromUnixTimeMilliseconds((long)orderedSamples.Last().timestamp).LocalDateTime;
+                if (normalizedStart < firstSample) {
+                    normalizedEnd = normalizedEnd.Add(firstSample - normalizedStart);
+                    normalizedStart = firstSample;
+                }
+                if (normalizedEnd > lastSample) {
+                    normalizedStart = normalizedStart.Add(lastSample - normalizedEnd);
+                    normalizedEnd = lastSample;
+                }
+                if (normalizedStart < firstSample) {
+                    normalizedStart = firstSample;
+                }
+            }
+
+            return (normalizedStart, normalizedEnd);
+        }
     }
 }

@@ -871,5 +871,199 @@ namespace PelvaNix
             return string.Empty;
         }
         #endregion Hilfsmethoden
+
+        private void PlotAccelerationComparisonChart(
+            Chart chart,
+            string title,
+            Func<DSNEntry, double> imuValueSelector,
+            Func<GnssAccelerationEntry, double> gnssValueSelector,
+            double sampleFrequencyHz,
+            double gnssDisplayDelaySeconds) {
+            if (chart == null || chart.IsDisposed) { return; }
+
+            chart.SuspendLayout();
+            try {
+                chart.Series.Clear();
+                chart.Titles.Clear();
+                chart.Titles.Add(sampleFrequencyHz > 0
+                    ? String.Format(CultureInfo.CurrentCulture, "{0} (GNSS: {1:F1} Hz)", title, sampleFrequencyHz)
+                    : title);
+
+                var chartArea = chart.ChartAreas.First();
+                DateTime sharedViewStart;
+                DateTime sharedViewEnd;
+                if (TryGetSharedChartTimeBounds(out sharedViewStart, out sharedViewEnd)) {
+                    chartArea.AxisX.Minimum = sharedViewStart.ToOADate();
+                    chartArea.AxisX.Maximum = sharedViewEnd.ToOADate();
+                }
+
+                var gnssSeries = CreateAccelerationSeries("GNSS filtered/smoothed", Color.DarkOrange, chartArea.Name);
+                var imuSeries = CreateAccelerationSeries("IMU", Color.RoyalBlue, chartArea.Name);
+
+                chart.Series.Add(gnssSeries);
+                chart.Series.Add(imuSeries);
+
+                int displayTargetPointCount = Math.Max(
+                    MinVelocityDisplayPoints,
+                    Math.Min(MaxVelocityDisplayPoints, Math.Max(1, chart.ClientSize.Width) * 2));
+                var displayedSourceSamples = BuildTimeSeriesDisplaySamples(
+                    GetOrderedDsnSamples(),
+                    imuValueSelector,
+                    displayTargetPointCount);
+                var displayedGnssSamples = BuildTimeSeriesDisplaySamples(
+                    GnssAccelerationList.OrderBy(sample => sample.Timestamp).ToList(),
+                    gnssValueSelector,
+                    displayTargetPointCount);
+
+                foreach (var sample in displayedSourceSamples) {
+                    imuSeries.Points.AddXY(
+                        DateTimeOffset.FromUnixTimeMilliseconds((long)sample.timestamp).LocalDateTime,
+                        imuValueSelector(sample));
+                }
+
+                foreach (var sample in displayedGnssSamples) {
+                    gnssSeries.Points.AddXY(
+                        DateTimeOffset.FromUnixTimeMilliseconds((long)GetDisplayTimestamp(sample.Timestamp, gnssDisplayDelaySeconds)).LocalDateTime,
+                        gnssValueSelector(sample));
+                }
+
+                chartArea.RecalculateAxesScale();
+                chart.Invalidate();
+            } finally {
+                chart.ResumeLayout();
+            }
+        }
+
+        private static Series CreateAccelerationSeries(string name, Color color, string chartAreaName) {
+            return new Series(name) {
+                ChartType = SeriesChartType.Line,
+                XValueType = ChartValueType.DateTime,
+                YValueType = ChartValueType.Double,
+                ChartArea = chartAreaName,
+                Color = color,
+                BorderWidth = 2,
+                IsVisibleInLegend = true
+            };
+        }
+
+        private static double GetGnssAccelerationVector(GnssAccelerationEntry sample) {
+            return Math.Sqrt(
+                sample.LongitudinalMetersPerSecondSquared * sample.LongitudinalMetersPerSecondSquared
+                + sample.LateralMetersPerSecondSquared * sample.LateralMetersPerSecondSquared);
+        }
+
+        private static ulong GetDisplayTimestamp(ulong timestamp, double delaySeconds) {
+            ulong delayMilliseconds = delaySeconds > 0
+                ? (ulong)Math.Round(delaySeconds * 1000.0)
+                : 0;
+            if (timestamp <= delayMilliseconds) {
+                return 0;
+            }
+            return timestamp - delayMilliseconds;
+        }
+
+        private static List<GnssAccelerationEntry> BuildTimeAlignedGnssVectorSamples(
+            IReadOnlyList<GnssAccelerationEntry> samples,
+            double sampleFrequencyHz) {
+            var orderedSamples = (samples ?? new List<GnssAccelerationEntry>())
+                .OrderBy(sample => sample.Timestamp)
+                .ToList();
+            var aligned = new List<GnssAccelerationEntry>(orderedSamples.Count);
+            if (orderedSamples.Count < 2 || sampleFrequencyHz <= 0) {
+                return aligned;
+            }
+
+            double longitudinalDelaySeconds = GnssAccelerationCalculator.GetLongitudinalDisplayDelaySeconds(sampleFrequencyHz);
+            double lateralDelaySeconds = GnssAccelerationCalculator.GetLateralDisplayDelaySeconds(sampleFrequencyHz);
+            long longitudinalDelayMilliseconds = (long)Math.Round(longitudinalDelaySeconds * 1000.0);
+            long lateralDelayMilliseconds = (long)Math.Round(lateralDelaySeconds * 1000.0);
+            double maximumGapMilliseconds = 2500.0 / sampleFrequencyHz;
+            int lowerIndex = 0;
+
+            foreach (var displaySample in orderedSamples) {
+                long sourceTimestamp = (long)displaySample.Timestamp - lateralDelayMilliseconds;
+                long longitudinalDisplayTimestamp = sourceTimestamp + longitudinalDelayMilliseconds;
+                if (sourceTimestamp < 0) {
+                    continue;
+                }
+
+                if (longitudinalDisplayTimestamp < 0) {
+                    continue;
+                }
+
+                while (lowerIndex + 1 < orderedSamples.Count
+                    && orderedSamples[lowerIndex + 1].Timestamp < (ulong)longitudinalDisplayTimestamp) {
+                    lowerIndex++;
+                }
+
+                if (lowerIndex + 1 >= orderedSamples.Count) { break; }
+
+                var lower = orderedSamples[lowerIndex];
+                var upper = orderedSamples[lowerIndex + 1];
+                long timestampSpan = (long)(upper.Timestamp - lower.Timestamp);
+                if (timestampSpan <= 0
+                    || timestampSpan > maximumGapMilliseconds
+                    || longitudinalDisplayTimestamp < (long)lower.Timestamp
+                    || longitudinalDisplayTimestamp > (long)upper.Timestamp) {
+                    continue;
+                }
+
+                double ratio = (longitudinalDisplayTimestamp - (long)lower.Timestamp) / (double)timestampSpan;
+                double interpolatedLongitudinal = lower.LongitudinalMetersPerSecondSquared
+                    + (ratio * (upper.LongitudinalMetersPerSecondSquared - lower.LongitudinalMetersPerSecondSquared));
+
+                aligned.Add(new GnssAccelerationEntry {
+                    Timestamp = (ulong)sourceTimestamp,
+                    SpeedMetersPerSecond = displaySample.SpeedMetersPerSecond,
+                    CourseRadians = displaySample.CourseRadians,
+                    LongitudinalMetersPerSecondSquared = interpolatedLongitudinal,
+                    LateralMetersPerSecondSquared = displaySample.LateralMetersPerSecondSquared
+                });
+            }
+
+            return aligned;
+        }
+
+        private static List<TSample> BuildTimeSeriesDisplaySamples<TSample>(
+            IReadOnlyList<TSample> orderedSamples,
+            Func<TSample, double> valueSelector,
+            int targetPointCount) {
+            if (orderedSamples == null || orderedSamples.Count == 0) {
+                return new List<TSample>();
+            }
+            if (orderedSamples.Count <= targetPointCount) {
+                return orderedSamples.ToList();
+            }
+
+            int bucketCount = Math.Max(1, targetPointCount / 4);
+            int bucketSize = Math.Max(1, (int)Math.Ceiling(orderedSamples.Count / (double)bucketCount));
+            var result = new List<TSample>(targetPointCount + 2);
+
+            for (int bucketStart = 0; bucketStart < orderedSamples.Count; bucketStart += bucketSize) {
+                int bucketEnd = Math.Min(orderedSamples.Count - 1, bucketStart + bucketSize - 1);
+                int minimumIndex = bucketStart;
+                int maximumIndex = bucketStart;
+                double minimumValue = valueSelector(orderedSamples[bucketStart]);
+                double maximumValue = minimumValue;
+
+                for (int index = bucketStart + 1; index <= bucketEnd; index++) {
+                    double value = valueSelector(orderedSamples[index]);
+                    if (value < minimumValue) {
+                        minimumValue = value;
+                        minimumIndex = index;
+                    }
+                    if (value > maximumValue) {
+                        maximumValue = value;
+                        maximumIndex = index;
+                    }
+                }
+
+                foreach (int index in new[] { bucketStart, minimumIndex, maximumIndex, bucketEnd }.Distinct().OrderBy(index => index)) {
+                    result.Add(orderedSamples[index]);
+                }
+            }
+
+            return result;
+        }
     }
 }

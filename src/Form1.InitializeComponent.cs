@@ -1,0 +1,1 @@
+namespace PelvaNix { public partial class Form1 { private void InitializeComponent() { } } }
