@@ -34,12 +34,10 @@ using MigraDoc.Rendering;
 using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 using Shapes = MigraDoc.DocumentObjectModel.Shapes;
-using TextAlignment = MigraDoc.DocumentObjectModel.Shapes.TextAlignment;
 using PdfSharp.Pdf;
 using Document = MigraDoc.DocumentObjectModel.Document;
 using Path = System.IO.Path;
 using PdfSharp.Drawing;
-using VERT_Data_Analyzer;
 using PdfSharp.Drawing.BarCodes;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.Window;
 using Console = System.Console;
@@ -47,7 +45,6 @@ using Font = MigraDoc.DocumentObjectModel.Font;
 
 namespace PelvaNix
 {
-    [System.ComponentModel.DesignerCategory("Form")]
     public partial class Form1 : Form
     {
         /// <summary>
@@ -465,7 +462,7 @@ namespace PelvaNix
                     throw new OperationCanceledException("Export cancelled.");
                 }
 
-                AnalyzeDataForFilePaths(filePaths, suppressRoadMap: true, suppressDataOverview: false);
+                AnalyzeDataForFilePaths(filePaths);
 
                 if (ShouldStopDataScan())
                 {
@@ -488,7 +485,7 @@ namespace PelvaNix
 
                     // Only one path is passed, so the data written next comes from this file
                     // alone.
-                    AnalyzeDataForFilePaths(new List<string> { filePath }, suppressRoadMap: true, suppressDataOverview: false);
+                    AnalyzeDataForFilePaths(new List<string> { filePath });
 
                     if (ShouldStopDataScan())
                     {
@@ -661,7 +658,7 @@ namespace PelvaNix
                 // vehicle grouping.
                 DataSetGroupingMode groupingMode = GetCurrentDataSetGroupingMode();
 
-                if (groupingMode == DataSetGroupingMode.FileManager)
+                if (groupingMode == DataSetGroupingMode.Filename)
                 {
                     DirectoryInfo rootDirectory = new DirectoryInfo(rootPath);
                     rootNode = CreateDirectoryTreeNode(rootDirectory, rootPath);

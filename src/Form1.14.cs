@@ -249,7 +249,7 @@ public partial class Form1 : Form
     /// window counts only when both ends are set and end is after start; otherwise the whole
     /// recording is shown.
     /// </summary>
-    private void UpdateVelocityChartSeries(IReadOnlyList<VxPos> orderedSamples, DateTime? visibleStart, DateTime? visibleEnd)
+    private void UpdateVelocityChartSeries(IReadOnlyList<VxPos> orderedSamples, DateTime? visibleStart = null, DateTime? visibleEnd = null)
     {
         if (ChartVlist == null || ChartVlist.IsDisposed || orderedSamples == null || orderedSamples.Count == 0)
         {
@@ -349,7 +349,7 @@ public partial class Form1 : Form
     /// Both the IMU and GNSS series must exist or nothing is drawn. Unlike the velocity chart, a
     /// null or empty DSN list still rebinds, so the series can end up empty.
     /// </summary>
-    private void UpdateDsnChartSeries(IReadOnlyList<DSNEntry> orderedSamples, DateTime? visibleStart, DateTime? visibleEnd)
+    private void UpdateDsnChartSeries(IReadOnlyList<DSNEntry> orderedSamples, DateTime? visibleStart = null, DateTime? visibleEnd = null)
     {
         if (ChartDSN == null || ChartDSN.IsDisposed)
         {
@@ -447,7 +447,7 @@ public partial class Form1 : Form
         gnssPointSeries.Points.DataBindXY(gnssTimes, gnssValues);
     }
 
-    private void UpdateTemperatureChartSeries(IReadOnlyList<PT1xpos> orderedSamples, DateTime? visibleStart, DateTime? visibleEnd)
+    private void UpdateTemperatureChartSeries(IReadOnlyList<PT1xpos> orderedSamples, DateTime? visibleStart = null, DateTime? visibleEnd = null)
     {
         if (ChartPT1list == null || ChartPT1list.IsDisposed)
         {

@@ -33,7 +33,6 @@ using IOPath = System.IO.Path;
 
 namespace PelvaNix
 {
-    [DesignerCategory("Form")]
     public partial class Form1 : Form
     {
         /// <summary>
@@ -132,7 +131,7 @@ namespace PelvaNix
                         operation = "Reading and analysing the HEX data";
                         // The analysis reads the snapshot path, not the watched source file.
                         AnalyzeDataForFilePaths(new List<string> { snapshot.SnapshotPath },
-                            loadSampleDataOnly: true, isExportProcess: true);
+                            includeSmallFiles: true);
                         // A user stop or a monitoring cancel after the analysis throws
                         // OperationCanceledException. The empty catch swallows it, so no CSV is
                         // written and no status line is added, while the finally blocks still
@@ -717,7 +716,7 @@ namespace PelvaNix
                 MapItemColor.SelectedIndex = 0;
             }
             // These tabs stay in the designed layout but are removed from the running form.
-            MainTabs.TabPages.Remove(EvsaRix);
+            MainTabs.TabPages.Remove(GarleraIntern);
             MainTabs.TabPages.Remove(this.DataOverview);
             LogStartup("Form1 ctor after tab visibility adjustments");
 

@@ -36,7 +36,7 @@ using System.Xml;
 using Xml = System.Xml;
 using MigraDocDocument = MigraDoc.DocumentObjectModel.Document;
 using PdfSharpFontResolver = PdfSharp.Fonts.IFontResolver;
-using PdfSharpFontSource = PdfSharp.Fonts.IFontSource;
+using Color = System.Drawing.Color;
 using PdfSharpFontStyleInfo = PdfSharp.Fonts.FontResolverInfo;
 using NativeFormBorderStyle = System.Windows.Forms.FormBorderStyle;
 using NativeOpenFileDialog = System.Windows.Forms.OpenFileDialog;
@@ -225,7 +225,7 @@ namespace PelvaNix
         {
             // The route event carries no mouse coordinates, so the cursor's screen position is
             // converted to map client coordinates.
-            lastMapMouseLocation = gmap.PointToClient(Cursor.Position);
+            lastMapMouseLocation = gmap.PointToClient(System.Windows.Forms.Cursor.Position);
             // Resets the throttle baseline, so the next mouse move is measured from the point
             // where the route was entered.
             lastMapToolTipLookupLocation = lastMapMouseLocation;
@@ -487,6 +487,8 @@ namespace PelvaNix
             string valueText = value.ToString(format);
             return string.IsNullOrWhiteSpace(unit) ? valueText : valueText + " " + unit;
         }
+
+        private static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
 
         private static bool IsValidMapPosition(GPSpos position)
         {

@@ -105,12 +105,12 @@ namespace PelvaNix
             else if (string.Equals(extension, ".txt", StringComparison.OrdinalIgnoreCase))
             {
                 // Quansmin-/V360-TXT wird vom standard-konformen V360-/GPRMC-Importpfad verarbeitet.
-                ImportGPStxt.ImportRawTXT(this, path, FileTypeinFilePath.V360);
+                ImportGPStxt.ImportRawTXT(this, path, 1);
             }
             else
             {
                 // CONTI-XML-Import plus V360-/GPRMC-Fortsetzerdatei desselben Datensatzes.
-                this.ImportConti40(path, FileTypeinFilePath.V360);
+                this.ImportConti40(path, 1);
             }
 
             // The map is reset for every file type first; only the route step below differs

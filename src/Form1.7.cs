@@ -18,7 +18,6 @@ namespace PelvaNix
     using System.Linq;
     using System.Windows.Forms;
     using System.Windows.Forms.DataVisualization.Charting;
-    using static PelvaNix.JRUdata;
 
     public partial class Form1 : Form
     {

@@ -845,7 +845,7 @@ namespace PelvaNix {
             }
         }
 
-        private (DateTime? viewStart, DateTime? viewEnd) NormalizeVelocityChartRange(DateTime? viewStart, DateTime? viewEnd) {
+        private (DateTime? start, DateTime? end) NormalizeVelocityChartRange(DateTime? viewStart, DateTime? viewEnd) {
             if (!viewStart.HasValue || !viewEnd.HasValue || viewEnd.Value <= viewStart.Value) {
                 return (null, null);
             }

@@ -25,7 +25,6 @@ using System.Drawing;
 
 namespace PelvaNix
 {
-    [DesignerCategory("Form")]
     public partial class Form1 : Form
     {
         #region Formen
@@ -962,9 +961,72 @@ namespace PelvaNix
             return timestamp - delayMilliseconds;
         }
 
+        /// <summary>
+        /// Finds the sensor axes that follow the satellite accelerations. Each satellite sample is
+        /// paired with the mean of the sensor samples within half a sample period of it; the axis
+        /// whose values correlate most strongly with the longitudinal acceleration becomes the
+        /// longitudinal axis, and the strongest of the others the lateral one. The signs follow
+        /// the correlations, in the "-X" form that DeviceOrientationAxisTransform reads. With too
+        /// few pairs both axes stay null and the summary says so.
+        /// </summary>
+        private static string BuildImuOrientationSummary(
+            IReadOnlyList<DSNEntry> sensorSamples,
+            IReadOnlyList<GnssAccelerationEntry> satelliteSamples,
+            out string longitudinalAxis,
+            out string lateralAxis) {
+            longitudinalAxis = null;
+            lateralAxis = null;
+            var sensor = (sensorSamples ?? new List<DSNEntry>()).OrderBy(sample => sample.timestamp).ToList();
+            var satellite = (satelliteSamples ?? new List<GnssAccelerationEntry>()).OrderBy(sample => sample.Timestamp).ToList();
+            var pairs = new List<(double x, double y, double z, double longitudinal, double lateral)>();
+            int first = 0;
+            for (int index = 1; index < satellite.Count; index++) {
+                ulong halfPeriod = Math.Max(1UL, (satellite[index].Timestamp - satellite[index - 1].Timestamp) / 2);
+                ulong from = satellite[index].Timestamp - Math.Min(halfPeriod, satellite[index].Timestamp);
+                while (first < sensor.Count && sensor[first].timestamp < from) {
+                    first++;
+                }
+                double sumX = 0, sumY = 0, sumZ = 0;
+                int count = 0;
+                for (int next = first; next < sensor.Count && sensor[next].timestamp <= satellite[index].Timestamp + halfPeriod; next++) {
+                    sumX += sensor[next].ValueX;
+                    sumY += sensor[next].ValueY;
+                    sumZ += sensor[next].ValueZ;
+                    count++;
+                }
+                if (count > 0) {
+                    pairs.Add((sumX / count, sumY / count, sumZ / count,
+                        satellite[index].LongitudinalMetersPerSecondSquared, satellite[index].LateralMetersPerSecondSquared));
+                }
+            }
+            if (pairs.Count < 10) {
+                return "orientation: too few samples";
+            }
+
+            double Correlation(Func<(double x, double y, double z, double longitudinal, double lateral), double> a,
+                Func<(double x, double y, double z, double longitudinal, double lateral), double> b) {
+                double meanA = pairs.Average(a), meanB = pairs.Average(b);
+                double covariance = pairs.Sum(pair => (a(pair) - meanA) * (b(pair) - meanB));
+                double spread = Math.Sqrt(pairs.Sum(pair => Math.Pow(a(pair) - meanA, 2)) * pairs.Sum(pair => Math.Pow(b(pair) - meanB, 2)));
+                return spread > 0 ? covariance / spread : 0;
+            }
+            var axes = new[] { ('X', (Func<(double x, double y, double z, double longitudinal, double lateral), double>)(pair => pair.x)),
+                ('Y', pair => pair.y), ('Z', pair => pair.z) };
+            var longitudinal = axes.Select(axis => (axis.Item1, r: Correlation(axis.Item2, pair => pair.longitudinal)))
+                .OrderByDescending(axis => Math.Abs(axis.r)).First();
+            var lateral = axes.Where(axis => axis.Item1 != longitudinal.Item1)
+                .Select(axis => (axis.Item1, r: Correlation(axis.Item2, pair => pair.lateral)))
+                .OrderByDescending(axis => Math.Abs(axis.r)).First();
+            longitudinalAxis = (longitudinal.r < 0 ? "-" : string.Empty) + longitudinal.Item1;
+            lateralAxis = (lateral.r < 0 ? "-" : string.Empty) + lateral.Item1;
+            return string.Format(CultureInfo.InvariantCulture, "orientation: longitudinal {0} (r={1:F2}), lateral {2} (r={3:F2})",
+                longitudinalAxis, longitudinal.r, lateralAxis, lateral.r);
+        }
+
         private static List<GnssAccelerationEntry> BuildTimeAlignedGnssVectorSamples(
             IReadOnlyList<GnssAccelerationEntry> samples,
-            double sampleFrequencyHz) {
+            double sampleFrequencyHz,
+            CalculationVersion calculationVersion) {
             var orderedSamples = (samples ?? new List<GnssAccelerationEntry>())
                 .OrderBy(sample => sample.Timestamp)
                 .ToList();
@@ -973,8 +1035,10 @@ namespace PelvaNix
                 return aligned;
             }
 
-            double longitudinalDelaySeconds = GnssAccelerationCalculator.GetLongitudinalDisplayDelaySeconds(sampleFrequencyHz);
-            double lateralDelaySeconds = GnssAccelerationCalculator.GetLateralDisplayDelaySeconds(sampleFrequencyHz);
+            // The ECE variant filters with zero phase, so its samples carry no display delay.
+            bool zeroPhase = calculationVersion == CalculationVersion.EceNovember2026;
+            double longitudinalDelaySeconds = zeroPhase ? 0 : GnssAccelerationCalculator.GetLongitudinalDisplayDelaySeconds(sampleFrequencyHz);
+            double lateralDelaySeconds = zeroPhase ? 0 : GnssAccelerationCalculator.GetLateralDisplayDelaySeconds(sampleFrequencyHz);
             long longitudinalDelayMilliseconds = (long)Math.Round(longitudinalDelaySeconds * 1000.0);
             long lateralDelayMilliseconds = (long)Math.Round(lateralDelaySeconds * 1000.0);
             double maximumGapMilliseconds = 2500.0 / sampleFrequencyHz;

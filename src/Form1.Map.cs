@@ -764,7 +764,7 @@ namespace PelvaNix
         /// of half of ImuDigitalHalfRange gives 1 g, and a negative reading gives negative g unless
         /// the absolute value is requested.
         /// </summary>
-        internal static double ConvertImuDigitalToG(double digitalValue, bool useAbsoluteValue)
+        internal static double ConvertImuDigitalToG(double digitalValue, bool useAbsoluteValue = false)
         {
             double g = digitalValue / ImuDigitalHalfRange * 2.0;
             return useAbsoluteValue ? Math.Abs(g) : g;

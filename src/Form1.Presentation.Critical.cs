@@ -279,7 +279,7 @@ namespace PelvaNix
 
                 // A false result ends the run early, without the DSN, IMU or GPS steps; the
                 // finally block still resets the flags and buttons.
-                if (!await PlotAccelerationComparisonChartsAsync(startProgress: 55d, endProgress: 95d))
+                if (!await PlotAccelerationComparisonChartsAsync(displayStartPercent: 55d, displayEndPercent: 95d))
                 {
                     return;
                 }
@@ -809,6 +809,48 @@ namespace PelvaNix
             {
                 chart3.ResumeLayout();
             }
+        }
+
+        /// <summary>
+        /// Plots the fixes of GPSposList as longitude against latitude, so the shape of the
+        /// recorded positions can be seen beside the offset charts.
+        /// </summary>
+        private void UpdateGpsPositionChart()
+        {
+            if (chart5 == null || chart5.IsDisposed)
+            {
+                return;
+            }
+
+            chart5.Series.Clear();
+            ChartArea chartArea = chart5.ChartAreas.FirstOrDefault();
+            if (chartArea == null)
+            {
+                chartArea = new ChartArea("ChartArea1");
+                chart5.ChartAreas.Add(chartArea);
+            }
+
+            ApplyAxisLabelFont(chart5, chartArea);
+            chartArea.AxisX.Title = "Longitude (°)";
+            chartArea.AxisY.Title = "Latitude (°)";
+            chartArea.AxisX.LabelStyle.Format = "F5";
+            chartArea.AxisY.LabelStyle.Format = "F5";
+            ApplyAxisLineStyles(chartArea);
+
+            Series series = new Series("Positions")
+            {
+                ChartType = SeriesChartType.Point,
+                ChartArea = chartArea.Name,
+                IsVisibleInLegend = false,
+                MarkerSize = 3
+            };
+            chart5.Series.Add(series);
+            foreach (GPSpos pos in GPSposList.Where(IsValidMapPosition))
+            {
+                series.Points.AddXY(pos.lonpos, pos.latpos);
+            }
+
+            chart5.Invalidate();
         }
 
         /// <summary>

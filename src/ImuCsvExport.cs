@@ -16,7 +16,7 @@ namespace PelvaNix
         {
             string unitText = unit == ImuExportUnit.MetersPerSecondSquared ? "m/s²" : (unit == ImuExportUnit.G ? "g" : "raw");
             // Raw values print with no decimals; converted values keep six.
-            string format = unit == ImuExportUnit.Original ? "F0" : "F6";
+            string format = unit == ImuExportUnit.Raw ? "F0" : "F6";
             writer.NewLine = "\r\n";
             writer.WriteLine(string.Join(delimiter + " ", new[] { "Date", "Time", "Milliseconds", "Acceleration X [" + unitText + "]", "Acceleration Y [" + unitText + "]", "Acceleration Z [" + unitText + "]" }));
             foreach (DSNEntry sample in samples)
