@@ -1281,7 +1281,7 @@ namespace PelvaNix
             {
                 // With no file, the demo device goes straight into the bound list, while the
                 // returned file object is empty, so the caller gets no devices from it.
-                deviceListbinding.Add(new Device { DeviceName = "Demo entry", IPAdresse = "192.168.0.1", Status = "Offline", LastContact = DateTime.Now });
+                deviceListbinding.Add(new Device { DeviceName = "Demo entry", IPAdresse = Properties.Settings.Default.DemoDeviceAddress, Status = "Offline", LastContact = DateTime.Now });
                 return new DeviceDataFile();
             }
         }

@@ -275,5 +275,14 @@ namespace PelvaNix.Properties {
                 this["DataExportImuUnit"] = value;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("127.0.0.1")]
+        public string DemoDeviceAddress {
+            get {
+                return ((string)(this["DemoDeviceAddress"]));
+            }
+        }
     }
 }
