@@ -2787,7 +2787,7 @@ namespace PelvaNix
             this.tabPage6.Padding = new System.Windows.Forms.Padding(3);
             this.tabPage6.Size = new System.Drawing.Size(952, 764);
             this.tabPage6.TabIndex = 0;
-            this.tabPage6.Text = "Positions";
+            this.tabPage6.Text = "Deviation (m)";
             this.tabPage6.UseVisualStyleBackColor = true;
             // 
             // ChartGPSCal
@@ -2892,7 +2892,7 @@ namespace PelvaNix
             this.tabPage11.Padding = new System.Windows.Forms.Padding(3);
             this.tabPage11.Size = new System.Drawing.Size(952, 764);
             this.tabPage11.TabIndex = 5;
-            this.tabPage11.Text = "Chart 5";
+            this.tabPage11.Text = "GPS positions";
             this.tabPage11.UseVisualStyleBackColor = true;
             // 
             // chart5
