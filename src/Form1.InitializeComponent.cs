@@ -20,19 +20,19 @@ namespace PelvaNix
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea1 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea2 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea3 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea4 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea5 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea6 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea7 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea8 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea9 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea10 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea11 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea12 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
-            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea13 = new System.Windows.Forms.DataVisualization.Charting.ChartArea();
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea1 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea2 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea3 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea4 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea5 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea6 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea7 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea8 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea9 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea2");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea10 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea3");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea11 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea12 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
+            System.Windows.Forms.DataVisualization.Charting.ChartArea chartArea13 = new System.Windows.Forms.DataVisualization.Charting.ChartArea("ChartArea1");
             this.openFileDialog1 = new System.Windows.Forms.OpenFileDialog();
             this.directorySearcher1 = new System.DirectoryServices.DirectorySearcher();
             this.LicenseExpired = new System.Windows.Forms.Label();
@@ -921,7 +921,6 @@ namespace PelvaNix
             // 
             // ChartVlist
             // 
-            chartArea1.Name = "ChartArea1";
             this.ChartVlist.ChartAreas.Add(chartArea1);
             this.ChartVlist.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartVlist.Location = new System.Drawing.Point(3, 3);
@@ -942,7 +941,6 @@ namespace PelvaNix
             // 
             // ChartDSN
             // 
-            chartArea2.Name = "ChartArea1";
             this.ChartDSN.ChartAreas.Add(chartArea2);
             this.ChartDSN.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartDSN.Location = new System.Drawing.Point(3, 3);
@@ -963,7 +961,6 @@ namespace PelvaNix
             // 
             // ChartPT1list
             // 
-            chartArea3.Name = "ChartArea1";
             this.ChartPT1list.ChartAreas.Add(chartArea3);
             this.ChartPT1list.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartPT1list.Location = new System.Drawing.Point(3, 3);
@@ -1004,7 +1001,6 @@ namespace PelvaNix
             // 
             // ChartVhisto
             // 
-            chartArea4.Name = "ChartArea1";
             this.ChartVhisto.ChartAreas.Add(chartArea4);
             this.ChartVhisto.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartVhisto.Location = new System.Drawing.Point(3, 3);
@@ -1025,7 +1021,6 @@ namespace PelvaNix
             // 
             // ChartIMUlong
             // 
-            chartArea5.Name = "ChartArea1";
             this.ChartIMUlong.ChartAreas.Add(chartArea5);
             this.ChartIMUlong.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartIMUlong.Location = new System.Drawing.Point(3, 3);
@@ -1046,7 +1041,6 @@ namespace PelvaNix
             // 
             // ChartIMUlat
             // 
-            chartArea6.Name = "ChartArea1";
             this.ChartIMUlat.ChartAreas.Add(chartArea6);
             this.ChartIMUlat.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartIMUlat.Location = new System.Drawing.Point(3, 3);
@@ -2792,7 +2786,6 @@ namespace PelvaNix
             // 
             // ChartGPSCal
             // 
-            chartArea7.Name = "ChartArea1";
             this.ChartGPSCal.ChartAreas.Add(chartArea7);
             this.ChartGPSCal.Dock = System.Windows.Forms.DockStyle.Fill;
             this.ChartGPSCal.Location = new System.Drawing.Point(3, 3);
@@ -2813,7 +2806,6 @@ namespace PelvaNix
             // 
             // chart1
             // 
-            chartArea8.Name = "ChartArea1";
             this.chart1.ChartAreas.Add(chartArea8);
             this.chart1.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart1.Location = new System.Drawing.Point(3, 3);
@@ -2834,7 +2826,6 @@ namespace PelvaNix
             // 
             // chart2
             // 
-            chartArea9.Name = "ChartArea2";
             this.chart2.ChartAreas.Add(chartArea9);
             this.chart2.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart2.Location = new System.Drawing.Point(3, 3);
@@ -2855,7 +2846,6 @@ namespace PelvaNix
             // 
             // chart3
             // 
-            chartArea10.Name = "ChartArea3";
             this.chart3.ChartAreas.Add(chartArea10);
             this.chart3.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart3.Location = new System.Drawing.Point(3, 3);
@@ -2876,7 +2866,6 @@ namespace PelvaNix
             // 
             // chart4
             // 
-            chartArea11.Name = "ChartArea1";
             this.chart4.ChartAreas.Add(chartArea11);
             this.chart4.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart4.Location = new System.Drawing.Point(3, 3);
@@ -2897,7 +2886,6 @@ namespace PelvaNix
             // 
             // chart5
             // 
-            chartArea12.Name = "ChartArea1";
             this.chart5.ChartAreas.Add(chartArea12);
             this.chart5.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart5.Location = new System.Drawing.Point(3, 3);
@@ -2918,7 +2906,6 @@ namespace PelvaNix
             // 
             // chart6
             // 
-            chartArea13.Name = "ChartArea1";
             this.chart6.ChartAreas.Add(chartArea13);
             this.chart6.Dock = System.Windows.Forms.DockStyle.Fill;
             this.chart6.Location = new System.Drawing.Point(3, 3);
