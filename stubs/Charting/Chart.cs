@@ -54,17 +54,13 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public event EventHandler<CursorEventArgs> SelectionRangeChanged;
 
         public ChartAreaCollection ChartAreas { get; }
-
         public SeriesCollection Series { get; }
-
         public TitleCollection Titles { get; }
-
         public LegendCollection Legends { get; }
-
         /// <summary>Colour of a one-pixel frame around the chart; Empty draws none.</summary>
         public Color BorderlineColor { get; set; } = Color.Empty;
 
-        /// <summary>Writes the chart, painted as on screen at its current size, to the stream.</summary>
+        /// <summary>Writes the chart as a PNG, painted as on screen (Paint event included) at its current size.</summary>
         public void SaveImage(Stream imageStream, ChartImageFormat format)
         {
             using (var bitmap = new Bitmap(Math.Max(1, ClientSize.Width), Math.Max(1, ClientSize.Height)))
@@ -74,9 +70,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                     OnPaint(new PaintEventArgs(graphics, new Rectangle(Point.Empty, bitmap.Size)));
                 }
 
-                ImageFormat imageFormat = format == ChartImageFormat.Jpeg ? ImageFormat.Jpeg
-                    : format == ChartImageFormat.Bmp ? ImageFormat.Bmp : ImageFormat.Png;
-                bitmap.Save(imageStream, imageFormat);
+                bitmap.Save(imageStream, ImageFormat.Png);
             }
         }
 
@@ -89,23 +83,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         /// <summary>The area a series is drawn in: by name, or the first area when the name is empty.</summary>
-        internal ChartArea FindArea(Series series)
-        {
-            if (string.IsNullOrEmpty(series.ChartArea))
-            {
-                return ChartAreas.Count > 0 ? ChartAreas[0] : null;
-            }
-
-            return ChartAreas.FirstOrDefault(area => area.Name == series.ChartArea);
-        }
+        internal ChartArea FindArea(Series series) => string.IsNullOrEmpty(series.ChartArea)
+            ? ChartAreas.FirstOrDefault()
+            : ChartAreas.FirstOrDefault(area => area.Name == series.ChartArea);
 
         /// <summary>Lays the chart out without painting when no paint has done it for the current size.</summary>
         internal void EnsureLayout()
         {
-            if (layoutSize == ClientSize && ChartAreas.All(area => area.HasLayout))
-            {
-                return;
-            }
+            if (layoutSize == ClientSize && ChartAreas.All(area => area.HasLayout)) return;
 
             using (var bitmap = new Bitmap(1, 1))
             using (Graphics graphics = Graphics.FromImage(bitmap))
@@ -136,18 +121,12 @@ namespace System.Windows.Forms.DataVisualization.Charting
         /// <summary>1, 2 or 5 times a power of ten, at least rawStep.</summary>
         internal static double NiceStep(double rawStep)
         {
-            if (!(rawStep > 0) || double.IsInfinity(rawStep))
-            {
-                return 1;
-            }
+            if (!(rawStep > 0) || double.IsInfinity(rawStep)) return 1;
 
             double magnitude = Math.Pow(10, Math.Floor(Math.Log10(rawStep)));
             foreach (double factor in new[] { 1.0, 2.0, 5.0 })
             {
-                if (factor * magnitude >= rawStep * (1 - 1e-9))
-                {
-                    return factor * magnitude;
-                }
+                if (factor * magnitude >= rawStep * (1 - 1e-9)) return factor * magnitude;
             }
 
             return 10 * magnitude;
@@ -163,35 +142,18 @@ namespace System.Windows.Forms.DataVisualization.Charting
         {
             base.OnMouseDown(e);
             dragArea = null;
-            if (e.Button != MouseButtons.Left)
-            {
-                return;
-            }
+            if (e.Button != MouseButtons.Left) return;
 
             ChartArea area = ChartAreas.FirstOrDefault(item => item.HasLayout && item.PlotRectangle.Contains(e.Location));
-            if (area == null)
-            {
-                return;
-            }
+            if (area == null) return;
 
-            Axis axis = area.AxisX;
             if (GetScrollBarRectangle(area).Contains(e.Location))
             {
-                // Dragging the scroll bar moves the zoomed view; a press beside the thumb centres the view there first.
-                axis.GetFullRange(out double fullMinimum, out double fullMaximum);
-                axis.GetViewRange(out double viewMinimum, out double viewMaximum);
-                RectangleF thumb = GetScrollThumb(area);
-                if (!thumb.Contains(e.Location))
-                {
-                    double center = fullMinimum + (e.X - area.PlotRectangle.Left) / area.PlotRectangle.Width * (fullMaximum - fullMinimum);
-                    ScrollView(area, center - (viewMaximum - viewMinimum) / 2);
-                    axis.GetViewRange(out viewMinimum, out _);
-                }
-
+                // Dragging along the scroll bar moves the zoomed view by the same share of the whole axis.
+                area.AxisX.GetViewRange(out dragStartViewMinimum, out _);
                 dragArea = area;
                 dragScroll = true;
                 dragStartX = e.X;
-                dragStartViewMinimum = viewMinimum;
                 return;
             }
 
@@ -202,9 +164,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 dragStartX = ClampToPlot(area, e.X);
                 if (area.CursorX.IsUserSelectionEnabled)
                 {
-                    double start = axis.PixelPositionToValue(dragStartX);
+                    double start = area.AxisX.PixelPositionToValue(dragStartX);
                     area.CursorX.SelectionStart = start;
                     area.CursorX.SelectionEnd = start;
+                    Invalidate();
                 }
             }
         }
@@ -221,6 +184,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             else if (dragArea != null && dragArea.CursorX.IsUserSelectionEnabled)
             {
                 dragArea.CursorX.SelectionEnd = dragArea.AxisX.PixelPositionToValue(ClampToPlot(dragArea, e.X));
+                Invalidate();
             }
 
             base.OnMouseMove(e);
@@ -240,6 +204,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 {
                     FinishSelection(area, ClampToPlot(area, e.X));
                 }
+
+                Invalidate();
             }
 
             base.OnMouseUp(e);
@@ -291,18 +257,13 @@ namespace System.Windows.Forms.DataVisualization.Charting
             axis.ScaleView.SetView(viewMinimum, viewMinimum + size);
         }
 
-        private static float ClampToPlot(ChartArea area, float x)
-        {
-            return Math.Max(area.PlotRectangle.Left, Math.Min(area.PlotRectangle.Right, x));
-        }
+        private static float ClampToPlot(ChartArea area, float x) =>
+            Math.Max(area.PlotRectangle.Left, Math.Min(area.PlotRectangle.Right, x));
 
         private static RectangleF GetScrollBarRectangle(ChartArea area)
         {
             Axis axis = area.AxisX;
-            if (!axis.ScaleView.IsZoomed || !axis.ScrollBar.Enabled)
-            {
-                return RectangleF.Empty;
-            }
+            if (!axis.ScaleView.IsZoomed || !axis.ScrollBar.Enabled) return RectangleF.Empty;
 
             RectangleF plot = area.PlotRectangle;
             return new RectangleF(plot.Left, plot.Bottom - ScrollBarHeight, plot.Width, ScrollBarHeight);
@@ -378,48 +339,23 @@ namespace System.Windows.Forms.DataVisualization.Charting
             List<Series> items = Series
                 .Where(series => series.IsVisibleInLegend && (series.Legend == legend.Name || (string.IsNullOrEmpty(series.Legend) && isFirst)))
                 .ToList();
-            if (items.Count == 0)
-            {
-                return rest;
-            }
+            if (items.Count == 0) return rest;
 
             float lineHeight = Font.GetHeight(graphics) + 4;
             List<float> widths = items.Select(series => LegendSwatchWidth + 4 + graphics.MeasureString(series.Name, Font).Width + 10).ToList();
             if (legend.Docking == Docking.Top || legend.Docking == Docking.Bottom)
             {
-                // Items run in rows centred across the chart, wrapping when a row is full.
-                var rows = new List<List<int>> { new List<int>() };
-                float rowWidth = 0;
-                for (int i = 0; i < items.Count; i++)
+                // One row of items centred across the chart.
+                float top = legend.Docking == Docking.Top ? rest.Top : rest.Bottom - lineHeight;
+                float x = Math.Max(rest.Left, rest.Left + (rest.Width - widths.Sum()) / 2);
+                for (int i = 0; draw && i < items.Count; x += widths[i], i++)
                 {
-                    if (rowWidth + widths[i] > rest.Width && rows[rows.Count - 1].Count > 0)
-                    {
-                        rows.Add(new List<int>());
-                        rowWidth = 0;
-                    }
-
-                    rows[rows.Count - 1].Add(i);
-                    rowWidth += widths[i];
-                }
-
-                float height = rows.Count * lineHeight + 2;
-                float top = legend.Docking == Docking.Top ? rest.Top : rest.Bottom - height;
-                if (draw)
-                {
-                    for (int row = 0; row < rows.Count; row++)
-                    {
-                        float x = rest.Left + (rest.Width - rows[row].Sum(i => widths[i])) / 2;
-                        foreach (int i in rows[row])
-                        {
-                            DrawLegendItem(graphics, items[i], x, top + row * lineHeight, lineHeight, textBrush);
-                            x += widths[i];
-                        }
-                    }
+                    DrawLegendItem(graphics, items[i], x, top, lineHeight, textBrush);
                 }
 
                 return legend.Docking == Docking.Top
-                    ? new RectangleF(rest.Left, rest.Top + height, rest.Width, Math.Max(1, rest.Height - height))
-                    : new RectangleF(rest.Left, rest.Top, rest.Width, Math.Max(1, rest.Height - height));
+                    ? new RectangleF(rest.Left, rest.Top + lineHeight, rest.Width, Math.Max(1, rest.Height - lineHeight))
+                    : new RectangleF(rest.Left, rest.Top, rest.Width, Math.Max(1, rest.Height - lineHeight));
             }
 
             // Left or right: one item per line, vertically centred beside the chart areas.
@@ -469,6 +405,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
         /// <summary>Lays out (and draws) one chart area: plot rectangle, grid, series, axes, labels, cursor and scroll bar.</summary>
         private void RenderArea(Graphics graphics, ChartArea area, RectangleF bounds, bool draw)
         {
+            area.HasLayout = true;
+            if (bounds.Width < 20 || bounds.Height < 20)
+            {
+                // Too small to plot: an empty plot rectangle makes PixelPositionToValue return NaN.
+                area.PlotRectangle = RectangleF.Empty;
+                return;
+            }
+
             Axis axisX = area.AxisX;
             Axis axisY = area.AxisY;
             Font labelFontX = axisX.LabelStyle.Font ?? Font;
@@ -493,68 +437,25 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
             var plot = RectangleF.FromLTRB(left, top, right, bottom);
             area.PlotRectangle = plot;
-            area.HasLayout = true;
-            if (!draw)
-            {
-                return;
-            }
+            if (!draw) return;
 
             axisX.GetViewRange(out double minimumX, out double maximumX);
             axisY.GetViewRange(out double minimumY, out double maximumY);
             Func<double, float> toX = value => (float)(plot.Left + (value - minimumX) / (maximumX - minimumX) * plot.Width);
             Func<double, float> toY = value => (float)(plot.Bottom - (value - minimumY) / (maximumY - minimumY) * plot.Height);
 
-            using (Pen grid = CreatePen(axisX.MajorGrid.LineColor, axisX.MajorGrid.LineWidth, axisX.MajorGrid.LineDashStyle))
-            {
-                foreach (float x in ticksX.Select(toX))
-                {
-                    graphics.DrawLine(grid, x, plot.Top, x, plot.Bottom);
-                }
-            }
-
-            using (Pen grid = CreatePen(axisY.MajorGrid.LineColor, axisY.MajorGrid.LineWidth, axisY.MajorGrid.LineDashStyle))
-            {
-                foreach (float y in ticksY.Select(toY))
-                {
-                    graphics.DrawLine(grid, plot.Left, y, plot.Right, y);
-                }
-            }
-
+            DrawGrid(graphics, axisX, plot, ticksX.Select(toX));
+            DrawGrid(graphics, axisY, plot, ticksY.Select(toY));
             GraphicsState state = graphics.Save();
             graphics.SetClip(plot);
             foreach (Series series in area.GetSeries())
             {
-                DrawSeries(graphics, area, series, plot, toX, toY, minimumY, maximumY, (maximumX - minimumX));
+                DrawSeries(graphics, area, series, plot, toX, toY, minimumY, maximumY, maximumX - minimumX);
             }
 
             graphics.Restore(state);
-
-            using (Pen pen = CreatePen(axisY.LineColor, axisY.LineWidth, axisY.LineDashStyle))
-            {
-                graphics.DrawLine(pen, plot.Left, plot.Top, plot.Left, plot.Bottom);
-            }
-
-            using (Pen pen = CreatePen(axisX.LineColor, axisX.LineWidth, axisX.LineDashStyle))
-            {
-                graphics.DrawLine(pen, plot.Left, plot.Bottom, plot.Right, plot.Bottom);
-            }
-
-            using (Pen tick = CreatePen(axisX.MajorTickMark.LineColor, axisX.MajorTickMark.LineWidth, axisX.MajorTickMark.LineDashStyle))
-            {
-                foreach (float x in ticksX.Select(toX))
-                {
-                    graphics.DrawLine(tick, x, plot.Bottom, x, plot.Bottom + TickLength);
-                }
-            }
-
-            using (Pen tick = CreatePen(axisY.MajorTickMark.LineColor, axisY.MajorTickMark.LineWidth, axisY.MajorTickMark.LineDashStyle))
-            {
-                foreach (float y in ticksY.Select(toY))
-                {
-                    graphics.DrawLine(tick, plot.Left - TickLength, y, plot.Left, y);
-                }
-            }
-
+            DrawAxisLine(graphics, axisX, plot, ticksX.Select(toX));
+            DrawAxisLine(graphics, axisY, plot, ticksY.Select(toY));
             using (var textBrush = new SolidBrush(ForeColor))
             {
                 float lastRight = float.MinValue;
@@ -599,6 +500,48 @@ namespace System.Windows.Forms.DataVisualization.Charting
             }
 
             DrawCursor(graphics, area, plot, toX);
+        }
+
+        /// <summary>Major grid lines of one axis at the given pixel positions.</summary>
+        private static void DrawGrid(Graphics graphics, Axis axis, RectangleF plot, IEnumerable<float> positions)
+        {
+            using (Pen pen = CreatePen(axis.MajorGrid.LineColor, axis.MajorGrid.LineWidth, axis.MajorGrid.LineDashStyle))
+            {
+                foreach (float position in positions)
+                {
+                    DrawAcross(graphics, pen, axis.IsX, position, axis.IsX ? plot.Top : plot.Left, axis.IsX ? plot.Bottom : plot.Right);
+                }
+            }
+        }
+
+        /// <summary>The axis line along the plot edge (bottom for X, left for Y) and its major tick marks.</summary>
+        private static void DrawAxisLine(Graphics graphics, Axis axis, RectangleF plot, IEnumerable<float> positions)
+        {
+            TickMark tickMark = axis.MajorTickMark;
+            float edge = axis.IsX ? plot.Bottom : plot.Left;
+            float outside = axis.IsX ? plot.Bottom + TickLength : plot.Left - TickLength;
+            using (Pen line = CreatePen(axis.LineColor, axis.LineWidth, axis.LineDashStyle))
+            using (Pen tick = CreatePen(tickMark.LineColor, tickMark.LineWidth, tickMark.LineDashStyle))
+            {
+                DrawAcross(graphics, line, !axis.IsX, edge, axis.IsX ? plot.Left : plot.Top, axis.IsX ? plot.Right : plot.Bottom);
+                foreach (float position in positions)
+                {
+                    DrawAcross(graphics, tick, axis.IsX, position, edge, outside);
+                }
+            }
+        }
+
+        /// <summary>A vertical line at x = position from y = from to to, or a horizontal one at y = position.</summary>
+        private static void DrawAcross(Graphics graphics, Pen pen, bool vertical, float position, float from, float to)
+        {
+            if (vertical)
+            {
+                graphics.DrawLine(pen, position, from, position, to);
+            }
+            else
+            {
+                graphics.DrawLine(pen, from, position, to, position);
+            }
         }
 
         private void DrawCursor(Graphics graphics, ChartArea area, RectangleF plot, Func<double, float> toX)
@@ -752,10 +695,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             {
                 if (p[i] == 0)
                 {
-                    if (q[i] < 0)
-                    {
-                        return false;
-                    }
+                    if (q[i] < 0) return false;
 
                     continue;
                 }
@@ -770,10 +710,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                     t1 = Math.Min(t1, t);
                 }
 
-                if (t0 > t1)
-                {
-                    return false;
-                }
+                if (t0 > t1) return false;
             }
 
             PointF start = a;
@@ -790,12 +727,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
             return true;
         }
 
-        private static bool IsDrawable(DataPoint point)
-        {
-            return point.YValues != null && point.YValues.Length > 0 &&
+        private static bool IsDrawable(DataPoint point) =>
+            point.YValues != null && point.YValues.Length > 0 &&
                 !double.IsNaN(point.XValue) && !double.IsInfinity(point.XValue) &&
                 !double.IsNaN(point.YValues[0]) && !double.IsInfinity(point.YValues[0]);
-        }
 
         private static void DrawMarker(Graphics graphics, Series series, Color color, float x, float y)
         {
@@ -813,12 +748,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
             }
         }
 
-        private Color GetSeriesColor(Series series)
-        {
-            return series.Color.IsEmpty
-                ? PaletteColors[Math.Max(0, Series.IndexOf(series)) % PaletteColors.Length]
-                : series.Color;
-        }
+        private Color GetSeriesColor(Series series) => series.Color.IsEmpty
+            ? PaletteColors[Math.Max(0, Series.IndexOf(series)) % PaletteColors.Length]
+            : series.Color;
 
         private static Pen CreatePen(Color color, float width, ChartDashStyle dashStyle)
         {
@@ -865,10 +797,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             for (int i = 0; i <= 1000; i++)
             {
                 double value = first + i * step;
-                if (value > maximum + step * 1e-9)
-                {
-                    break;
-                }
+                if (value > maximum + step * 1e-9) break;
 
                 ticks.Add(Math.Abs(value) < step * 1e-9 ? 0 : value);
             }
@@ -888,10 +817,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         {
             foreach (double seconds in DateStepSeconds)
             {
-                if (seconds / 86400 >= rawStepDays)
-                {
-                    return seconds / 86400;
-                }
+                if (seconds / 86400 >= rawStepDays) return seconds / 86400;
             }
 
             return NiceStep(rawStepDays);
@@ -911,10 +837,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 return DateTime.FromOADate(value).ToString(format, CultureInfo.CurrentCulture);
             }
 
-            if (!string.IsNullOrEmpty(format))
-            {
-                return value.ToString(format, CultureInfo.CurrentCulture);
-            }
+            if (!string.IsNullOrEmpty(format)) return value.ToString(format, CultureInfo.CurrentCulture);
 
             int digits = Math.Max(0, Math.Min(12, 1 - (int)Math.Floor(Math.Log10(step))));
             return Math.Round(value, digits).ToString("G", CultureInfo.CurrentCulture);

@@ -13,16 +13,11 @@ namespace System.Windows.Forms.DataVisualization.Charting
     /// <summary>A list of chart elements that repaints its chart when it changes.</summary>
     public abstract class ChartElementCollection<T> : Collection<T>
     {
-        internal ChartElementCollection(Chart chart)
-        {
-            Chart = chart;
-        }
+        internal ChartElementCollection(Chart chart) => Chart = chart;
 
         internal Chart Chart { get; }
 
-        internal virtual void Attach(T item)
-        {
-        }
+        internal virtual void Attach(T item) { }
 
         protected override void InsertItem(int index, T item)
         {
@@ -53,9 +48,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class ChartAreaCollection : ChartElementCollection<ChartArea>
     {
-        internal ChartAreaCollection(Chart chart) : base(chart)
-        {
-        }
+        internal ChartAreaCollection(Chart chart) : base(chart) { }
 
         internal override void Attach(ChartArea item)
         {
@@ -66,21 +59,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class SeriesCollection : ChartElementCollection<Series>
     {
-        internal SeriesCollection(Chart chart) : base(chart)
-        {
-        }
+        internal SeriesCollection(Chart chart) : base(chart) { }
 
-        internal override void Attach(Series item)
-        {
-            item.Chart = Chart;
-        }
+        internal override void Attach(Series item) => item.Chart = Chart;
     }
 
     public class TitleCollection : ChartElementCollection<Title>
     {
-        internal TitleCollection(Chart chart) : base(chart)
-        {
-        }
+        internal TitleCollection(Chart chart) : base(chart) { }
 
         /// <summary>Adds a title showing the given text and returns it.</summary>
         public Title Add(string text)
@@ -93,37 +79,26 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
     public class LegendCollection : ChartElementCollection<Legend>
     {
-        internal LegendCollection(Chart chart) : base(chart)
-        {
-        }
+        internal LegendCollection(Chart chart) : base(chart) { }
     }
 
     public class CustomLabelsCollection : ChartElementCollection<CustomLabel>
     {
-        internal CustomLabelsCollection(Chart chart) : base(chart)
-        {
-        }
+        internal CustomLabelsCollection(Chart chart) : base(chart) { }
     }
 
     public class Title
     {
-        public Title(string text)
-        {
-            Text = text;
-        }
+        public Title(string text) => Text = text;
 
         public string Text { get; set; }
     }
 
     public class Legend
     {
-        public Legend(string name)
-        {
-            Name = name;
-        }
+        public Legend(string name) => Name = name;
 
         public string Name { get; set; }
-
         public Docking Docking { get; set; } = Docking.Right;
     }
 
@@ -139,34 +114,21 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         public string Name { get; set; }
-
         public Axis AxisX { get; }
-
         public Axis AxisY { get; }
-
         public Cursor CursorX { get; }
-
         public Cursor CursorY { get; }
-
         internal Chart Chart { get; set; }
-
         /// <summary>Plot rectangle (inside the axes) of the last layout, in client pixels.</summary>
         internal RectangleF PlotRectangle { get; set; }
-
         internal bool HasLayout { get; set; }
 
         /// <summary>Axis ranges follow the data on every paint; this only asks for a repaint.</summary>
-        public void RecalculateAxesScale()
-        {
-            Chart?.OnElementsChanged();
-        }
+        public void RecalculateAxesScale() => Chart?.OnElementsChanged();
 
-        internal IEnumerable<Series> GetSeries()
-        {
-            return Chart == null
-                ? Enumerable.Empty<Series>()
-                : Chart.Series.Where(series => Chart.FindArea(series) == this);
-        }
+        internal IEnumerable<Series> GetSeries() => Chart == null
+            ? Enumerable.Empty<Series>()
+            : Chart.Series.Where(series => Chart.FindArea(series) == this);
 
         internal RectangleF GetPlotRectangle()
         {
@@ -184,7 +146,6 @@ namespace System.Windows.Forms.DataVisualization.Charting
     {
         /// <summary>.NET format string for the labels; a DateTime format on DateTime axes.</summary>
         public string Format { get; set; } = string.Empty;
-
         /// <summary>Label font; null uses the chart's font.</summary>
         public Font Font { get; set; }
     }
@@ -192,9 +153,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
     public class Grid
     {
         public Color LineColor { get; set; } = Color.Black;
-
         public int LineWidth { get; set; } = 1;
-
         public ChartDashStyle LineDashStyle { get; set; } = ChartDashStyle.Solid;
     }
 
@@ -205,9 +164,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
     public class CustomLabel
     {
         public double FromPosition { get; set; }
-
         public double ToPosition { get; set; }
-
         public string Text { get; set; } = string.Empty;
     }
 
@@ -227,52 +184,32 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         internal ChartArea Area { get; }
-
         public AxisName AxisName { get; }
-
         public string Title { get; set; } = string.Empty;
-
         /// <summary>Title font; null uses the chart's font.</summary>
         public Font TitleFont { get; set; }
-
         public LabelStyle LabelStyle { get; } = new LabelStyle();
-
         /// <summary>Fixed lower end of the axis; NaN takes it from the data.</summary>
         public double Minimum { get; set; } = double.NaN;
-
         /// <summary>Fixed upper end of the axis; NaN takes it from the data.</summary>
         public double Maximum { get; set; } = double.NaN;
-
         /// <summary>Distance between labels and grid lines in axis units (days on DateTime axes); 0 is automatic.</summary>
         public double Interval { get; set; }
-
         public DateTimeIntervalType IntervalType { get; set; } = DateTimeIntervalType.Auto;
-
         /// <summary>With an automatic range, makes the value axis include zero.</summary>
         public bool IsStartedFromZero { get; set; } = true;
-
         public Color LineColor { get; set; } = Color.Black;
-
         public int LineWidth { get; set; } = 1;
-
         public ChartDashStyle LineDashStyle { get; set; } = ChartDashStyle.Solid;
-
         public Grid MajorGrid { get; } = new Grid { LineColor = Color.Silver };
-
         /// <summary>Kept for the callers; minor grid lines are not drawn.</summary>
         public Grid MinorGrid { get; } = new Grid();
-
         public TickMark MajorTickMark { get; } = new TickMark();
-
         /// <summary>Kept for the callers; minor tick marks are not drawn.</summary>
         public TickMark MinorTickMark { get; } = new TickMark();
-
         public AxisScaleView ScaleView { get; }
-
         public AxisScrollBar ScrollBar { get; } = new AxisScrollBar();
-
         public CustomLabelsCollection CustomLabels { get; }
-
         internal bool IsX => AxisName == AxisName.X;
 
         /// <summary>True when a series on this axis has DateTime values (stored as OLE automation dates).</summary>
@@ -292,10 +229,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         public double PixelPositionToValue(double position)
         {
             RectangleF plot = Area.GetPlotRectangle();
-            if (plot.Width <= 0 || plot.Height <= 0)
-            {
-                return double.NaN;
-            }
+            if (plot.Width <= 0 || plot.Height <= 0) return double.NaN;
 
             GetViewRange(out double minimum, out double maximum);
             double fraction = IsX ? (position - plot.Left) / plot.Width : (plot.Bottom - position) / plot.Height;
@@ -323,10 +257,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
         {
             minimum = Minimum;
             maximum = Maximum;
-            if (!double.IsNaN(minimum) && !double.IsNaN(maximum) && maximum > minimum)
-            {
-                return;
-            }
+            if (!double.IsNaN(minimum) && !double.IsNaN(maximum) && maximum > minimum) return;
 
             double dataMinimum = double.MaxValue;
             double dataMaximum = double.MinValue;
@@ -337,10 +268,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
                 foreach (DataPoint point in series.Points)
                 {
                     double value = IsX ? point.XValue : point.YValues.Length > 0 ? point.YValues[0] : double.NaN;
-                    if (double.IsNaN(value) || double.IsInfinity(value))
-                    {
-                        continue;
-                    }
+                    if (double.IsNaN(value) || double.IsInfinity(value)) continue;
 
                     dataMinimum = Math.Min(dataMinimum, value);
                     dataMaximum = Math.Max(dataMaximum, value);
@@ -402,20 +330,13 @@ namespace System.Windows.Forms.DataVisualization.Charting
         private readonly Axis axis;
         private readonly Stack<KeyValuePair<double, double>> history = new Stack<KeyValuePair<double, double>>();
 
-        internal AxisScaleView(Axis axis)
-        {
-            this.axis = axis;
-        }
+        internal AxisScaleView(Axis axis) => this.axis = axis;
 
         public bool Zoomable { get; set; } = true;
-
         /// <summary>Kept for the callers; scrolling moves the view freely.</summary>
         public DateTimeIntervalType SmallScrollMinSizeType { get; set; } = DateTimeIntervalType.Auto;
-
         internal double ZoomMinimum { get; private set; } = double.NaN;
-
         internal double ZoomMaximum { get; private set; } = double.NaN;
-
         internal bool IsZoomed => !double.IsNaN(ZoomMinimum);
 
         /// <summary>Lower end of the visible range (the axis minimum when not zoomed).</summary>
@@ -441,20 +362,14 @@ namespace System.Windows.Forms.DataVisualization.Charting
         /// <summary>Shows only viewStart to viewEnd; the previous view is kept for ZoomReset.</summary>
         public void Zoom(double viewStart, double viewEnd)
         {
-            if (double.IsNaN(viewStart) || double.IsNaN(viewEnd) || viewStart == viewEnd)
-            {
-                return;
-            }
+            if (double.IsNaN(viewStart) || double.IsNaN(viewEnd) || viewStart == viewEnd) return;
 
             history.Push(new KeyValuePair<double, double>(ZoomMinimum, ZoomMaximum));
             SetView(Math.Min(viewStart, viewEnd), Math.Max(viewStart, viewEnd));
         }
 
         /// <summary>Undoes the last zoom.</summary>
-        public void ZoomReset()
-        {
-            ZoomReset(1);
-        }
+        public void ZoomReset() => ZoomReset(1);
 
         /// <summary>Undoes the last numberOfViews zooms; 0 goes back to the whole axis.</summary>
         public void ZoomReset(int numberOfViews)
@@ -486,50 +401,20 @@ namespace System.Windows.Forms.DataVisualization.Charting
     /// <summary>A cursor line and range selection along one axis of a chart area.</summary>
     public class Cursor
     {
-        private double selectionStart = double.NaN;
-        private double selectionEnd = double.NaN;
-
-        internal Cursor(Axis axis)
-        {
-            Axis = axis;
-        }
+        internal Cursor(Axis axis) => Axis = axis;
 
         internal Axis Axis { get; }
-
         /// <summary>Lets a click place the cursor.</summary>
         public bool IsUserEnabled { get; set; }
-
         /// <summary>Lets a drag select a range (and zoom a zoomable axis to it).</summary>
         public bool IsUserSelectionEnabled { get; set; }
-
         /// <summary>Kept for the callers; cursor and selection are not snapped.</summary>
         public double Interval { get; set; } = 1;
-
         public Color LineColor { get; set; } = Color.Red;
-
         public int LineWidth { get; set; } = 1;
-
         public ChartDashStyle LineDashStyle { get; set; } = ChartDashStyle.Solid;
-
-        public double SelectionStart
-        {
-            get => selectionStart;
-            set
-            {
-                selectionStart = value;
-                Axis.Area.Chart?.OnElementsChanged();
-            }
-        }
-
-        public double SelectionEnd
-        {
-            get => selectionEnd;
-            set
-            {
-                selectionEnd = value;
-                Axis.Area.Chart?.OnElementsChanged();
-            }
-        }
+        public double SelectionStart { get; set; } = double.NaN;
+        public double SelectionEnd { get; set; } = double.NaN;
 
         /// <summary>Axis value of the cursor line; NaN hides it.</summary>
         internal double Position { get; private set; } = double.NaN;
@@ -563,48 +448,30 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         public string Name { get; set; }
-
         public SeriesChartType ChartType { get; set; } = SeriesChartType.Line;
-
         /// <summary>Name of the chart area; empty uses the chart's first area.</summary>
         public string ChartArea { get; set; } = string.Empty;
-
         /// <summary>Name of the legend; empty uses the chart's first legend.</summary>
         public string Legend { get; set; } = string.Empty;
-
         public bool IsVisibleInLegend { get; set; } = true;
-
         /// <summary>Line, marker and column colour; Empty picks one from the chart's palette.</summary>
         public Color Color { get; set; } = Color.Empty;
-
         public int BorderWidth { get; set; } = 1;
-
         public ChartDashStyle BorderDashStyle { get; set; } = ChartDashStyle.Solid;
-
         public MarkerStyle MarkerStyle { get; set; } = MarkerStyle.None;
-
         public int MarkerSize { get; set; } = 5;
-
         public ChartValueType XValueType { get; set; } = ChartValueType.Auto;
-
         public ChartValueType YValueType { get; set; } = ChartValueType.Auto;
-
         /// <summary>Kept for the callers; points are always placed by their X value.</summary>
         public bool IsXValueIndexed { get; set; }
-
         /// <summary>Kept for the callers; no tooltips are shown.</summary>
         public string ToolTip { get; set; } = string.Empty;
-
         /// <summary>Kept for the callers; value labels are not drawn.</summary>
         public bool IsValueShownAsLabel { get; set; }
-
         public DataPointCollection Points { get; }
-
         internal Chart Chart { get; set; }
 
-        public void Dispose()
-        {
-        }
+        public void Dispose() { }
     }
 
     public class DataPoint
@@ -617,14 +484,10 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         /// <summary>X value; DateTime values are stored as OLE automation dates.</summary>
         public double XValue { get; set; }
-
         public double[] YValues { get; set; }
-
         public object Tag { get; set; }
-
         /// <summary>Kept for the callers; point labels are not drawn.</summary>
         public string Label { get; set; } = string.Empty;
-
         /// <summary>Kept for the callers; axis labels come from the axis or its custom labels.</summary>
         public string AxisLabel { get; set; } = string.Empty;
     }
@@ -633,10 +496,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
     {
         private readonly Series series;
 
-        internal DataPointCollection(Series series)
-        {
-            this.series = series;
-        }
+        internal DataPointCollection(Series series) => this.series = series;
 
         /// <summary>Adds a point and returns its index. DateTime values are stored with ToOADate.</summary>
         public int AddXY(object xValue, params object[] yValue)

@@ -4,78 +4,21 @@ using System;
 
 namespace System.Windows.Forms.DataVisualization.Charting
 {
-    public enum SeriesChartType
-    {
-        Point,
-        Line,
-        Column
-    }
-
-    public enum ChartValueType
-    {
-        Auto,
-        Double,
-        Int32,
-        DateTime
-    }
-
-    public enum ChartDashStyle
-    {
-        Solid,
-        Dash,
-        Dot,
-        DashDot,
-        DashDotDot
-    }
-
-    public enum MarkerStyle
-    {
-        None,
-        Square,
-        Circle
-    }
-
-    public enum Docking
-    {
-        Top,
-        Right,
-        Bottom,
-        Left
-    }
-
-    public enum AxisName
-    {
-        X,
-        Y
-    }
-
-    public enum DateTimeIntervalType
-    {
-        Auto,
-        Milliseconds,
-        Seconds,
-        Minutes,
-        Hours,
-        Days
-    }
-
-    public enum ChartImageFormat
-    {
-        Png,
-        Jpeg,
-        Bmp
-    }
+    public enum SeriesChartType { Point, Line, Column }
+    public enum ChartValueType { Auto, Double, Int32, DateTime }
+    public enum ChartDashStyle { Solid, Dash, Dot, DashDot, DashDotDot }
+    public enum MarkerStyle { None, Square, Circle }
+    public enum Docking { Top, Right, Bottom, Left }
+    public enum AxisName { X, Y }
+    public enum DateTimeIntervalType { Auto, Milliseconds, Seconds, Minutes, Hours, Days }
+    public enum ChartImageFormat { Png }
 
     /// <summary>Raised after the user changed the visible range of an axis (zoom or scroll).</summary>
     public class ViewEventArgs : EventArgs
     {
-        public ViewEventArgs(Axis axis)
-        {
-            Axis = axis;
-        }
+        public ViewEventArgs(Axis axis) => Axis = axis;
 
         public Axis Axis { get; }
-
         public ChartArea ChartArea => Axis?.Area;
     }
 
@@ -91,11 +34,8 @@ namespace System.Windows.Forms.DataVisualization.Charting
         }
 
         public ChartArea ChartArea { get; }
-
         public Axis Axis { get; }
-
         public double NewSelectionStart { get; }
-
         public double NewSelectionEnd { get; }
     }
 }
