@@ -262,8 +262,12 @@ namespace System.Windows.Forms.DataVisualization.Charting
 
         private static RectangleF GetScrollBarRectangle(ChartArea area)
         {
+            // Shown only while the zoomed view is narrower than the whole axis, so there is something to scroll.
             Axis axis = area.AxisX;
             if (!axis.ScaleView.IsZoomed || !axis.ScrollBar.Enabled) return RectangleF.Empty;
+            axis.GetFullRange(out double fullMinimum, out double fullMaximum);
+            axis.GetViewRange(out double viewMinimum, out double viewMaximum);
+            if (viewMinimum <= fullMinimum && viewMaximum >= fullMaximum) return RectangleF.Empty;
 
             RectangleF plot = area.PlotRectangle;
             return new RectangleF(plot.Left, plot.Bottom - ScrollBarHeight, plot.Width, ScrollBarHeight);
