@@ -14,29 +14,33 @@ namespace PelvaNix.Tests
     /// </summary>
     internal static class Ui
     {
-        private static readonly Control marshal;
+        private static Control marshal;
         public static readonly List<string> Messages = new List<string>();
         public static DialogResult Answer = DialogResult.Yes;
 
-        static Ui()
+        private static Control Marshal()
         {
-            using (var ready = new ManualResetEventSlim())
+            lock (Messages)
             {
-                var thread = new Thread(() =>
+                if (marshal == null)
                 {
-                    Control created = new Control();
-                    created.CreateControl();
-                    typeof(Ui).GetField(nameof(marshal), BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, created);
-                    var closer = new System.Windows.Forms.Timer { Interval = 100 };
-                    closer.Tick += (s, e) => AnswerMessageBoxes();
-                    closer.Start();
-                    ready.Set();
-                    Application.Run();
-                });
-                thread.SetApartmentState(ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Start();
-                ready.Wait();
+                    var ready = new ManualResetEventSlim();
+                    var thread = new Thread(() =>
+                    {
+                        marshal = new Control();
+                        marshal.CreateControl();
+                        var closer = new System.Windows.Forms.Timer { Interval = 100 };
+                        closer.Tick += (s, e) => AnswerMessageBoxes();
+                        closer.Start();
+                        ready.Set();
+                        Application.Run();
+                    });
+                    thread.SetApartmentState(ApartmentState.STA);
+                    thread.IsBackground = true;
+                    thread.Start();
+                    ready.Wait();
+                }
+                return marshal;
             }
         }
 
@@ -53,9 +57,9 @@ namespace PelvaNix.Tests
             }
         }
 
-        public static T Run<T>(Func<T> action) => (T)marshal.Invoke(action);
+        public static T Run<T>(Func<T> action) => (T)Marshal().Invoke(action);
 
-        public static void Run(Action action) => marshal.Invoke(action);
+        public static void Run(Action action) => Marshal().Invoke(action);
 
         /// <summary>Waits, with the UI thread running, until the condition holds there.</summary>
         public static void WaitFor(Func<bool> condition, int seconds = 60)
