@@ -428,7 +428,10 @@ namespace PelvaNix
                 }
 
                 // Rendering lays out every section and loads the referenced images. A failure here
-                // propagates to the caller after the cleanup below has run.
+                // propagates to the caller after the cleanup below has run. PDFsharp's core build
+                // has no fonts of its own off Windows, so before the first report its failsafe
+                // resolver is set, which maps every family to the Segoe WP fonts it embeds.
+                PdfSharp.Fonts.GlobalFontSettings.FontResolver ??= new PdfSharp.Snippets.Font.FailsafeFontResolver();
                 var renderer = new PdfDocumentRenderer { Document = doc };
                 renderer.RenderDocument();
                 renderer.PdfDocument.Save(fileName);
