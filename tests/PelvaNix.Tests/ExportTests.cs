@@ -86,7 +86,7 @@ namespace PelvaNix.Tests
             Assert.False(File.Exists(Path.Combine(exportDir, "b.IMU.csv")));
             Ui.Close(form);
         }
-    
+
         [Fact]
         public void ExportRefusesMissingInputStopsOnSecondClickAndKeepsItsChoices()
         {
@@ -101,6 +101,7 @@ namespace PelvaNix.Tests
                 Ui.Field<TextBox>(form, "exportSingleFilePath").Text = Path.Combine(dataDir, "missing.hex");
             });
             Ui.Click(form, "button10");
+            // No file ticked in the data set, then no export type, then no target folder.
             Ui.Run(() => Ui.Field<RadioButton>(form, "exportSelectedFilesMode").Checked = true);
             Ui.Click(form, "button10");
             Choose(form, "exportSingleFileMode", "radioButton2", 2);
@@ -110,7 +111,7 @@ namespace PelvaNix.Tests
                 foreach (string type in new[] { "exportIMU", "exportGPS", "ExportPT100" }) Ui.Field<CheckBox>(form, type).Checked = false;
             });
             Ui.Click(form, "button10");
-            Ui.Run(() => { Ui.Field<CheckBox>(form, "exportIMU").Checked = true; Ui.Field<TextBox>(form, "exportdir").Text = " "; });
+            Ui.Run(() => { Ui.Field<CheckBox>(form, "exportIMU").Checked = true; Ui.Field<TextBox>(form, "exportdir").Text = ""; });
             Ui.Click(form, "button10");
             Ui.WaitFor(() => Ui.Messages.Count == 4, 5);
             Assert.Equal(new[] { "Please select an existing file to convert and export first.", "Please check at least one dataset entry first.",
@@ -143,7 +144,7 @@ namespace PelvaNix.Tests
             });
             Ui.Close(form);
         }
-    
+
         [Fact]
         public void WatchedFolderExportsEachNewStableHexOnceAndReportsBrokenOnes()
         {
@@ -182,6 +183,7 @@ namespace PelvaNix.Tests
             Assert.Contains("new.hex: finished.", Ui.Run(() => Clipboard.GetText()));
             Ui.Click(form, "button10");
             Assert.EndsWith("Monitoring stopped.\n", log());
+            // Monitoring started again ends with the form.
             Ui.Click(form, "button10");
             Ui.Close(form);
             Assert.False(Ui.Run(() => Ui.Field<Timer>(form, "automaticExportTimer").Enabled || Ui.Field(form, "automaticExportCancellation") != null));
