@@ -747,9 +747,6 @@ namespace PelvaNix
         private void InitDataGridView()
         {
             dataGridViewDevices.AutoGenerateColumns   = false;
-            // Devices come from UDP or devices.xml, not from a new-row; Mono's grid would turn the
-            // first item added to an empty list into a second, blank one and throw.
-            dataGridViewDevices.AllowUserToAddRows    = false;
             dataGridViewDevices.AutoSizeColumnsMode   = DataGridViewAutoSizeColumnsMode.Fill;
             dataGridViewDevices.DataSource            = deviceListbinding;
             dataGridViewDevices.Columns.Clear();

@@ -1891,6 +1891,8 @@ namespace PelvaNix
             this.dataGridViewDevices.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
+            // Devices come from UDP or devices.xml, not from a new row.
+            this.dataGridViewDevices.AllowUserToAddRows = false;
             this.dataGridViewDevices.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.dataGridViewDevices.Location = new System.Drawing.Point(6, 35);
             this.dataGridViewDevices.Name = "dataGridViewDevices";
