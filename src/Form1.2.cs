@@ -839,7 +839,12 @@ namespace PelvaNix
             try
             {
                 XElement contentElement = XDocument.Load(Settings.Default.LastCheckpointDir).Root.Element("Content");
-                if (contentElement != null) richTextBox1.Rtf = contentElement.Value;
+                if (contentElement != null)
+                {
+                    richTextBox1.Rtf = contentElement.Value;
+                    // Mono raises no TextChanged for Rtf, so the lines are read here.
+                    richTextBox1_TextChanged(richTextBox1, EventArgs.Empty);
+                }
                 else MessageBox.Show("Ungültige XML-Datei: Kein Inhalt gefunden.", "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
             catch (Exception)

@@ -315,6 +315,8 @@ namespace PelvaNix
                             // setting is then not updated, so a broken file is never remembered as
                             // the last one.
                             richTextBox1.Rtf = contentElement.Value; // RTF-Format
+                            // Mono raises no TextChanged for Rtf, so the lines are read here.
+                            richTextBox1_TextChanged(richTextBox1, EventArgs.Empty);
 
                             // The setting is saved at once so the next dialog, load or save,
                             // starts from this file.

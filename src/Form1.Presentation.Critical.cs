@@ -835,6 +835,9 @@ namespace PelvaNix
             chartArea.AxisY.Title = "Latitude (°)";
             chartArea.AxisX.LabelStyle.Format = "F5";
             chartArea.AxisY.LabelStyle.Format = "F5";
+            // The automatic range hugs the positions instead of starting at zero.
+            chartArea.AxisX.IsStartedFromZero = false;
+            chartArea.AxisY.IsStartedFromZero = false;
             ApplyAxisLineStyles(chartArea);
 
             Series series = new Series("Positions")
