@@ -35,6 +35,7 @@ namespace PelvaNix.Tests
             {
                 Analyse(form, hex);
                 Assert.Equal(hex, Text(form, "FileToOpen"));
+                Assert.Equal(hex, Ui.Setting("LastOpenedFile"));
                 Assert.Contains("Firmware: 5.02", Text(form, "singleFileVersionsTextBox"));
                 Assert.Contains("Abtastrate: 100 Hz", Text(form, "singleFileImuTextBox"));
                 Assert.Contains("MAX31865", Text(form, "singleFilePt100TextBox"));
@@ -297,11 +298,12 @@ namespace PelvaNix.Tests
             Ui.Close(form);
         }
 
-        /// <summary>Selects the file as the file dialog of OpenHex would and clicks "Analyse file".</summary>
+        /// <summary>Picks the file with "Open..." (its dialog answered) and clicks "Analyse file".</summary>
         private static void Analyse(Form1 form, string path)
         {
             Ui.Run(() => Ui.Field<TabControl>(form, "MainTabs").SelectedIndex = 1);
-            Ui.Call(form, "SelectSingleFile", path);
+            AnswerFileDialog(path);
+            Ui.Click(form, "OpenHex");
             Ui.Click(form, "analyseSingleFileButton");
             Ui.WaitFor(() => !(bool)Ui.Field(form, "isSingleFileAnalysisRunning"));
         }
