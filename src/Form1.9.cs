@@ -1018,7 +1018,9 @@ namespace PelvaNix
                 .Select(axis => (axis.Item1, r: Correlation(axis.Item2, pair => pair.lateral)))
                 .OrderByDescending(axis => Math.Abs(axis.r)).First();
             longitudinalAxis = (longitudinal.r < 0 ? "-" : string.Empty) + longitudinal.Item1;
-            lateralAxis = (lateral.r < 0 ? "-" : string.Empty) + lateral.Item1;
+            // The satellite lateral value follows the course, which turns clockwise, so it is
+            // positive to the right, while the mapped lateral axis counts left as positive.
+            lateralAxis = (lateral.r > 0 ? "-" : string.Empty) + lateral.Item1;
             return string.Format(CultureInfo.InvariantCulture, "orientation: longitudinal {0} (r={1:F2}), lateral {2} (r={3:F2})",
                 longitudinalAxis, longitudinal.r, lateralAxis, lateral.r);
         }

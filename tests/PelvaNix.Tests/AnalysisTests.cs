@@ -135,7 +135,7 @@ namespace PelvaNix.Tests
             Assert.Equal(3.6.ToString("N1") + " km", Ui.Run(() => Ui.Field<EvaluationTableControl>(form, "evaluationTableControl").TotalDistanceText));
             Assert.True(RoutePoints(form) > 1);
             Assert.Equal(2, Ui.Run(() => Ui.Field<ComboBox>(form, "velocityDateZoomComboBox").Items.Count - 1));
-            Assert.Contains("VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"Y\"", File.ReadAllText(Path.Combine(dir, "deviceorientations.xml")));
+            Assert.Contains("VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"-Y\"", File.ReadAllText(Path.Combine(dir, "deviceorientations.xml")));
             Assert.True(Ui.Run(() => Ui.Field<Button>(form, "createDataSetMapButton").Enabled));
 
             // Stop during a run: the click is handled at the next stage boundary.
