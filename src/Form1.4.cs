@@ -46,6 +46,7 @@ namespace PelvaNix
             DSNlist.Clear();
             GnssAccelerationList.Clear();
             gnssVectorDisplayList.Clear();
+            currentAnalysisVehicleIds.Clear();
             // Zero marks the acceleration sample rate as unknown until an import sets it again.
             gnssAccelerationSampleFrequencyHz = 0.0;
 
@@ -105,12 +106,12 @@ namespace PelvaNix
             else if (string.Equals(extension, ".txt", StringComparison.OrdinalIgnoreCase))
             {
                 // Quansmin-/V360-TXT wird vom standard-konformen V360-/GPRMC-Importpfad verarbeitet.
-                ImportGPStxt.ImportRawTXT(this, path, 1);
+                RegisterAnalysisVehicleId(path, ImportGPStxt.ImportRawTXT(this, path, 1).Item4);
             }
             else
             {
                 // CONTI-XML-Import plus V360-/GPRMC-Fortsetzerdatei desselben Datensatzes.
-                this.ImportConti40(path, 1);
+                RegisterAnalysisVehicleId(path, this.ImportConti40(path, 1).Item4);
             }
 
             // The map is reset for every file type first; only the route step below differs
@@ -482,6 +483,9 @@ namespace PelvaNix
             for (int ii = 0; ii < checkpoints.Count; ii++)
             {
                 GPSpos checkitem = checkpoints[ii];
+                // Every check starts from "not reached"; only this run's route can mark it OK.
+                checkitem.fixok = false;
+                checkitem.distanceTo = 0;
 
                 for (int i = 0; i < list1.Count; i++)
                 {
@@ -510,14 +514,12 @@ namespace PelvaNix
                             }
                             prevdistance = nextdistance;
                         }
-                        // Only the matched checkpoint is changed; one that no sample reached keeps
-                        // whatever fixok value it already had.
                         checkitem.fixok = true;
                         checkitem.distanceTo = prevdistance;
-                        checkpoints[ii] = checkitem;
                         break;
                     }
                 }
+                checkpoints[ii] = checkitem;
             }
 
             // Starts as passed and falls to false on the first unmatched checkpoint while the

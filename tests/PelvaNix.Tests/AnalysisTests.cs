@@ -61,6 +61,23 @@ namespace PelvaNix.Tests
                 Assert.Equal(new[] { "a.hex", "Total (recalculated)" }, EvaluationRows(form));
                 Assert.True(RoutePoints(form) > 1);
 
+                // The detected orientation goes to the analysed file's vehicle; another vehicle's row stays as set.
+                string orientations = Path.Combine(dir, "deviceorientations.xml");
+                Assert.Contains("VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"-Y\"", File.ReadAllText(orientations));
+                Ui.Run(() =>
+                {
+                    Ui.Field<TabControl>(form, "MainTabs").SelectedTab = Ui.Field<TabPage>(form, "Devices");
+                    Ui.Field<TabControl>(form, "tabControl2").SelectedTab = Ui.Field<TabPage>(form, "tabPage4");
+                    var grid = Ui.Field<DataGridView>(form, "deviceOrientationGrid");
+                    grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(row => (string)row.Cells[0].Value == "VEH-07").Cells[1];
+                    grid.BeginEdit(true);
+                    grid.EditingControl.Text = "X";
+                    grid.EndEdit();
+                });
+                Analyse(form, TestData.WriteLoggerHex(Path.Combine(dir, "other.hex"), vehicle: "VEH-11", seconds: 60));
+                Assert.Contains("VehicleId=\"VEH-07\" Longitudinal=\"X\" Lateral=\"-Y\"", File.ReadAllText(orientations));
+                Assert.Contains("VehicleId=\"VEH-11\" Longitudinal=\"-X\" Lateral=\"-Y\"", File.ReadAllText(orientations));
+
                 Analyse(form, txt);
                 Assert.Equal(1200.ToString("N0"), Text(form, "GPScounts"));
                 Assert.True(Points(form, "ChartVlist") > 0 && RoutePoints(form) > 1);
@@ -155,6 +172,7 @@ namespace PelvaNix.Tests
         {
             string dir = Ui.NewFolder();
             TestData.WriteLoggerHex(Path.Combine(dir, "a.hex"), seconds: 60);
+            TestData.WriteLoggerHex(Path.Combine(dir, "b.hex"), seconds: 60, northMetres: 2200);
             string file = Path.Combine(dir, "cp.xml");
             Form1 form = Ui.Open(dir);
             var tabs = Ui.Field<TabControl>(form, "MainTabs");
@@ -168,8 +186,13 @@ namespace PelvaNix.Tests
             Ui.Run(() => Ui.Field<RichTextBox>(form, "richTextBox1").Text = "");
             AnswerFileDialog(file);
             Ui.Click(form, "button1");
-            CreateMapAndGraphs(form);
+            CreateMapAndGraphs(form, "a.hex");
             Assert.Equal("Start OK (0 m) \nFar away FAIL\n", Text(form, "SysLog"));
+            Assert.Equal("Fail", Text(form, "QSCheck"));
+
+            // The same list against the recording 2.2 km north: Start was not reached in this run.
+            CreateMapAndGraphs(form, "b.hex");
+            Assert.EndsWith("FAIL\nStart FAIL\nFar away FAIL\n", Text(form, "SysLog"));
             Assert.Equal("Fail", Text(form, "QSCheck"));
             Ui.Run(() => Ui.Field<CheckBox>(form, "checkBox1").Checked = true);
             Ui.Close(form);
@@ -308,13 +331,13 @@ namespace PelvaNix.Tests
             Ui.WaitFor(() => !(bool)Ui.Field(form, "isSingleFileAnalysisRunning"));
         }
 
-        /// <summary>Ticks every recording in the data-set tree and clicks "Create Map &amp; Graphs".</summary>
-        private static void CreateMapAndGraphs(Form1 form)
+        /// <summary>Ticks every recording in the data-set tree, or only the named one, and clicks "Create Map &amp; Graphs".</summary>
+        private static void CreateMapAndGraphs(Form1 form, string only = null)
         {
             var tree = Ui.Field<TreeView>(form, "dataSetTreeView");
             Ui.Run(() => Ui.Field<TabControl>(form, "MainTabs").SelectedIndex = 0);
             Ui.WaitFor(() => tree.Nodes.Count > 0);
-            Ui.Run(() => tree.Nodes[0].Checked = true);
+            Ui.Run(() => tree.Nodes[0].Nodes.Cast<TreeNode>().ToList().ForEach(node => node.Checked = only == null || node.Text == only));
             Ui.Click(form, "createDataSetMapButton");
             Ui.WaitFor(() => !(bool)Ui.Field(form, "isMapGraphGenerationRunning"));
         }

@@ -161,10 +161,10 @@ namespace PelvaNix.Tests
         /// Binary logger recording, "new" layout: 0x0A (0x44), firmware 5.02, 0x51 +02:00 as the first
         /// timestamped record (sets the recording date), UTC timestamps, texts, markers, 0x57, 0x43,
         /// IMU 100 Hz, $PUBX,00 10 Hz (NF for the first 6 s) plus $GNZDA every 10 s, 0x56 1 Hz, 0x4F 10 Hz,
-        /// odometer 0x58 every 10 s. No AA 55 pair occurs inside any record.
+        /// odometer 0x58 every 10 s. No AA 55 pair occurs inside any record. northMetres moves the route north.
         /// </summary>
         public static string WriteLoggerHex(string path, string loggerId = "LOG-0042", string driver = "DRV-12", string job = "TP-2025-041",
-            string vehicle = "VEH-07", int seconds = 120, DateTime? startUtc = null)
+            string vehicle = "VEH-07", int seconds = 120, DateTime? startUtc = null, double northMetres = 0)
         {
             var d = new Drive(seconds);
             var rng = new Random(4711);
@@ -213,7 +213,7 @@ namespace PelvaNix.Tests
                 if (moving) lastCourse = d.Course(i);
                 double f = moving ? 1.0 : 0.3, latency = 0.040 + rng.NextDouble() * 0.015;
                 string sentence = t < 6.0 ? Pubx(utc, 0, 0, 0, 0, 0, -1, 0, 0)
-                    : Pubx(utc, d.Lat(i, dn * f), d.Lon(i, de * f), 96.0 + 0.004 * d.S[i] + Gauss(rng, 0.3),
+                    : Pubx(utc, d.Lat(i, dn * f + northMetres), d.Lon(i, de * f), 96.0 + 0.004 * d.S[i] + Gauss(rng, 0.3),
                         moving ? d.V[i] * 3.6 + Gauss(rng, 0.06) : Math.Abs(Gauss(rng, 0.06)),
                         moving ? (lastCourse + Gauss(rng, 0.15) + 360.0) % 360.0 : lastCourse,
                         12 + (int)(1.5 * Math.Sin(t / 47.0) + rng.NextDouble()), 1.0 + rng.NextDouble() * 0.4, 0.7 + rng.NextDouble() * 0.2);
