@@ -186,7 +186,6 @@ public static class FtpSyncHelper
                 // Integer division shows whole kilobytes: 1000 bytes read gives "0 kB", and three
                 // full chunks (24576 bytes) give "24 kB".
                 SetProgress(grid, ip, $"{totalBytes / 1024} kB", Color.LightYellow);
-                Application.DoEvents();
             }
 
             SetProgress(grid, ip, "idle", Color.White);
@@ -253,11 +252,17 @@ public static class FtpSyncHelper
     }
 
     /// <summary>
-    /// Writes text and background colour straight to the cell without marshalling, so it must run
-    /// on the grid's thread. It does nothing when no row matches.
+    /// Writes text and background colour to the cell on the grid's thread, through Invoke when
+    /// called off it. It does nothing when no row matches.
     /// </summary>
     public static void SetProgress(DataGridView grid, string ip, string text, Color color)
     {
+        if (grid.InvokeRequired)
+        {
+            grid.Invoke((Action)(() => SetProgress(grid, ip, text, color)));
+            return;
+        }
+
         int rowIndex = FindRowIndexByIp(ip, grid);
         if (rowIndex < 0) return;
 

@@ -51,8 +51,8 @@ namespace PelvaNix
                             finally
                             {
                                 // This runs whether the sync succeeded or threw, so a later tick
-                                // can start a new one.
-                                runningFtpIps.Remove(ip);
+                                // can start a new one. The set is only touched on the grid's thread.
+                                grid.BeginInvoke((Action)(() => runningFtpIps.Remove(ip)));
                             }
                         });
                     }

@@ -21,9 +21,9 @@ namespace PelvaNix.Tests
             return process;
         }
 
-        private static void Announce(string name) =>
+        private static void Announce(string name, string source = "127.0.0.2") =>
             Python("\"" + Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/logger-device/announce.py"))
-                + "\" --name " + name + " --source 127.0.0.2 --count 5 --interval 0.2").WaitForExit();
+                + "\" --name " + name + " --source " + source + " --count 5 --interval 0.2").WaitForExit();
 
         private static Form1 OpenDevices(string dataDir, out DataGridView grid)
         {
@@ -44,13 +44,13 @@ namespace PelvaNix.Tests
         private static DataGridViewRow Row(DataGridView grid, string ip) =>
             grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (string)r.Cells["IPAdresse"].Value == ip);
 
-        private static void Tick(Form1 form, DataGridView grid, string ip, string progress)
+        private static void Tick(Form1 form, DataGridView grid, string progress, params string[] ips)
         {
-            Ui.Run(() => Row(grid, ip).Cells["Progress"].Value = "");
+            Ui.Run(() => Array.ForEach(ips, ip => Row(grid, ip).Cells["Progress"].Value = ""));
             Ui.Call(form, "FtpSyncTimer_Tick", null, EventArgs.Empty);
             // Each download also shows "idle" when its data is in, so the end of the sync task is awaited too.
             var running = Ui.Field<System.Collections.Generic.HashSet<string>>(form, "runningFtpIps");
-            Ui.WaitFor(() => !running.Contains(ip) && (string)Row(grid, ip).Cells["Progress"].Value == progress, 30);
+            Ui.WaitFor(() => ips.All(ip => !running.Contains(ip) && (string)Row(grid, ip).Cells["Progress"].Value == progress), 60);
         }
 
         [Fact]
@@ -82,35 +82,45 @@ namespace PelvaNix.Tests
         }
 
         [Fact]
-        public void FtpSyncFetchesMissingFilesOnceAndShowsRestartWhenTheServerIsGone()
+        public void FtpSyncFetchesMissingFilesOnceFromTwoDevicesAndShowsRestartWhenTheServerIsGone()
         {
-            string served = Ui.NewFolder(), dataDir = Ui.NewFolder();
+            string served = Ui.NewFolder(), large = Ui.NewFolder(), dataDir = Ui.NewFolder();
             File.WriteAllBytes(Path.Combine(served, "rec1.hex"), Enumerable.Range(0, 150000).Select(i => (byte)i).ToArray());
             File.WriteAllText(Path.Combine(served, "rec 2.txt"), "second file");
-            Process server = null;
+            var big = new byte[25 << 20];
+            new Random(7).NextBytes(big);
+            File.WriteAllBytes(Path.Combine(large, "big.hex"), big);
+            Process server = null, server2 = null;
             Form1 form = null;
             try
             {
                 server = Python("-m pyftpdlib -i 127.0.0.2 -p 21 -d \"" + served + "\"");
+                server2 = Python("-m pyftpdlib -i 127.0.0.3 -p 21 -d \"" + large + "\"");
                 form = OpenDevices(dataDir, out DataGridView grid);
-                Ui.WaitFor(() => { try { new TcpClient("127.0.0.2", 21).Close(); return true; } catch (SocketException) { return false; } }, 10);
+                foreach (string host in new[] { "127.0.0.2", "127.0.0.3" })
+                {
+                    Ui.WaitFor(() => { try { new TcpClient(host, 21).Close(); return true; } catch (SocketException) { return false; } }, 10);
+                }
                 Announce("LOG-0042");
-                Ui.WaitFor(() => Row(grid, "127.0.0.2") != null, 10);
+                Announce("LOG-0043", "127.0.0.3");
+                Ui.WaitFor(() => Row(grid, "127.0.0.2") != null && Row(grid, "127.0.0.3") != null, 10);
 
-                Tick(form, grid, "127.0.0.2", "idle");
+                Tick(form, grid, "idle", "127.0.0.2", "127.0.0.3");
                 string local = Path.Combine(dataDir, "LOG-0042");
                 Assert.Equal(File.ReadAllBytes(Path.Combine(served, "rec1.hex")), File.ReadAllBytes(Path.Combine(local, "rec1.hex")));
                 Assert.Equal("second file", File.ReadAllText(Path.Combine(local, "rec 2.txt")));
                 Assert.Equal(2, Directory.GetFiles(local).Length);
+                Assert.Equal(big, File.ReadAllBytes(Path.Combine(dataDir, "LOG-0043", "big.hex")));
+                Assert.True(Ui.Run(() => form.Visible));
 
                 // A file already present is not fetched again.
                 File.WriteAllText(Path.Combine(local, "rec1.hex"), "kept");
-                Tick(form, grid, "127.0.0.2", "idle");
+                Tick(form, grid, "idle", "127.0.0.2");
                 Assert.Equal("kept", File.ReadAllText(Path.Combine(local, "rec1.hex")));
 
                 server.Kill();
                 server.WaitForExit();
-                Tick(form, grid, "127.0.0.2", "restart");
+                Tick(form, grid, "restart", "127.0.0.2");
             }
             finally
             {
@@ -118,10 +128,10 @@ namespace PelvaNix.Tests
                 {
                     Ui.Close(form);
                 }
-                if (server != null && !server.HasExited)
+                foreach (Process process in new[] { server, server2 }.Where(p => p != null && !p.HasExited))
                 {
-                    server.Kill();
-                    server.WaitForExit();
+                    process.Kill();
+                    process.WaitForExit();
                 }
             }
         }
