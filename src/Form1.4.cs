@@ -239,6 +239,25 @@ namespace PelvaNix
         }
 
         /// <summary>
+        /// Opens a link with the default program. Mono's shell execute on Linux does not hand a URL
+        /// on to xdg-open, so there the URL goes to xdg-open directly.
+        /// </summary>
+        private static void OpenLink(string url)
+        {
+            if (Type.GetType("Mono.Runtime") != null && Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+                return;
+            }
+
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = url,
+                UseShellExecute = true
+            });
+        }
+
+        /// <summary>
         /// Öffnet den im LinkLabel angeklickten Link im Standard-Webbrowser.
         /// </summary>
         /// <param name="sender">Das LinkLabel-Steuerelement, das den Klick-Ereignis ausgelöst hat.</param>
@@ -259,11 +278,7 @@ namespace PelvaNix
                 {
                     // UseShellExecute makes the Windows shell hand the text to the program
                     // registered for it, for example the default browser for a web address.
-                    Process.Start(new ProcessStartInfo
-                    {
-                        FileName = url,
-                        UseShellExecute = true
-                    });
+                    OpenLink(url);
                 }
                 catch (Exception ex)
                 {
@@ -624,11 +639,7 @@ namespace PelvaNix
                 try
                 {
                     // Opening through the shell lets Windows pick the default browser.
-                    Process.Start(new ProcessStartInfo
-                    {
-                        FileName = url,
-                        UseShellExecute = true
-                    });
+                    OpenLink(url);
                 }
                 catch (Exception ex)
                 {
@@ -654,11 +665,7 @@ namespace PelvaNix
                 {
                     // Uses the same shell launch and the same error message as the other link
                     // handlers.
-                    Process.Start(new ProcessStartInfo
-                    {
-                        FileName = url,
-                        UseShellExecute = true
-                    });
+                    OpenLink(url);
                 }
                 catch (Exception ex)
                 {

@@ -297,18 +297,24 @@ namespace PelvaNix.Tests
         }
 
         [Fact]
-        public void HelpLinksShowTheCodesMessageWhenNoOpenerCanBeStarted()
+        public void HelpLinksHandTheirUrlToXdgOpenAndShowTheCodesMessageWhenItIsMissing()
         {
-            string emptyPath = Ui.NewFolder();
+            string opener = Ui.NewFolder(), emptyPath = Ui.NewFolder(), log = Path.Combine(opener, "opened.txt");
+            File.WriteAllText(Path.Combine(opener, "xdg-open"), "#!/bin/sh\necho \"$1\" >> \"" + log + "\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + Path.Combine(opener, "xdg-open") + "\"").WaitForExit();
             string path = Environment.GetEnvironmentVariable("PATH");
+            string[] links = { "linkhelp", "LinkHelpCheck", "linkLabel1" };
             Form1 form = Ui.Open(Ui.NewFolder());
-            Environment.SetEnvironmentVariable("PATH", emptyPath);
             try
             {
-                foreach (string link in new[] { "linkhelp", "LinkHelpCheck", "linkLabel1" })
+                foreach (string folder in new[] { opener + Path.PathSeparator + path, emptyPath })
                 {
-                    LinkLabel label = Ui.Field<LinkLabel>(form, link);
-                    Raise(label, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(label.Links[0]));
+                    Environment.SetEnvironmentVariable("PATH", folder);
+                    foreach (string link in links)
+                    {
+                        LinkLabel label = Ui.Field<LinkLabel>(form, link);
+                        Raise(label, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(label.Links[0]));
+                    }
                 }
             }
             finally
@@ -316,7 +322,9 @@ namespace PelvaNix.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
             }
 
-            Ui.WaitFor(() => Ui.Messages.Count == 3);
+            Ui.WaitFor(() => File.Exists(log) && File.ReadAllLines(log).Length == 3 && Ui.Messages.Count == 3, 10);
+            Assert.Equal(new[] { "https://docs.example/user-guide", "https://docs.example/user-guide#checkpoints", Text(form, "linkLabel1") }.OrderBy(url => url),
+                File.ReadAllLines(log).OrderBy(url => url)); // the three openers run side by side
             Assert.All(Ui.Messages, message => Assert.StartsWith("Fehler beim Öffnen des Links: ", message));
             Ui.Close(form);
         }
