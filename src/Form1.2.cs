@@ -532,7 +532,8 @@ namespace PelvaNix
         /// <summary>
         /// Shows whether the DataDir setting exists (green when it does, otherwise pink with the
         /// Tool Settings tab selected). Then loads and binds the data overview, applies overrides
-        /// and device orientations, and queues the dataset tree load.
+        /// and device orientations, and queues the dataset tree load. The Restart button on Tool
+        /// Settings runs it again for the folder just chosen.
         /// </summary>
         private void Form1_Load(object sender, EventArgs e)
         {

@@ -2010,6 +2010,7 @@ namespace PelvaNix
             this.Restart.Text = "Restart";
             this.Restart.UseVisualStyleBackColor = true;
             this.Restart.Visible = false;
+            this.Restart.Click += new System.EventHandler(this.Form1_Load);
             // 
             // DebugONOFF
             // 

@@ -52,6 +52,19 @@ namespace PelvaNix.Tests
             grid.EndEdit();
         });
 
+        /// <summary>Overview (TP-1, VEH-07, notes "wet"), override (driver DRV-99) and orientation (VEH-07 -X -Y) of run1.hex.</summary>
+        private static void WriteFolderFiles(string dir)
+        {
+            string hex = Path.Combine(dir, "trip", "run1.hex");
+            File.WriteAllText(Path.Combine(dir, "dataoverview.xml"),
+                "<DataOverviewFile Version=\"2.6\"><DataOverview><Version>2.6</Version><Job>TP-1</Job><VehicleId>VEH-07</VehicleId>" +
+                "<Driver>DRV-12</Driver><Dateipfad>" + hex + "</Dateipfad><Notes>wet</Notes></DataOverview></DataOverviewFile>");
+            File.WriteAllText(Path.Combine(dir, "dataset-overrides.xml"),
+                "<DataSetOverrides Version=\"1.0\"><Override FilePath=\"" + Path.Combine("trip", "run1.hex") + "\" Driver=\"DRV-99\" /></DataSetOverrides>");
+            File.WriteAllText(Path.Combine(dir, "deviceorientations.xml"),
+                "<DeviceOrientations Version=\"1.0\"><DeviceOrientation VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"-Y\" Notes=\"\" /></DeviceOrientations>");
+        }
+
         private static string[] Children(TreeNode node) => node.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray();
 
         [Fact]
@@ -69,20 +82,35 @@ namespace PelvaNix.Tests
             Assert.Contains("<Job>Demo Job</Job>", File.ReadAllText(Path.Combine(dir, "dataoverview.xml")));
             Ui.Close(form);
 
-            string hex = Path.Combine(dir, "trip", "run1.hex");
-            File.WriteAllText(Path.Combine(dir, "dataoverview.xml"),
-                "<DataOverviewFile Version=\"2.6\"><DataOverview><Version>2.6</Version><Job>TP-1</Job><VehicleId>VEH-07</VehicleId>" +
-                "<Driver>DRV-12</Driver><Dateipfad>" + hex + "</Dateipfad><Notes>wet</Notes></DataOverview></DataOverviewFile>");
-            File.WriteAllText(Path.Combine(dir, "dataset-overrides.xml"),
-                "<DataSetOverrides Version=\"1.0\"><Override FilePath=\"" + Path.Combine("trip", "run1.hex") + "\" Driver=\"DRV-99\" /></DataSetOverrides>");
-            File.WriteAllText(Path.Combine(dir, "deviceorientations.xml"),
-                "<DeviceOrientations Version=\"1.0\"><DeviceOrientation VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"-Y\" Notes=\"\" /></DeviceOrientations>");
+            WriteFolderFiles(dir);
             form = Ui.Open(dir);
             DataOverview row = Row(form, "run1.hex");
             Assert.Equal(new[] { "TP-1", "VEH-07", "DRV-99", "wet" }, new[] { row.Job, row.VehicleId, row.Driver, row.Notes });
             Assert.Equal(new[] { "VEH-07 -X -Y" }, Ui.Run(() => Ui.Field<BindingList<DeviceOrientationRow>>(form, "deviceOrientationRows")
                 .Select(r => r.VehicleId + " " + r.Longitudinal + " " + r.Lateral).ToArray()));
             Ui.Close(form);
+        }
+
+        [Fact]
+        public void RestartBringsInTheChosenFoldersDataAndClosingKeepsItsFiles()
+        {
+            string dir = Recordings();
+            WriteFolderFiles(dir);
+            Form1 form = Ui.Open(Ui.NewFolder());
+            var tabs = Control<TabControl>(form, "MainTabs");
+            Ui.Run(() => tabs.SelectedTab = Control<TabPage>(form, "ToolSettings"));
+            Ui.Run(() => Control<TextBox>(form, "datastoragepath").Text = dir);
+            Ui.Click(form, "Restart");
+            Ui.Run(() => tabs.SelectedTab = Control<TabPage>(form, "DataSet"));
+            Ui.Run(() => Control<TreeView>(form, "dataSetTreeView").Nodes[0].Checked = true);
+            DataGridView grid = Control<DataGridView>(form, "dataSetGrid");
+            Assert.Equal(new[] { "TP-1", "VEH-07", "DRV-99", "wet" }, Ui.Run(() =>
+                new[] { "DataSetJob", "DataSetVehicleId", "DataSetDriver", "DataSetNotes" }.Select(c => (string)grid.Rows[0].Cells[c].Value).ToArray()));
+            Ui.Close(form);
+
+            Assert.Contains("<Job>TP-1</Job>", File.ReadAllText(Path.Combine(dir, "dataoverview.xml")));
+            Assert.Contains("Driver=\"DRV-99\"", File.ReadAllText(Path.Combine(dir, "dataset-overrides.xml")));
+            Assert.Contains("VehicleId=\"VEH-07\" Longitudinal=\"-X\" Lateral=\"-Y\"", File.ReadAllText(Path.Combine(dir, "deviceorientations.xml")));
         }
 
         [Fact]
