@@ -973,38 +973,45 @@ namespace PelvaNix
             IReadOnlyList<DSNEntry> sensorSamples,
             IReadOnlyList<GnssAccelerationEntry> satelliteSamples,
             out string longitudinalAxis,
-            out string lateralAxis) {
+            out string lateralAxis)
+        {
             longitudinalAxis = null;
             lateralAxis = null;
             var sensor = (sensorSamples ?? new List<DSNEntry>()).OrderBy(sample => sample.timestamp).ToList();
             var satellite = (satelliteSamples ?? new List<GnssAccelerationEntry>()).OrderBy(sample => sample.Timestamp).ToList();
             var pairs = new List<(double x, double y, double z, double longitudinal, double lateral)>();
             int first = 0;
-            for (int index = 1; index < satellite.Count; index++) {
+            for (int index = 1; index < satellite.Count; index++)
+            {
                 ulong halfPeriod = Math.Max(1UL, (satellite[index].Timestamp - satellite[index - 1].Timestamp) / 2);
                 ulong from = satellite[index].Timestamp - Math.Min(halfPeriod, satellite[index].Timestamp);
-                while (first < sensor.Count && sensor[first].timestamp < from) {
+                while (first < sensor.Count && sensor[first].timestamp < from)
+                {
                     first++;
                 }
                 double sumX = 0, sumY = 0, sumZ = 0;
                 int count = 0;
-                for (int next = first; next < sensor.Count && sensor[next].timestamp <= satellite[index].Timestamp + halfPeriod; next++) {
+                for (int next = first; next < sensor.Count && sensor[next].timestamp <= satellite[index].Timestamp + halfPeriod; next++)
+                {
                     sumX += sensor[next].ValueX;
                     sumY += sensor[next].ValueY;
                     sumZ += sensor[next].ValueZ;
                     count++;
                 }
-                if (count > 0) {
+                if (count > 0)
+                {
                     pairs.Add((sumX / count, sumY / count, sumZ / count,
                         satellite[index].LongitudinalMetersPerSecondSquared, satellite[index].LateralMetersPerSecondSquared));
                 }
             }
-            if (pairs.Count < 10) {
+            if (pairs.Count < 10)
+            {
                 return "orientation: too few samples";
             }
 
             double Correlation(Func<(double x, double y, double z, double longitudinal, double lateral), double> a,
-                Func<(double x, double y, double z, double longitudinal, double lateral), double> b) {
+                Func<(double x, double y, double z, double longitudinal, double lateral), double> b)
+            {
                 double meanA = pairs.Average(a), meanB = pairs.Average(b);
                 double covariance = pairs.Sum(pair => (a(pair) - meanA) * (b(pair) - meanB));
                 double spread = Math.Sqrt(pairs.Sum(pair => Math.Pow(a(pair) - meanA, 2)) * pairs.Sum(pair => Math.Pow(b(pair) - meanB, 2)));

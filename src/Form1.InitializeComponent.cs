@@ -839,10 +839,8 @@ namespace PelvaNix
             // 
             // MapItemColor
             // 
-            this.MapItemColor.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.MapItemColor.FormattingEnabled = true;
             this.MapItemColor.Items.AddRange(new object[] {
-                        "None",
                         "Speed",
                         "Acc-X",
                         "Acc-Y",

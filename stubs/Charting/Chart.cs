@@ -741,14 +741,7 @@ namespace System.Windows.Forms.DataVisualization.Charting
             float size = Math.Max(1, series.MarkerSize);
             using (var brush = new SolidBrush(color))
             {
-                if (series.MarkerStyle == MarkerStyle.Square)
-                {
-                    graphics.FillRectangle(brush, x - size / 2, y - size / 2, size, size);
-                }
-                else
-                {
-                    graphics.FillEllipse(brush, x - size / 2, y - size / 2, size, size);
-                }
+                graphics.FillEllipse(brush, x - size / 2, y - size / 2, size, size);
             }
         }
 
@@ -759,20 +752,9 @@ namespace System.Windows.Forms.DataVisualization.Charting
         private static Pen CreatePen(Color color, float width, ChartDashStyle dashStyle)
         {
             var pen = new Pen(color, Math.Max(1, width));
-            switch (dashStyle)
+            if (dashStyle == ChartDashStyle.Dash)
             {
-                case ChartDashStyle.Dash:
-                    pen.DashStyle = DashStyle.Dash;
-                    break;
-                case ChartDashStyle.Dot:
-                    pen.DashStyle = DashStyle.Dot;
-                    break;
-                case ChartDashStyle.DashDot:
-                    pen.DashStyle = DashStyle.DashDot;
-                    break;
-                case ChartDashStyle.DashDotDot:
-                    pen.DashStyle = DashStyle.DashDotDot;
-                    break;
+                pen.DashStyle = DashStyle.Dash;
             }
 
             return pen;

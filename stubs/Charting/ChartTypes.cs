@@ -6,11 +6,11 @@ namespace System.Windows.Forms.DataVisualization.Charting
 {
     public enum SeriesChartType { Point, Line, Column }
     public enum ChartValueType { Auto, Double, Int32, DateTime }
-    public enum ChartDashStyle { Solid, Dash, Dot, DashDot, DashDotDot }
-    public enum MarkerStyle { None, Square, Circle }
+    public enum ChartDashStyle { Solid, Dash }
+    public enum MarkerStyle { None, Circle }
     public enum Docking { Top, Right, Bottom, Left }
     public enum AxisName { X, Y }
-    public enum DateTimeIntervalType { Auto, Milliseconds, Seconds, Minutes, Hours, Days }
+    public enum DateTimeIntervalType { Auto, Seconds }
     public enum ChartImageFormat { Png }
 
     /// <summary>Raised after the user changed the visible range of an axis (zoom or scroll).</summary>

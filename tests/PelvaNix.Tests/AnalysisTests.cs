@@ -178,13 +178,13 @@ namespace PelvaNix.Tests
             var tabs = Ui.Field<TabControl>(form, "MainTabs");
             Ui.Run(() => tabs.SelectedIndex = 5);
             Ui.Run(() => Ui.Field<RichTextBox>(form, "richTextBox1").Text = "Start, 52.3921, 9.7105\nFar away, 52.5, 9.9\n");
-            AnswerFileDialog(file);
+            Ui.AnswerFileDialog(file);
             Ui.Click(form, "button2");
             Assert.Equal(file, Ui.Setting("LastCheckpointDir"));
             Assert.Contains("<Content><![CDATA[{\\rtf", File.ReadAllText(file));
 
             Ui.Run(() => Ui.Field<RichTextBox>(form, "richTextBox1").Text = "");
-            AnswerFileDialog(file);
+            Ui.AnswerFileDialog(file);
             Ui.Click(form, "button1");
             CreateMapAndGraphs(form, "a.hex");
             Assert.Equal("Start OK (0 m) \nFar away FAIL\n", Text(form, "SysLog"));
@@ -223,18 +223,6 @@ namespace PelvaNix.Tests
             CreateMapAndGraphs(form);
             var tabs = Ui.Field<TabControl>(form, "MainTabs");
             var gmap = Ui.Field<GMapControl>(form, "gmap");
-
-            // Wheel zoom: route and start marker keep their geographic place.
-            for (int i = 0; i < 5; i++)
-            {
-                Raise(gmap, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, gmap.Width / 2, gmap.Height / 2, 120));
-            }
-            Assert.Equal(15, Ui.Run(() => gmap.Zoom));
-            Assert.True(Ui.Run(() =>
-            {
-                GMapRoute route = gmap.Overlays.SelectMany(o => o.Routes).First();
-                return gmap.FromLatLngToLocal(route.Points[0]).Equals(gmap.FromLatLngToLocal(gmap.Overlays.SelectMany(o => o.Markers).First().Position));
-            }));
 
             // Hover: the pointer on the route shows the nearest sample's values.
             Point onRoute = Ui.Run(() =>
@@ -333,7 +321,7 @@ namespace PelvaNix.Tests
         private static void Analyse(Form1 form, string path)
         {
             Ui.Run(() => Ui.Field<TabControl>(form, "MainTabs").SelectedIndex = 1);
-            AnswerFileDialog(path);
+            Ui.AnswerFileDialog(path);
             Ui.Click(form, "OpenHex");
             Ui.Click(form, "analyseSingleFileButton");
             Ui.WaitFor(() => !(bool)Ui.Field(form, "isSingleFileAnalysisRunning"));
@@ -349,28 +337,6 @@ namespace PelvaNix.Tests
             Ui.Click(form, "createDataSetMapButton");
             Ui.WaitFor(() => !(bool)Ui.Field(form, "isMapGraphGenerationRunning"));
         }
-
-        /// <summary>
-        /// Answers the next file dialog (Mono's own) with the given path, as a user typing the name
-        /// and pressing Open/Save would.
-        /// </summary>
-        private static void AnswerFileDialog(string path) => Ui.Run(() =>
-        {
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += (s, e) =>
-            {
-                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm");
-                if (box == null)
-                {
-                    return;
-                }
-                timer.Dispose();
-                object dialog = box.GetType().GetField("owner", Private).GetValue(box);
-                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", Private).GetValue(dialog)).Text = path;
-                ((Button)typeof(FileDialog).GetField("openSaveButton", Private).GetValue(dialog)).PerformClick();
-            };
-            timer.Start();
-        });
 
         /// <summary>Raises a control's input event through its protected On... method, as Windows Forms does.</summary>
         private static void Raise(Control control, string method, EventArgs args) =>

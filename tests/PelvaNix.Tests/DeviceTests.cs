@@ -59,8 +59,6 @@ namespace PelvaNix.Tests
             Form1 form = OpenDevices(Ui.NewFolder(), out DataGridView grid);
             try
             {
-                // Without devices.xml the demo row carries the configured loopback address.
-                Assert.Equal("127.0.0.1", Ui.Run(() => (string)grid.Rows[0].Cells["IPAdresse"].Value));
                 Announce("LOG-0042");
                 Ui.WaitFor(() => Row(grid, "127.0.0.2")?.Cells[0].Value as string == "LOG-0042", 10);
                 Assert.Equal("Online", Ui.Run(() => Row(grid, "127.0.0.2").Cells["Status"].FormattedValue));

@@ -27,6 +27,14 @@ namespace PelvaNix.Tests
         private static string[] ReportPngs() =>
             Directory.GetFiles(Path.GetTempPath(), "*.png").Where(f => Regex.IsMatch(Path.GetFileName(f), "^[0-9a-f-]{36}_\\w+\\.png$")).ToArray();
 
+        /// <summary>Clicks "Save PDF" on the Report tab and answers its save dialog with the path.</summary>
+        private static void SavePdf(Form1 form, string path)
+        {
+            Ui.Run(() => Ui.Field<TabControl>(form, "MainTabs").SelectedTab = Ui.Field<TabPage>(form, "ReportOutput"));
+            Ui.AnswerFileDialog(path);
+            Ui.Click(form, "SavePDF");
+        }
+
         [Fact]
         public void SavesTheAnalysedRecordingAsPdfReport()
         {
@@ -37,7 +45,7 @@ namespace PelvaNix.Tests
 
             // Nothing analysed, only the map ticked: the map capture reports the missing route, nothing is written.
             Ui.Run(() => { foreach (string part in Parts) Ui.Field<CheckBox>(form, part).Checked = part == "SaveMaps"; });
-            Assert.False((bool)Ui.Call(form, "WritePdfReport", pdf));
+            SavePdf(form, pdf);
             Assert.False(File.Exists(pdf));
             Assert.Equal(new[] { "Failed to export GPS Route (Google Maps): No GPS route is loaded. Please analyze the log files before exporting the map.",
                 "No images could be exported." }, Ui.Messages);
@@ -52,7 +60,8 @@ namespace PelvaNix.Tests
             Ui.Call(form, "SelectSingleFile", recording);
             Ui.Click(form, "analyseSingleFileButton");
             Ui.WaitFor(() => !Ui.Field<bool>(form, "isSingleFileAnalysisRunning"));
-            Assert.True((bool)Ui.Call(form, "WritePdfReport", pdf));
+            SavePdf(form, pdf);
+            Assert.Equal("PDF saved: " + pdf, Ui.Messages.Last());
 
             // Title page with the map, seven charts, the data-set table and the evaluation table, each page with its footer.
             string[] pages = Poppler("pdftotext", "-layout \"" + pdf + "\" -").Split('\f').Where(page => page.Trim().Length > 0).ToArray();
@@ -64,7 +73,7 @@ namespace PelvaNix.Tests
             Assert.Matches("Used Data Sets[\\s\\S]*drive\\.hex", pages[8]);
             Assert.Matches("GPS \\(Hz\\)\\s+10\\.0 Hz[\\s\\S]*drive\\.hex .* 81 km/h", pages[9]);
             Assert.Equal(pngsBefore, ReportPngs());
-            Assert.Equal(2, Ui.Messages.Count);
+            Assert.Equal(3, Ui.Messages.Count);
             Ui.Close(form);
         }
     }

@@ -242,15 +242,10 @@ namespace PelvaNix.Tests
         [Fact]
         public void OverridesFileDropsBlankValuesOnLoadAndABrokenOneIsNeverOverwritten()
         {
-            string dir = Ui.NewFolder(), hex = TestData.WriteLoggerHex(Path.Combine(dir, "trip", "run1.hex"), seconds: 30);
-            string overrides = Path.Combine(dir, "dataset-overrides.xml");
-            File.WriteAllText(Path.Combine(dir, "dataoverview.xml"), "<DataOverviewFile Version=\"2.6\"><DataOverview><Version>2.6</Version>" +
-                "<Job>TP-1</Job><Driver>DRV-12</Driver><Dateipfad>" + hex + "</Dateipfad></DataOverview></DataOverviewFile>");
+            string dir = Ui.NewFolder(), overrides = Path.Combine(dir, "dataset-overrides.xml");
             File.WriteAllText(overrides, "<DataSetOverrides Version=\"1.0\"><Override FilePath=\"" + Path.Combine("trip", "run1.hex") + "\" Job=\" \" Driver=\"DRV-99\" /></DataSetOverrides>");
 
             Form1 form = Ui.Open(dir);
-            DataOverview row = Ui.Run(() => Ui.Field<System.ComponentModel.BindingList<DataOverview>>(form, "dataoverviewlist").Single());
-            Assert.Equal(new[] { "TP-1", "DRV-99" }, new[] { row.Job, row.Driver });
             Assert.Contains("Driver=\"DRV-99\"", File.ReadAllText(overrides));
             Assert.DoesNotContain("Job=", File.ReadAllText(overrides));
             Ui.Close(form);

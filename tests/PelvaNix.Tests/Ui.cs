@@ -133,6 +133,28 @@ namespace PelvaNix.Tests
 
         public static void Close(Form1 form) => Run(() => form.Close());
 
+        /// <summary>
+        /// Answers the next file dialog (Mono's own) with the given path, as a user typing the name
+        /// and pressing Open/Save would.
+        /// </summary>
+        public static void AnswerFileDialog(string path) => Run(() =>
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "DialogForm");
+                if (box == null)
+                {
+                    return;
+                }
+                timer.Dispose();
+                object dialog = box.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog)).PerformClick();
+            };
+            timer.Start();
+        });
+
         public static string NewFolder()
         {
             string path = Path.Combine(Path.GetTempPath(), "pelvanix-test-" + Guid.NewGuid().ToString("N"));
