@@ -210,8 +210,8 @@ namespace PelvaNix
                 {
                     float x = LateralToX(section.LateralStandardDeviation, plotRectangle);
                     float y = LongitudinalToY(section.LongitudinalStandardDeviation, plotRectangle);
-                    // A marker is drawn only when RectangleF.Contains accepts the mapped point.
-                    if (plotRectangle.Contains(x, y))
+                    // A marker is drawn only when the mapped point lies inside the plot or on its edges.
+                    if (x >= plotRectangle.Left && x <= plotRectangle.Right && y >= plotRectangle.Top && y <= plotRectangle.Bottom)
                     {
                         // A 3.4 px dot is centred on the data point.
                         graphics.FillEllipse(markerBrush, x - 1.7f, y - 1.7f, 3.4f, 3.4f);
