@@ -93,8 +93,16 @@ namespace PelvaNix
             }
 
             var builder = new StringBuilder(input.Length);
-            foreach (char character in input)
+            for (int i = 0; i < input.Length; i++)
             {
+                char character = input[i];
+                if (i + 1 < input.Length && XmlConvert.IsXmlSurrogatePair(input[i + 1], character))
+                {
+                    builder.Append(character).Append(input[i + 1]);
+                    i++;
+                    continue;
+                }
+
                 builder.Append(XmlConvert.IsXmlChar(character) ? character : '*');
             }
 
