@@ -17,7 +17,7 @@ namespace PelvaNix
         public static void HandleCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             if (!(sender is DataGridView grid)) return;  // simplified pattern matching
-            if (e.RowIndex < 0) return;
+            if (e.RowIndex < 0 || e.ColumnIndex < 0) return;
     
             if (grid.Columns[e.ColumnIndex].DataPropertyName == "Status")
             {
