@@ -523,7 +523,7 @@ namespace PelvaNix
                 {
                     DateTime ts = DateTimeOffset
                         .FromUnixTimeMilliseconds((long)pos.timestamp)
-                        .DateTime;
+                        .LocalDateTime;
                     double dev = Math.Sqrt(pos.devX * pos.devX + pos.devY * pos.devY);
                     devSeries.Points.AddXY(ts, dev);
                 }
@@ -582,7 +582,7 @@ namespace PelvaNix
 
                 foreach (var pos in orderedGps)
                 {
-                    var timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long)pos.timestamp).DateTime;
+                    var timestamp = DateTimeOffset.FromUnixTimeMilliseconds((long)pos.timestamp).LocalDateTime;
                     satSeries.Points.AddXY(timestamp, pos.numSats);
                 }
 
