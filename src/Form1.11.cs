@@ -553,7 +553,7 @@ namespace PelvaNix
         private static string FormatDataSetAccelerationForReport(string valueText)
         {
             double value;
-            if (double.TryParse(valueText, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+            if (double.TryParse(valueText, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out value)
                 || double.TryParse(valueText, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
                     System.Globalization.CultureInfo.CurrentCulture, out value))
