@@ -166,10 +166,14 @@ namespace PelvaNix
                 {
                     string localDir = Path.Combine(dataStorageBasePath, getDeviceName(row)); // subfolder each different device/ip address
 
-                    if (!runningFtpIps.Contains(ip))
+                    bool startSync;
+                    lock (runningFtpIps)
                     {
-                        runningFtpIps.Add(ip);
+                        startSync = runningFtpIps.Add(ip);
+                    }
 
+                    if (startSync)
+                    {
                         Task.Run(async () =>
                         {
                             try
@@ -183,14 +187,20 @@ namespace PelvaNix
                             }
                             finally
                             {
-                                runningFtpIps.Remove(ip);
+                                lock (runningFtpIps)
+                                {
+                                    runningFtpIps.Remove(ip);
+                                }
                             }
                         });
                     }
                 }
-                else if (runningFtpIps.Contains(ip))
+                else
                 {
-                    runningFtpIps.Remove(ip);
+                    lock (runningFtpIps)
+                    {
+                        runningFtpIps.Remove(ip);
+                    }
                 }
             }
         }
