@@ -47,6 +47,8 @@ namespace PelvaNix
 {
     public partial class Form1 : Form
     {
+        private int exportRunGeneration;
+
         /// <summary>
         /// Brings every export control in line with the current source mode and busy state, and is
         /// called again whenever a run starts or ends. Busy means a manual export is running,
@@ -373,6 +375,7 @@ namespace PelvaNix
                 // any work begins. The stop flag is cleared so a stale request cannot cancel this
                 // run.
                 isExportRunning = true;
+                exportRunGeneration++;
                 UpdateExportSourceControls();
                 stopDataScanRequested = false;
                 SetStartExportButtonVisualState(Color.Khaki);
@@ -413,9 +416,10 @@ namespace PelvaNix
             {
                 // After a cancel, the rose colour stays visible for 5 seconds. It is then reset
                 // only if no new export has started and the export tab is still shown.
+                int cancelledRunGeneration = exportRunGeneration;
                 await Task.Delay(5000);
 
-                if (!isExportRunning && MainTabs.SelectedTab == DataExport)
+                if (!isExportRunning && cancelledRunGeneration == exportRunGeneration && MainTabs.SelectedTab == DataExport)
                 {
                     ResetStartExportButtonVisualState();
                     ResetExportAndScanProgressBars();
