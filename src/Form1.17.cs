@@ -164,6 +164,7 @@ namespace PelvaNix
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
