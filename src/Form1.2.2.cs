@@ -231,6 +231,11 @@ namespace PelvaNix
             }
 
             List<GPSpos> mapPositions = BuildMapGpsPositions(GPSposList, 2.0);
+            if (mapPositions.Count == 0 && gpsCoordinates.Count() == 0)
+            {
+                SysLog.Text += "Note: No valid GPS/GNSS entries found\r\n";
+                return;
+            }
             GMapOverlay routesOverlay = new GMapOverlay("routes");
             mapTooltipPositions = mapPositions.Count > 0 ? mapPositions : new List<GPSpos>();
             mapTooltipVelocitySamples = GetOrderedVelocitySamples();
