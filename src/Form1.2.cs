@@ -49,6 +49,8 @@ namespace PelvaNix
             if (!IsMonitoringExports
                 || automaticExportTickRunning
                 || isExportRunning
+                || isSingleFileAnalysisRunning
+                || isDataScanRunning
                 || isMapGraphGenerationRunning
                 || IsFastGraphImportActive)
             {
@@ -87,7 +89,8 @@ namespace PelvaNix
                     sourcePath = snapshot.SourcePath;
                     // Another operation may have started during the await. Returning here, before
                     // MarkHandled, leaves this snapshot unmarked.
-                    if (isExportRunning || isMapGraphGenerationRunning || IsFastGraphImportActive)
+                    if (isExportRunning || isSingleFileAnalysisRunning || isDataScanRunning
+                        || isMapGraphGenerationRunning || IsFastGraphImportActive)
                     {
                         return;
                     }
