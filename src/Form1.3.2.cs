@@ -173,7 +173,7 @@ namespace PelvaNix
                     latestTimestamp = pos.timestamp;
 
                     var timestampDto = DateTimeOffset.FromUnixTimeMilliseconds((long)pos.timestamp);
-                    var localTimestamp = timestampDto.DateTime;
+                    var localTimestamp = timestampDto.LocalDateTime;
                     var normalizedTimestamp = new DateTime(
                         localTimestamp.Year,
                         localTimestamp.Month,
@@ -195,7 +195,7 @@ namespace PelvaNix
             string lastFile = Properties.Settings.Default.LastOpenedFile;
             if (!string.IsNullOrEmpty(lastFile))
             {
-                openFileDialog1.InitialDirectory = lastFile;
+                openFileDialog1.InitialDirectory = Path.GetDirectoryName(lastFile);
             }
             else
             {
@@ -479,6 +479,9 @@ namespace PelvaNix
             {
                 // Read Checkpoint from list. Update list entry later in iteration cylce
                 GPSpos point1 = checkpoints[i1];
+                point1.fixok = false;
+                point1.distanceTo = 0;
+                checkpoints[i1] = point1;
 
                 // Iterate trough all points of GPSposList
                 for (int i2 = 0; i2 < list1.Count; i2++)
@@ -697,8 +700,9 @@ namespace PelvaNix
                 using FileStream fs = new FileStream(filePath, FileMode.Create);
                 serializer.Serialize(fs, fileModel);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Die Datei 'dataoverview.xml' konnte nicht gespeichert werden.\n" + ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             }
         }
         private void Dataoverviewlist_ListChanged(object sender, ListChangedEventArgs e)
@@ -816,6 +820,7 @@ namespace PelvaNix
                 }
                 catch (Exception ex)
                 {
+                    dataOverviewLoadHadIssues = true;
                     MessageBox.Show("Die Datei 'dataoverview.xml' konnte nicht gelesen werden.\n" + ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 }
             }
