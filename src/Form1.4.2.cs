@@ -104,6 +104,7 @@ namespace PelvaNix
                 DateTime dataEndTime = DateTimeOffset.FromUnixTimeMilliseconds((long)sortedSamples.Last().timestamp).LocalDateTime;
 
                 ChartPT1list.Titles.Add(string.Format("Temperature ({0:dd.MM.yyyy})", dataStartTime));
+                EnsureNonZeroChartTimeRange(ref dataStartTime, ref dataEndTime);
                 chartArea.AxisX.Minimum = dataStartTime.ToOADate();
                 chartArea.AxisX.Maximum = dataEndTime.ToOADate();
                 chartArea.AxisX.IntervalType = DateTimeIntervalType.Auto;
@@ -232,7 +233,7 @@ namespace PelvaNix
                     chartArea.AxisY.Interval = 10;
                     chartArea.AxisY.LabelStyle.Format = "N0";
                     ApplySharedChartTimeAxisBounds(chartArea);
-                    chartArea.AxisX.ScaleView.ZoomReset();
+                    chartArea.AxisX.ScaleView.ZoomReset(0);
 
                     ChartVlist.Invalidate();
                     return;
