@@ -93,7 +93,7 @@ namespace PelvaNix
                 }
 
                 GNSSdistance.Text = (rows
-                    .Sum(sample => sample.ReferenceSpeedKilometersPerHour.Value / 3.6 * MapAccelerationXColorMaximumG)
+                    .Sum(sample => sample.ReferenceSpeedKilometersPerHour.Value / 3.6 * 0.1)
                     / 1000.0)
                     .ToString("N1");
                 // Average and Max throw InvalidOperationException on an empty sequence, so this
@@ -779,13 +779,13 @@ namespace PelvaNix
                 var serializer = new XmlSerializer(typeof(DataOverviewFile));
                 using (var fs = new FileStream(filePath, FileMode.Create))
                 {
-                    // Any write or serialization error is swallowed, so a failed autosave gives no
-                    // feedback.
+                    // A write or serialization error is reported to the user by the catch below.
                     serializer.Serialize(fs, dataOverviewFile);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Fehler beim Speichern von 'dataoverview.xml': " + ex.Message, "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 
