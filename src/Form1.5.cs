@@ -48,7 +48,8 @@ namespace PelvaNix
                 {
                     // Any exception that escapes the tolerant loader, such as a read failure, ends
                     // here. The user sees the message and the caller gets an empty list, never
-                    // null.
+                    // null; the load is marked as faulty so the file is not overwritten with it.
+                    dataOverviewLoadHadIssues = true;
                     MessageBox.Show("Die Datei 'dataoverview.xml' konnte nicht gelesen werden.\n" + ex.Message,
                                     "Fehler", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return new System.Collections.Generic.List<DataOverview>();
@@ -443,7 +444,7 @@ namespace PelvaNix
                     try
                     {
                         var referenced = char.ConvertFromUtf32(codePoint);
-                        if (!referenced.All(System.Xml.XmlConvert.IsXmlChar))
+                        if (referenced.Length == 1 && !System.Xml.XmlConvert.IsXmlChar(referenced[0]))
                         {
                             removedReferenceCount++;
                             return string.Empty;
@@ -466,13 +467,20 @@ namespace PelvaNix
             var filteredCharacters = new System.Text.StringBuilder(withoutInvalidCharacterReferences.Length);
             var removedCharacters = 0;
 
-            // Characters are tested one by one, so every char that IsXmlChar rejects is removed
-            // and counted on its own.
-            foreach (var ch in withoutInvalidCharacterReferences)
+            // Characters are tested one by one, and a valid surrogate pair is kept as a whole, so
+            // every other char that IsXmlChar rejects is removed and counted on its own.
+            for (var i = 0; i < withoutInvalidCharacterReferences.Length; i++)
             {
+                var ch = withoutInvalidCharacterReferences[i];
                 if (System.Xml.XmlConvert.IsXmlChar(ch))
                 {
                     filteredCharacters.Append(ch);
+                }
+                else if (i + 1 < withoutInvalidCharacterReferences.Length
+                    && System.Xml.XmlConvert.IsXmlSurrogatePair(withoutInvalidCharacterReferences[i + 1], ch))
+                {
+                    filteredCharacters.Append(ch).Append(withoutInvalidCharacterReferences[i + 1]);
+                    i++;
                 }
                 else
                 {
@@ -652,7 +660,10 @@ namespace PelvaNix
                 string fullDataStoragePath = Path.GetFullPath(dataStoragePath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string fullPath = Path.GetFullPath(pfad);
 
-                if (fullPath.StartsWith(fullDataStoragePath, StringComparison.OrdinalIgnoreCase))
+                if (fullPath.StartsWith(fullDataStoragePath, StringComparison.OrdinalIgnoreCase)
+                    && (fullPath.Length == fullDataStoragePath.Length
+                        || fullPath[fullDataStoragePath.Length] == Path.DirectorySeparatorChar
+                        || fullPath[fullDataStoragePath.Length] == Path.AltDirectorySeparatorChar))
                 {
                     string relativePath = fullPath.Substring(fullDataStoragePath.Length).TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                     e.Value = relativePath;
