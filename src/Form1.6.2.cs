@@ -98,6 +98,7 @@ namespace PelvaNix {
                     GnssAccelerationList = GnssAccelerationCalculator.Calculate(GPSposList, out gnssAccelerationSampleFrequencyHz);
                 }
             }
+            GnssAccelerationList = GnssAccelerationList ?? new List<GnssAccelerationEntry>();
 
             if (gnssVectorDisplayList == null || gnssVectorDisplayList.Count == 0) {
                 if (GnssAccelerationList.Any()) {
@@ -142,7 +143,7 @@ namespace PelvaNix {
             double maxRawAcceleration = orderedSamples.Any()
                 ? orderedSamples.Max(sample => sample.DSNvalue * StandardGravityMetersPerSecondSquared)
                 : 0.0;
-            double maxGnssAcceleration = gnssVectorDisplayList.Any()
+            double maxGnssAcceleration = gnssVectorDisplayList != null && gnssVectorDisplayList.Any()
                 ? gnssVectorDisplayList.Max(GetGnssAccelerationVector)
                 : 0.0;
             double maxAcceleration = Math.Max(maxRawAcceleration, maxGnssAcceleration);
