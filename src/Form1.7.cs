@@ -282,7 +282,7 @@ namespace PelvaNix
                     velocityArea.AxisY.Interval = 10;
                     velocityArea.AxisY.LabelStyle.Format = "N0";
                     ApplySharedChartTimeAxisBounds(velocityArea);
-                    velocityArea.AxisX.ScaleView.ZoomReset();
+                    velocityArea.AxisX.ScaleView.ZoomReset(0);
                     ChartVlist.Invalidate();
                     return;
                 }
