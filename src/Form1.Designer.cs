@@ -124,7 +124,7 @@ namespace PelvaNix
                     try
                     {
                         var character = char.ConvertFromUtf32(codePoint);
-                        if (!character.All(XmlConvert.IsXmlChar))
+                        if (character.Length == 1 && !XmlConvert.IsXmlChar(character[0]))
                         {
                             removedReferenceCount++;
                             return string.Empty;
@@ -144,11 +144,17 @@ namespace PelvaNix
             var sb = new System.Text.StringBuilder(withoutInvalidCharRefs.Length);
             removedCharacterCount = 0;
 
-            foreach (var ch in withoutInvalidCharRefs)
+            for (var i = 0; i < withoutInvalidCharRefs.Length; i++)
             {
+                var ch = withoutInvalidCharRefs[i];
                 if (XmlConvert.IsXmlChar(ch))
                 {
                     sb.Append(ch);
+                }
+                else if (i + 1 < withoutInvalidCharRefs.Length && XmlConvert.IsXmlSurrogatePair(withoutInvalidCharRefs[i + 1], ch))
+                {
+                    sb.Append(ch).Append(withoutInvalidCharRefs[i + 1]);
+                    i++;
                 }
                 else
                 {
@@ -370,7 +376,10 @@ namespace PelvaNix
                     .TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
                 var normalizedPath = System.IO.Path.GetFullPath(rawPath);
 
-                if (normalizedPath.StartsWith(normalizedBase, StringComparison.OrdinalIgnoreCase))
+                if (normalizedPath.StartsWith(normalizedBase, StringComparison.OrdinalIgnoreCase)
+                    && (normalizedPath.Length == normalizedBase.Length
+                        || normalizedPath[normalizedBase.Length] == System.IO.Path.DirectorySeparatorChar
+                        || normalizedPath[normalizedBase.Length] == System.IO.Path.AltDirectorySeparatorChar))
                 {
                     var relative = normalizedPath.Substring(normalizedBase.Length)
                         .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
