@@ -83,8 +83,8 @@ namespace PelvaNix
             double speedtemp = 0;
             double velocityMax = 0;
 
-            // Indexed by the integer in $PUBX field 18; an index of 25 or more throws and the fix
-            // is dropped by the catch around it.
+            // Indexed by the integer in $PUBX field 18; an index outside the array is not counted
+            // and the fix is still used.
             int[] PT1Errormodes = new int[25];
             string Satconstellation = "";
             int velocitycount = 0;
@@ -632,7 +632,7 @@ namespace PelvaNix
                                             // An interval of 1000 or more is counted and logged as
                                             // an error instead of being averaged.
                                             NMEAcount++;
-                                            if (form.DebugONOFF.Checked)
+                                            if (debugfile != null)
                                             {
                                                 debugfile.WriteLine("ERR: \"Timestamp to large\" " + "$PUBX " + differenz.ToString() + "  " + zeitstempel.ToString("X") + "  " + c);
                                             }
@@ -643,7 +643,7 @@ namespace PelvaNix
                                         // A backwards timestamp is logged and counted but never
                                         // averaged.
                                         differenz = zeitstempelNMEA_vorher - zeitstempel;
-                                        if (form.DebugONOFF.Checked)
+                                        if (debugfile != null)
                                         {
                                             debugfile.WriteLine("ERR: \"Timestamp reverse\" " + "$PUBX " + differenz.ToString() + "  " + zeitstempel.ToString("X") + "  " + c);
                                         }
@@ -678,9 +678,9 @@ namespace PelvaNix
                                         temp = 0;
 
                                         // Satellites Coords
-                                        if (int.Parse(daten1[18]) > 0 || int.Parse(daten1[18]) < 20)
+                                        if (int.Parse(daten1[18]) >= 0 && int.Parse(daten1[18]) < PT1Errormodes.Length)
                                             PT1Errormodes[int.Parse(daten1[18])]++;
-                                        else
+                                        else if (daten1.Length > 21 && int.Parse(daten1[21]) >= 0 && int.Parse(daten1[21]) < PT1Errormodes.Length)
                                             PT1Errormodes[int.Parse(daten1[21])]++; //Count Satellites or Mode
 
                                         string LatFormatFix = daten1[3];
@@ -854,9 +854,9 @@ namespace PelvaNix
                             // ConvertImuDigitalToG.
                             dsnEntry.DSNvalue = Form1.ConvertImuDigitalToG(Math.Sqrt(dsnEntry.ValueX * dsnEntry.ValueX + dsnEntry.ValueY * dsnEntry.ValueY), false);
 
-                            // Speed above 5 includes the 999 default, so samples before the first
-                            // speed are averaged too.
-                            if (dsnEntry.Speed > 5)
+                            // Only speeds between 5 and 300 count, so samples stamped 999 before
+                            // the first speed are left out.
+                            if (dsnEntry.Speed > 5 && dsnEntry.Speed < 300)
                             {
                                 mydsnsum += dsnEntry.DSNvalue;
                                 mydsnsum1++;
@@ -988,7 +988,7 @@ namespace PelvaNix
                     aufnahmedatumcheck = "0.0";
                 }
 
-                if (form.DebugONOFF.Checked)
+                if (debugfile != null)
                 {
                     debugfile.Close();
                     debugfile.Dispose();
@@ -1007,7 +1007,7 @@ namespace PelvaNix
             {
                 // On cancellation the debug file is closed before rethrowing, so the caller sees
                 // the cancellation.
-                if (form.DebugONOFF.Checked && debugfile != null)
+                if (debugfile != null)
                 {
                     debugfile.Close();
                     debugfile.Dispose();
@@ -1022,7 +1022,7 @@ namespace PelvaNix
                 inhalt = "Error";
                 distanz = 0;
                 inhaltIP = "none";
-                if (form.DebugONOFF.Checked && debugfile != null)
+                if (debugfile != null)
                 {
                     debugfile.Close();
                     debugfile.Dispose();
