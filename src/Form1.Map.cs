@@ -23,6 +23,9 @@ namespace PelvaNix
 {
     public partial class Form1 : Form
     {
+        // Legend range used by each colored route overlay, so a cached overlay shows its own range.
+        private readonly Dictionary<GMapOverlay, Tuple<double, double>> mapRouteLegendRangesByOverlay = new Dictionary<GMapOverlay, Tuple<double, double>>();
+
         /// <summary>
         /// Places the legend in the bottom-right corner of the map with a 12 px margin, but never
         /// closer than 8 px to the top-left edges. Example: a 300 px wide map with a 200 px wide
@@ -324,6 +327,7 @@ namespace PelvaNix
 
             mapRouteOverlaysByZoom.Clear();
             mapRoutePositionsByZoom.Clear();
+            mapRouteLegendRangesByOverlay.Clear();
             mapRouteSourcePositions.Clear();
             mapTooltipSpatialIndex.Clear();
             // Clearing this forces the next update to add its overlay rather than treating it as
@@ -369,6 +373,11 @@ namespace PelvaNix
                     AddDefaultMapRoute(routesOverlay, positionsForZoom);
                 mapRouteOverlaysByZoom[zoomLevel] = routesOverlay;
             }
+
+            if (mapRouteLegendRangesByOverlay.TryGetValue(routesOverlay, out Tuple<double, double> legendRange))
+                ShowMapRouteLegend(currentMapRouteColorMode, legendRange.Item1, legendRange.Item2);
+            else
+                HideMapRouteLegend();
 
             // If the same overlay is already shown, only the pixel positions need refreshing,
             // because zooming moves the screen positions of points.
@@ -603,8 +612,9 @@ namespace PelvaNix
             if (!useConfiguredRange && Math.Abs(maximumValue - minimumValue) < 1e-6)
                 return false;
 
-            // The legend is updated while an overlay is built, so it shows the range that this
-            // overlay's colors use.
+            // The range is kept with this overlay, so the legend shows the range that this
+            // overlay's colors use whenever it is shown.
+            mapRouteLegendRangesByOverlay[routesOverlay] = Tuple.Create(minimumValue, maximumValue);
             ShowMapRouteLegend(colorMode, minimumValue, maximumValue);
 
             GMapRoute currentRoute = null;
