@@ -87,6 +87,11 @@ namespace PelvaNix
                     break;
                 }
 
+                if (orderedSamples[sourceIndex].timestamp >= windowEnd)
+                {
+                    continue;
+                }
+
                 // Minimum and maximum start at the window's first sample, so a window holding a
                 // single sample emits just that one point.
                 int firstIndex = sourceIndex;
