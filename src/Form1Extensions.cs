@@ -195,13 +195,14 @@ namespace PelvaNix {
                             if (timestampFirst < 10000000) {
                                 timestampFirst = timestampTmp;
                             }
-                            // The returned date is set here whenever this record is met while
-                            // timestampNative is zero, at the start or after a text record;
+                            // The returned date is set here from the first record of this type;
                             // dividing by 1000 gives Unix seconds, formatted in local time.
                             if (timestampNative == 0) {
                                 timestampNative = timestampTmp;
+                            }
+                            if (lastfilename == "") {
                                 lastfilename = DateTimeOffset
-                                    .FromUnixTimeSeconds((long)(timestampNative / 1000))
+                                    .FromUnixTimeSeconds((long)(timestampTmp / 1000))
                                     .LocalDateTime
                                     .ToString("yyyy.MM.dd");
                             }
@@ -550,11 +551,11 @@ namespace PelvaNix {
                                             diffsum += DiffTimestamp;
                                         } else {
                                             missSequence++;
-                                            if (form.DebugONOFF.Checked) debugwriter.WriteLine("ERR: \"Timestamp to large\" $PUBX " + DiffTimestamp.ToString() + "  " + timestampTmp.ToString("X") + "  " + stringbuilder);
+                                            if (debugwriter != null) debugwriter.WriteLine("ERR: \"Timestamp to large\" $PUBX " + DiffTimestamp.ToString() + "  " + timestampTmp.ToString("X") + "  " + stringbuilder);
                                         }
                                     } else {
                                         DiffTimestamp = TimestampLast - timestampTmp;
-                                        if (form.DebugONOFF.Checked) debugwriter.WriteLine("ERR: \"Timestamp reverse\" $PUBX " + DiffTimestamp.ToString() + "  " + timestampTmp.ToString("X") + "  " + stringbuilder);
+                                        if (debugwriter != null) debugwriter.WriteLine("ERR: \"Timestamp reverse\" $PUBX " + DiffTimestamp.ToString() + "  " + timestampTmp.ToString("X") + "  " + stringbuilder);
                                         missSequence++;
                                     }
                                     TimestampLast = timestampTmp;
@@ -569,10 +570,13 @@ namespace PelvaNix {
                                     if (NMEAstring[8] == "NF") {
                                         fgp++;
                                     } else {
-                                        // A field 18 that is not an integer or lies outside 0 to
-                                        // 24 throws; the catch below logs the record and it yields
-                                        // no fix.
-                                        sats[int.Parse(NMEAstring[18])]++;
+                                        // A field 18 that is not an integer throws; the catch
+                                        // below logs the record and it yields no fix. Counts
+                                        // outside 0 to 24 are not tallied.
+                                        int satIndex = int.Parse(NMEAstring[18]);
+                                        if (satIndex >= 0 && satIndex < sats.Length) {
+                                            sats[satIndex]++;
+                                        }
 
                                         // ParsePubxNavigation gives speed, latitude and longitude
                                         // as Item1 to Item3.
@@ -681,9 +685,9 @@ namespace PelvaNix {
                             rec.ValueY -= misy;
                             rec.DSNvalue = ConvertImuDigitalToG(Math.Sqrt(rec.ValueX * rec.ValueX + rec.ValueY * rec.ValueY));
 
-                            // Only samples with speed above 5, including those still at 999, enter
-                            // the DSN average.
-                            if (rec.Speed > 5.0) {
+                            // Only samples with speed between 5 and 300 enter the DSN average, so
+                            // those still at 999 are left out.
+                            if (rec.Speed > 5.0 && rec.Speed < 300.0) {
                                 avgDSN += rec.DSNvalue;
                                 countgoodspeed++;
                             }
@@ -713,7 +717,7 @@ namespace PelvaNix {
                     form.GNSSgap.Text = overstepdistance.ToString("N0");
                     // Share of travel outside long steps: travel 10000 with gap 500 gives 95 and
                     // Pass; zero travel gives NaN, which fails the test and shows Fail.
-                    double QSscore = ((travel - overstepdistance) * 100.0) / travel;
+                    double QSscore = travel > 0 ? ((travel - overstepdistance) * 100.0) / travel : 0;
                     form.QSscore.Text = QSscore.ToString("N0");
                     if (QSscore > 90) {
                         form.QSPass.Text = "Pass";
@@ -762,8 +766,7 @@ namespace PelvaNix {
                 } else {
                     dMeanspeed = 0;
                 }
-                // When UI updates are skipped, these labels keep their earlier texts, and the
-                // return statement reads those texts.
+                // When UI updates are skipped, these labels keep their earlier texts.
                 if (!skipUIUpdates) {
                     form.SpeedVMax.Text = maxspeed.ToString("N1");
                     form.SpeedVMean.Text = dMeanspeed.ToString("N1");
@@ -777,7 +780,7 @@ namespace PelvaNix {
                     MeanDeviceDiff = 0;
                 }
                 var gnssRate = MeanDeviceDiff > 0 ? (1000.0 / MeanDeviceDiff).ToString("F1") : "0.0";
-                if (form.DebugONOFF.Checked) {
+                if (debugwriter != null) {
                     debugwriter.Close();
                     debugwriter.Dispose();
                 }
@@ -789,10 +792,10 @@ namespace PelvaNix {
                     form.SetExportProgressValue(form.progressBar1.Value);
                 }
                 // Distance is returned with no decimals, while the label shows one; mean and
-                // maximum speed come from the label texts.
-                return (LoggerInfo, (travel / 1000.0).ToString("N0"), VehiInfo, DriverInfo, form.SpeedVMean.Text, form.SpeedVMax.Text, lastfilename, (gnssRate, avgDSN.ToString("N2"), DeviceSerial));
+                // maximum speed come from this file's values.
+                return (LoggerInfo, (travel / 1000.0).ToString("N0"), VehiInfo, DriverInfo, dMeanspeed.ToString("N1"), maxspeed.ToString("N1"), lastfilename, (gnssRate, avgDSN.ToString("N2"), DeviceSerial));
             } catch (OperationCanceledException) {
-                if (form.DebugONOFF.Checked && debugwriter != null) {
+                if (debugwriter != null) {
                     debugwriter.Close();
                     debugwriter.Dispose();
                 }
@@ -804,7 +807,7 @@ namespace PelvaNix {
                 LoggerInfo = "Error";
                 travel = 0;
                 VehiInfo = "none";
-                if (form.DebugONOFF.Checked && debugwriter != null) {
+                if (debugwriter != null) {
                     debugwriter.Close();
                     debugwriter.Dispose();
                 }
