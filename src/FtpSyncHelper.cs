@@ -97,9 +97,9 @@ public static class FtpSyncHelper
                 while (!reader.EndOfStream)
                 {
                     string line = reader.ReadLine();
-                    var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                    var parts = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
 
-                    if (parts.Length >= 9)
+                    if (parts.Length >= 9 && !parts[0].StartsWith("d"))
                     {
                         string fileName = string.Join(" ", parts, 8, parts.Length - 8);
                         fileNames.Add(fileName);
