@@ -439,6 +439,9 @@ namespace PelvaNix
             courseDegrees = 0;
             satelliteCount = 0;
 
+            if (pubxSentence == null)
+                return false;
+
             // A trailing CR or LF is stripped before splitting. The sentence is rejected unless it
             // has exactly 21 comma fields, starts with $PUBX and carries 00 in field 1, and it is
             // also rejected if field 8 reads NF in any case.
