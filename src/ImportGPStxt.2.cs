@@ -233,13 +233,13 @@ namespace PelvaNix
                                             {
                                                 satnum = result;
                                             }
-                                            if (satnum > 0 || satnum < 20)///messages can change
+                                            if (satnum >= 0 && satnum < form.NumOfSat.Length)///messages can change
                                             {
                                                 form.NumOfSat[satnum]++;
                                             }
                                             else 
                                             {
-                                                form.NumOfSat[int.Parse(elementarray[21])]++;
+                                                form.NumOfSat[form.NumOfSat.Length - 1]++;
                                             }
 
                                             if (form.CountryDecSign == ",")
@@ -367,7 +367,7 @@ namespace PelvaNix
                     form.GNSSgap.Text = (GPSgap).ToString("N0");
 
 
-                    var QSscore = ((GPSdist - GPSgap) * 100) / GPSdist;
+                    var QSscore = GPSdist > 0 ? ((GPSdist - GPSgap) * 100) / GPSdist : 0;
                     form.QSscore.Text = QSscore.ToString("N0");
                     if (QSscore > 90)
                     {
@@ -415,7 +415,7 @@ namespace PelvaNix
 
                     form.testdate.Text = GPSdate;
                     form.testtime.Text = GPStime;
-                    form.testduration.Text = ((gpsTime - gpsTimeStartOfTest) / 1000 / 60).ToString("N1") + " min";
+                    form.testduration.Text = (gpsTime >= gpsTimeStartOfTest ? (gpsTime - gpsTimeStartOfTest) / 1000.0 / 60.0 : 0).ToString("N1") + " min";
 
                     form.centerLAT.Text = "-/-";
                     form.centerLON.Text = "-/-";
@@ -453,7 +453,7 @@ namespace PelvaNix
                     if (filepath.Contains("Dyn")) // dynamic measurement?
                     {
                         double gd_sum = 0;
-                        ushort gd_count = 0;
+                        int gd_count = 0;
                         form.staticcal.Checked = false;
                         form.dynamiccal.Checked = true;
 
