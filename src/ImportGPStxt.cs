@@ -355,13 +355,13 @@ namespace PelvaNix
                                                 {
                                                     numsat = sat;
     }
-                                                if (numsat>0 || numsat < 20)
+                                                if (numsat >= 0 && numsat < form.NumOfSat.Count())
                                                 {
                                                     form.NumOfSat[numsat] = form.NumOfSat[numsat] + 1;
                                                 }
                                                 else
                                                 {
-                                                    form.NumOfSat[int.Parse(values[21])] = form.NumOfSat[int.Parse(values[21])] + 1;
+                                                    form.NumOfSat[form.NumOfSat.Count() - 1] = form.NumOfSat[form.NumOfSat.Count() - 1] + 1;
                                                 }
 
                                                 // Speed, latitude and longitude are taken from the
@@ -492,7 +492,7 @@ namespace PelvaNix
                     // The score is the share of distance not spent in gap steps. For example, 1000
                     // in total with 50 in gaps gives 95, which is shown as Pass because it is
                     // above 90.
-                    double score = ((totaldist - totalgap) * 100) / totaldist;
+                    double score = totaldist > 0 ? ((totaldist - totalgap) * 100) / totaldist : 0;
                     form.QSscore.Text = score.ToString("N0");
 
                     if (score > 90)                                                 //pass
@@ -561,9 +561,8 @@ namespace PelvaNix
                     form.gpsrateHz.Text = $"{gpsrateHzCalc} Hz";
                     form.testdate.Text = testdate;
                     form.testtime.Text = testtime;
-                    // The ulong division drops remainders. For example, 150000 ms gives 150 s and
-                    // then 2, shown as "2.0 min".
-                    form.testduration.Text = $"{((gpsTimestamp_new - test_duration) / 1000 / 60):N1} min";
+                    // For example, 150000 ms gives "2.5 min".
+                    form.testduration.Text = $"{((gpsTimestamp_new >= test_duration ? gpsTimestamp_new - test_duration : 0) / 1000.0 / 60):N1} min";
                     form.centerLAT.Text = "-/-";
                     form.centerLON.Text = "-/-";
 
@@ -608,7 +607,7 @@ namespace PelvaNix
                     if (filepath.Contains("Dyn"))
                     {
                         double gap_all = 0;
-                        ushort n_gap = 0;
+                        int n_gap = 0;
                         form.staticcal.Checked = false;
                         form.dynamiccal.Checked = true;
                         form.button6.Enabled = false;
@@ -663,9 +662,9 @@ namespace PelvaNix
                     form.DynTravelDist.Text = totaldist.ToString("N0");
                 }
 
-                // The speed strings are read back from the form's labels, so they depend on what
-                // the labels held when this ran.
-                return (sensormodel, (totaldist / 1000.0).ToString("N0"), displaymode, "", form.SpeedVMean.Text, form.SpeedVMax.Text, testdate, (gpsrateHzCalc, avdeltatime.ToString("N2"), localsensordata));
+                // The speed strings are formatted from this file's values, in the same form as
+                // the labels.
+                return (sensormodel, (totaldist / 1000.0).ToString("N0"), displaymode, "", numval > 0 ? avv.ToString("N1") : "0", speedvmax.ToString("N1"), testdate, (gpsrateHzCalc, avdeltatime.ToString("N2"), localsensordata));
             }
             catch (OperationCanceledException)
             {
