@@ -168,7 +168,7 @@ namespace PelvaNix
 
             // Extrahiere den Checksum-Teil (2 Zeichen nach '*')
             string checksumStr = sentence.Substring(starIndex + 1, 2);
-            if (!byte.TryParse(checksumStr, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte expectedChecksum))
+            if (!byte.TryParse(checksumStr, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out byte expectedChecksum))
                 return false;
 
             // Berechne den XOR über alle Zeichen zwischen '$' und '*'
