@@ -41,6 +41,8 @@ namespace PelvaNix
         private async Task ListenAsync(CancellationToken cancellationToken)
         {
             udpClient = new UdpClient(port);
+            if (cancellationToken.IsCancellationRequested)
+                udpClient.Close();
 
             try
             {
