@@ -64,11 +64,15 @@ namespace PelvaNix
 
             foreach (DataGridViewRow row in form.dataOverviewGrid.SelectedRows.Cast<DataGridViewRow>().Reverse())
             {
-                // Rows are removed from the master list by grid index. An index outside the list
-                // is skipped.
-                if (row.Index >= 0 && row.Index < form.dataoverviewlist.Count)
+                // The bound entry is removed from the master list and, if a filtered copy is shown,
+                // from that copy too. Rows without a bound entry are skipped.
+                if (row.DataBoundItem is DataOverview entry)
                 {
-                    form.dataoverviewlist.RemoveAt(row.Index);
+                    form.dataoverviewlist.Remove(entry);
+                    if (form.dataOverviewBindingSource.DataSource is BindingList<DataOverview> shown && !ReferenceEquals(shown, form.dataoverviewlist))
+                    {
+                        shown.Remove(entry);
+                    }
                 }
             }
         }
@@ -158,7 +162,7 @@ namespace PelvaNix
                         .ToList()
                     : Directory
                         .GetFiles(rootPath, "*.*", SearchOption.AllDirectories)
-                        .Where(p => Path.GetDirectoryName(p).StartsWith(rootPath))
+                        .Where(p => Path.GetDirectoryName(p).StartsWith(rootPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)))
                         .Where(p => supportedExtensions.Contains(Path.GetExtension(p), StringComparer.OrdinalIgnoreCase))
                         .ToList();
 
@@ -223,6 +227,13 @@ namespace PelvaNix
                                     DataOverview cachedEntry = obj as DataOverview;
                                     if (cachedEntry != null)
                                     {
+                                        // A cache written for a file of another type with the same
+                                        // base name is not used; the file is read again instead.
+                                        if (!string.IsNullOrWhiteSpace(cachedEntry.Dateipfad) &&
+                                            !string.Equals(Path.GetExtension(cachedEntry.Dateipfad), Path.GetExtension(dateipfad), StringComparison.OrdinalIgnoreCase))
+                                        {
+                                            throw new InvalidOperationException("Info XML belongs to another file type.");
+                                        }
                                         // The stored path is replaced with the path just found, so
                                         // the row matches the file where it lies now.
                                         cachedEntry.Dateipfad = dateipfad;
