@@ -9,7 +9,7 @@ namespace PelvaNix
         public static void HandleCellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
             DataGridView grid = sender as DataGridView;
-            if (grid == null || e.RowIndex < 0)
+            if (grid == null || e.RowIndex < 0 || e.ColumnIndex < 0)
                 return;
 
             if (grid.Columns[e.ColumnIndex].DataPropertyName == "Status")
