@@ -103,8 +103,8 @@ public static class FtpSyncHelper
   /// <summary>
   /// Parses a detailed (LIST) listing. A Unix-style line has permissions, links, owner, group, size
   /// and three date fields before the name, so everything from the ninth space-separated field on
-  /// is rejoined as the name; this keeps inner spaces but collapses runs of them. Shorter lines,
-  /// such as a "total" summary, are skipped, and directory entries are not filtered out.
+  /// is kept whole as the name, runs of spaces included. Shorter lines, such as a "total" summary,
+  /// and directory entries are skipped.
   /// </summary>
   private static async Task<string[]> ListFtpFilesAsync(string ftpPath)
     {
@@ -126,8 +126,8 @@ public static class FtpSyncHelper
             while (!reader.EndOfStream)
             {
                 string line = reader.ReadLine();
-                var parts = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length >= 9)
+                var parts = line.Split(new[] { ' ' }, 9, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length >= 9 && !parts[0].StartsWith("d"))
                 {
                     string fileName = string.Join(" ", parts, 8, parts.Length - 8);
                     fileNames.Add(fileName);
