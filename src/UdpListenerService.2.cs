@@ -35,6 +35,8 @@ namespace PelvaNix
         private async Task ListenAsync(CancellationToken cancellationToken)
         {
             udpClient = new UdpClient(port);
+            if (cancellationToken.IsCancellationRequested)
+                udpClient.Close();
             IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
 
             try
