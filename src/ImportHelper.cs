@@ -311,7 +311,7 @@ namespace PelvaNix
 
             if (!byte.TryParse(
                 sentence.Substring(asterisk + 1, 2),
-                NumberStyles.HexNumber,
+                NumberStyles.AllowHexSpecifier,
                 CultureInfo.InvariantCulture,
                 out byte expected))
             {
