@@ -73,8 +73,16 @@ namespace PelvaNix
             if (string.IsNullOrEmpty(input)) return input;
 
             var sb = new StringBuilder(input.Length);
-            foreach (char c in input)
+            for (int i = 0; i < input.Length; i++)
             {
+                char c = input[i];
+                if (i + 1 < input.Length && XmlConvert.IsXmlSurrogatePair(input[i + 1], c))
+                {
+                    sb.Append(c).Append(input[i + 1]);
+                    i++;
+                    continue;
+                }
+
                 sb.Append(XmlConvert.IsXmlChar(c) ? c : '*');
             }
 
