@@ -144,6 +144,9 @@ namespace PelvaNix
                 if (sourceIndex >= orderedSamples.Count)
                     break;
 
+                if (orderedSamples[sourceIndex].timestamp >= bucketEndExclusive)
+                    continue;
+
                 int firstIndex = sourceIndex;
                 double minValue = orderedSamples[sourceIndex].Velocity;
                 double maxValue = orderedSamples[sourceIndex].Velocity;
@@ -205,6 +208,9 @@ namespace PelvaNix
 
                 if (sourceIndex >= orderedSamples.Count)
                     break;
+
+                if (orderedSamples[sourceIndex].timestamp >= bucketEndExclusive)
+                    continue;
 
                 int firstIndex = sourceIndex;
                 double minValue = orderedSamples[sourceIndex].DSNvalue;
