@@ -218,6 +218,20 @@ namespace PelvaNix.Tests
         }
 
         [Fact]
+        public void SameNamedHexAndTxtKeepTheirOwnRowsOnScan()
+        {
+            string dir = Recordings();
+            TestData.WriteGpsTxt(Path.Combine(dir, "trip", "run1.txt"));
+            Form1 form = Ui.Open(dir);
+            Ui.Click(form, "scanAllDataSetButton");
+            DataOverview hex = Row(form, "run1.hex"), txt = Row(form, "run1.txt");
+            Assert.Equal(new[] { "TP-2025-041", "B-1A2B3C4D5E" }, new[] { hex.Job, hex.Set });
+            Assert.Equal("B-3E9107C45B", txt.Set);
+            Assert.NotEqual(hex.Job, txt.Job);
+            Ui.Close(form);
+        }
+
+        [Fact]
         public void DataSetTreeGroupsTicksAndSummarisesTheTickedFiles()
         {
             string dir = Recordings();
@@ -280,7 +294,7 @@ namespace PelvaNix.Tests
             Ui.Click(form, "scanAllDataSetButton");
             Ui.Run(() => Control<TreeView>(form, "dataSetTreeView").Nodes[0].Checked = true);
             DataGridView grid = Control<DataGridView>(form, "dataSetGrid");
-            string[] edited = { "JOB-A", "SET-A", "VEH-A", "DRV-A", "wet track" };
+            string[] edited = { "JOB-A", "SET-A", "VEH-A", "DRV-A", "wet track \U0001F600" };
             string[] columns = { "DataSetJob", "DataSetSet", "DataSetVehicleId", "DataSetDriver", "DataSetNotes" };
             for (int i = 0; i < columns.Length; i++) Edit(grid, 0, columns[i], edited[i]);
 
@@ -288,7 +302,7 @@ namespace PelvaNix.Tests
             Assert.Equal(edited, Fields(Row(form, "run1.hex")));
             Assert.Equal(edited, Fields(InfoFile(Path.Combine(dir, "trip", "run1-info.xml"))));
             Assert.Contains("<Job>JOB-A</Job>", File.ReadAllText(Path.Combine(dir, "dataoverview.xml")));
-            Assert.Contains("<Notes>wet track</Notes>", File.ReadAllText(Path.Combine(dir, "dataoverview.xml")));
+            Assert.Contains("<Notes>wet track \U0001F600</Notes>", File.ReadAllText(Path.Combine(dir, "dataoverview.xml")));
             Assert.Contains($"<Override FilePath=\"{Path.Combine("trip", "run1.hex")}\" Job=\"JOB-A\" Set=\"SET-A\" VehicleId=\"VEH-A\" Driver=\"DRV-A\" />",
                 File.ReadAllText(Path.Combine(dir, "dataset-overrides.xml")));
 

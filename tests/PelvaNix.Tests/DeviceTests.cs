@@ -84,7 +84,8 @@ namespace PelvaNix.Tests
         {
             string served = Ui.NewFolder(), large = Ui.NewFolder(), dataDir = Ui.NewFolder();
             File.WriteAllBytes(Path.Combine(served, "rec1.hex"), Enumerable.Range(0, 150000).Select(i => (byte)i).ToArray());
-            File.WriteAllText(Path.Combine(served, "rec 2.txt"), "second file");
+            File.WriteAllText(Path.Combine(served, "rec  2.txt"), "second file");
+            Directory.CreateDirectory(Path.Combine(served, "sub"));
             var big = new byte[25 << 20];
             new Random(7).NextBytes(big);
             File.WriteAllBytes(Path.Combine(large, "big.hex"), big);
@@ -106,7 +107,7 @@ namespace PelvaNix.Tests
                 Tick(form, grid, "idle", "127.0.0.2", "127.0.0.3");
                 string local = Path.Combine(dataDir, "LOG-0042");
                 Assert.Equal(File.ReadAllBytes(Path.Combine(served, "rec1.hex")), File.ReadAllBytes(Path.Combine(local, "rec1.hex")));
-                Assert.Equal("second file", File.ReadAllText(Path.Combine(local, "rec 2.txt")));
+                Assert.Equal("second file", File.ReadAllText(Path.Combine(local, "rec  2.txt")));
                 Assert.Equal(2, Directory.GetFiles(local).Length);
                 Assert.Equal(big, File.ReadAllBytes(Path.Combine(dataDir, "LOG-0043", "big.hex")));
                 Assert.True(Ui.Run(() => form.Visible));

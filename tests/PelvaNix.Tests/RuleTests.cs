@@ -240,6 +240,19 @@ namespace PelvaNix.Tests
         }
 
         [Fact]
+        public void FixesWithMoreThan24SatellitesStillGiveSpeedsOnScan()
+        {
+            string dir = Ui.NewFolder();
+            TestData.WriteLoggerHex(Path.Combine(dir, "trip", "run1.hex"), satellites: 30);
+            TestData.WriteGpsTxt(Path.Combine(dir, "gps", "rec1.txt"), satellites: 30);
+            Form1 form = Ui.Open(dir);
+            Ui.Click(form, "scanAllDataSetButton");
+            Assert.Equal(new[] { "81.2", "81.2" }, Ui.Run(() => Ui.Field<System.ComponentModel.BindingList<DataOverview>>(form, "dataoverviewlist")
+                .Where(d => d.Dateipfad != null && d.Dateipfad.StartsWith(dir)).OrderBy(d => d.Dateipfad).Select(d => d.VMax).ToArray()));
+            Ui.Close(form);
+        }
+
+        [Fact]
         public void OverridesFileDropsBlankValuesOnLoadAndABrokenOneIsNeverOverwritten()
         {
             string dir = Ui.NewFolder(), overrides = Path.Combine(dir, "dataset-overrides.xml");

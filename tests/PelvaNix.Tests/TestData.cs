@@ -164,7 +164,7 @@ namespace PelvaNix.Tests
         /// odometer 0x58 every 10 s. No AA 55 pair occurs inside any record. northMetres moves the route north.
         /// </summary>
         public static string WriteLoggerHex(string path, string loggerId = "LOG-0042", string driver = "DRV-12", string job = "TP-2025-041",
-            string vehicle = "VEH-07", int seconds = 120, DateTime? startUtc = null, double northMetres = 0)
+            string vehicle = "VEH-07", int seconds = 120, DateTime? startUtc = null, double northMetres = 0, int satellites = 12)
         {
             var d = new Drive(seconds);
             var rng = new Random(4711);
@@ -216,7 +216,7 @@ namespace PelvaNix.Tests
                     : Pubx(utc, d.Lat(i, dn * f + northMetres), d.Lon(i, de * f), 96.0 + 0.004 * d.S[i] + Gauss(rng, 0.3),
                         moving ? d.V[i] * 3.6 + Gauss(rng, 0.06) : Math.Abs(Gauss(rng, 0.06)),
                         moving ? (lastCourse + Gauss(rng, 0.15) + 360.0) % 360.0 : lastCourse,
-                        12 + (int)(1.5 * Math.Sin(t / 47.0) + rng.NextDouble()), 1.0 + rng.NextDouble() * 0.4, 0.7 + rng.NextDouble() * 0.2);
+                        satellites + (int)(1.5 * Math.Sin(t / 47.0) + rng.NextDouble()), 1.0 + rng.NextDouble() * 0.4, 0.7 + rng.NextDouble() * 0.2);
                 AddText(t + latency, 0x44, sentence, "\r\n");
                 if (n % 100 == 10) AddText(t + latency + 0.002, 0x44, Zda(utc), "\r\n");
             }
@@ -263,7 +263,7 @@ namespace PelvaNix.Tests
         /// UBX-SEC-UNIQID frame (B-3E9107C45B), then per second $GNZDA/$GNRMC/$GNGGA and $PUBX,00 at
         /// 10 Hz (NF for the first 9 s). CR LF line ends.
         /// </summary>
-        public static string WriteGpsTxt(string path, int seconds = 120, DateTime? startUtc = null)
+        public static string WriteGpsTxt(string path, int seconds = 120, DateTime? startUtc = null, int satellites = 14)
         {
             var d = new Drive(seconds);
             var rng = new Random(2025);
@@ -287,7 +287,7 @@ namespace PelvaNix.Tests
                 if (moving) lastCourse = d.Course(i);
                 double lat = d.Lat(i, dn), lon = d.Lon(i, de), alt = 96.0 + 0.004 * d.S[i];
                 double kmh = moving ? Math.Max(0, d.V[i] * 3.6 + Gauss(rng, 0.05)) : Math.Abs(Gauss(rng, 0.04));
-                int sats = 14 + (int)(2 * Math.Sin(t / 60.0) + rng.NextDouble());
+                int sats = satellites + (int)(2 * Math.Sin(t / 60.0) + rng.NextDouble());
                 double hdop = 0.6 + rng.NextDouble() * 0.15;
                 if (n % 10 == 0) {
                     if (n > 0) Line(Zda(utc));
