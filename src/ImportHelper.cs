@@ -204,18 +204,18 @@ namespace PelvaNix
         }
 
         /// <summary>
-        /// Parses the PUBX,00 time, latitude and longitude fields into timestamp and signed decimal degrees.
+        /// Parses the PUBX,00 speed over ground, latitude and longitude fields into km/h and signed decimal degrees.
         /// </summary>
-        public static (double timestamp, double latitude, double longitude) ParsePubxNavigation(string[] fields)
+        public static (double speed, double latitude, double longitude) ParsePubxNavigation(string[] fields)
         {
             // Exactly 21 fields are required. Latitude is fields[3] with hemisphere fields[4],
-            // longitude is fields[5] with fields[6], and the timestamp is fields[11].
+            // longitude is fields[5] with fields[6], and the speed is fields[11].
             if (fields == null || fields.Length != 21)
             {
                 throw new FormatException("A PUBX navigation record must contain 21 fields.");
             }
 
-            double timestamp = ParsePubxNumber(fields[11]);
+            double speed = ParsePubxNumber(fields[11]);
             // Latitude has two degree digits and longitude three: "4807.038" gives 48 + 7.038/60 =
             // 48.1173, and "01131.000" gives 11 + 31/60 ≈ 11.516667.
             double latitude = ParsePubxCoordinate(fields[3], 2);
@@ -224,7 +224,7 @@ namespace PelvaNix
             // lowercase, leaves the value positive.
             if (fields[4] == "S") latitude = -latitude;
             if (fields[6] == "W") longitude = -longitude;
-            return (timestamp, latitude, longitude);
+            return (speed, latitude, longitude);
         }
 
         /// <summary>

@@ -52,7 +52,7 @@ namespace PelvaNix.Tests
                 ("$PUBX,00,061153.00," + lat + "," + ns + "," + lon + "," + ew + ",96.0,G3,1.0,1.6,45.123,70.00,0.000,,0.80,1.04,0.72,12,0,0").Split(',');
 
             var fix = ImportHelper.ParsePubxNavigation(Pubx("5223.52597", "N", "00942.63000", "E"));
-            Assert.Equal(45.123, fix.timestamp);
+            Assert.Equal(45.123, fix.speed);
             Assert.Equal(52 + 23.52597 / 60, fix.latitude, 9);
             Assert.Equal(9 + 42.63 / 60, fix.longitude, 9);
             fix = ImportHelper.ParsePubxNavigation(Pubx("5223.52597", "S", "00942.63000", "W"));
