@@ -13,7 +13,7 @@ using Xunit;
 namespace PelvaNix.Tests
 {
     /// <summary>
-    /// The analysis jobs of issue 10: single-file check, Create Map &amp; Graphs, checkpoints,
+    /// The analysis jobs: single-file check, Create Map &amp; Graphs, checkpoints,
     /// exploring the results (map, charts) and the help links.
     /// </summary>
     public class AnalysisTests
