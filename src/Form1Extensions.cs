@@ -29,10 +29,10 @@ namespace PelvaNix {
         /// <returns>
         /// A tuple containing:
         /// <list type="number">
-        ///   <item>Logger info text ("Error" on failure)</item>
+        ///   <item>Driver text ("Error" on failure)</item>
         ///   <item>Total distance in kilometers (string)</item>
-        ///   <item>Vehicle info text</item>
-        ///   <item>Driver info text</item>
+        ///   <item>Test plan text</item>
+        ///   <item>Vehicle ID text</item>
         ///   <item>Mean speed (string, one decimal place)</item>
         ///   <item>Maximum speed (string, one decimal place)</item>
         ///   <item>Date of the first timestamp record (yyyy.MM.dd) or "01.01.2000" on failure</item>
@@ -59,9 +59,9 @@ namespace PelvaNix {
             ulong diffsum = 0;
             double MeanDeviceDiff = 0;
             string lastfilename = "";
-            string LoggerInfo = "";
-            string VehiInfo = "";
             string DriverInfo = "";
+            string TestPlanInfo = "";
+            string VehicleIdInfo = "";
             string DeviceSerial = "";
             int challen = 0;
             int error_record = 0;
@@ -252,10 +252,10 @@ namespace PelvaNix {
                                     break;
                                 }
                             }
-                            // Only printable text replaces LoggerInfo, so the last valid record of
+                            // Only printable text replaces DriverInfo, so the last valid record of
                             // this type in the file wins.
                             if (ImportHelper.IsPrintableMetadataText(SDLogString)) {
-                                LoggerInfo = SDLogString;
+                                DriverInfo = SDLogString;
                             }
                         }
                         if ((chunkarray[filepos] == 170) && (chunkarray[filepos + 1] == 85) && (chunkarray[filepos + 2] == 75)) // AA 55 K
@@ -280,7 +280,7 @@ namespace PelvaNix {
                                 }
                             }
                             if (ImportHelper.IsPrintableMetadataText(SDLogString)) {
-                                VehiInfo = SDLogString;
+                                TestPlanInfo = SDLogString;
                             }
                         }
                         if ((chunkarray[filepos] == 170) && (chunkarray[filepos + 1] == 85) && (chunkarray[filepos + 2] == 89)) // AA 55 Y
@@ -306,7 +306,7 @@ namespace PelvaNix {
                                 }
                             }
                             if (ImportHelper.IsPrintableMetadataText(SDLogString)) {
-                                DriverInfo = SDLogString;
+                                VehicleIdInfo = SDLogString;
                             }
                         }
                         if ((chunkarray[filepos] == 170) && (chunkarray[filepos + 1] == 85) && (chunkarray[filepos + 2] == 87)) // AA 55 W
@@ -793,7 +793,7 @@ namespace PelvaNix {
                 }
                 // Distance is returned with no decimals, while the label shows one; mean and
                 // maximum speed come from this file's values.
-                return (LoggerInfo, (travel / 1000.0).ToString("N0"), VehiInfo, DriverInfo, dMeanspeed.ToString("N1"), maxspeed.ToString("N1"), lastfilename, (gnssRate, avgDSN.ToString("N2"), DeviceSerial));
+                return (DriverInfo, (travel / 1000.0).ToString("N0"), TestPlanInfo, VehicleIdInfo, dMeanspeed.ToString("N1"), maxspeed.ToString("N1"), lastfilename, (gnssRate, avgDSN.ToString("N2"), DeviceSerial));
             } catch (OperationCanceledException) {
                 if (debugwriter != null) {
                     debugwriter.Close();
@@ -804,14 +804,14 @@ namespace PelvaNix {
                 // Any other failure shows the message and stack trace, then returns defaults:
                 // "Error", distance "0", "none", date "01.01.2000", DSN "0" and serial "N/V".
                 MessageBox.Show("Fehler beim Laden der letzten Datei: " + ex.Message + " in line " + ex.StackTrace, "Fehler");
-                LoggerInfo = "Error";
+                DriverInfo = "Error";
                 travel = 0;
-                VehiInfo = "none";
+                TestPlanInfo = "none";
                 if (debugwriter != null) {
                     debugwriter.Close();
                     debugwriter.Dispose();
                 }
-                return (LoggerInfo, (travel / 1000.0).ToString("N0"), VehiInfo, "", "0", "0", "01.01.2000", ("", "0", "N/V"));
+                return (DriverInfo, (travel / 1000.0).ToString("N0"), TestPlanInfo, "", "0", "0", "01.01.2000", ("", "0", "N/V"));
             }
         }
     }
