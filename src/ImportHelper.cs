@@ -170,10 +170,10 @@ namespace PelvaNix
                 // the files still to import, including the current one: three files get 3, 2 and
                 // 1.
                 processedFileCount++;
-                (string xpos, string ypos, string did, string vin, string lat, string lon, string time, (string, string, string) gpsIdentifiers) loadedData = ImportByExtension(form, dateipfad, (selectedFiles.Count + 1) - processedFileCount);
+                (string driver, string distanceKm, string job, string vehicleId, string meanSpeed, string maxSpeed, string measDate, (string, string, string) gpsIdentifiers) loadedData = ImportByExtension(form, dateipfad, (selectedFiles.Count + 1) - processedFileCount);
                 // Of the returned tuple, only the vehicle id and the third GPS identifier are used
                 // here.
-                form.RegisterAnalysisVehicleId(dateipfad, loadedData.vin);
+                form.RegisterAnalysisVehicleId(dateipfad, loadedData.vehicleId);
 
                 // Outside fast import every file overwrites both boxes; in fast import only the
                 // last file writes them, so in both modes the boxes end up showing the last file's
@@ -188,7 +188,7 @@ namespace PelvaNix
             form.UpdateSelectedFileLabel(string.Join("; ", selectedFiles));
         }
 
-        private static (string xpos, string ypos, string did, string vin, string lat, string lon, string time, (string, string, string) gpsIdentifiers) ImportByExtension(
+        private static (string driver, string distanceKm, string job, string vehicleId, string meanSpeed, string maxSpeed, string measDate, (string, string, string) gpsIdentifiers) ImportByExtension(
             Form1 form,
             string dateipfad,
             int numOfFile)

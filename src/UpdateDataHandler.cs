@@ -292,7 +292,7 @@ namespace PelvaNix
                         {
                             // The import fills form.GPSposList and the other shared lists that the
                             // following calculations read.
-                            var (fahrer, dauer, job, vehicleId, vmean, vmax, datum, rest) = ImportByExtension(form, dateipfad);
+                            var (fahrer, distanceKm, job, vehicleId, vmean, vmax, datum, rest) = ImportByExtension(form, dateipfad);
 
                             var accelerationEntries = GnssAccelerationCalculator.Calculate(
                                 form.GPSposList,
@@ -322,7 +322,7 @@ namespace PelvaNix
                                     Set = rest.Item3,
                                     VehicleId = vehicleId,
                                     Driver = fahrer,
-                                    Distance = dauer,
+                                    Distance = distanceKm,
                                     VMean = vmean,
                                     VMax = vmax,
                                     TempMax = hasTemperatureRange ? temperatureMax.ToString("N1") : string.Empty,
