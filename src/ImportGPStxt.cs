@@ -25,8 +25,8 @@ namespace PelvaNix
         /// parsing errors other than cancellation are caught at the end of the method, which then
         /// returns a fixed fallback tuple instead of throwing.
         /// </summary>
-        public static (string deviceName, string distanceMeters, string displayMode, string duration,
-                       string speedAvg, string speedMax, string testDate, (string gpsRate, string initDuration, string degradedTimeSeconds))
+        public static (string deviceName, string distanceKm, string displayMode, string vehicleId,
+                       string speedAvg, string speedMax, string testDate, (string gpsRate, string meanFixInterval, string receiverId))
                    ImportRawTXT(this Form1 form, string filepath, int NumOfFile)
         {
 
@@ -42,9 +42,8 @@ namespace PelvaNix
             ulong count_deltatime = 0;
             ulong avdeltatime = 0;
             ulong stdtimerange = 0;
-            // Despite its name, this holds the timestamp of the first fix. The duration is worked
-            // out from it only after the scan.
-            ulong test_duration = 0;
+            // The timestamp of the first fix; the duration is worked out from it after the scan.
+            ulong firstFixTimestamp = 0;
             double avdeltat = 0;
             string sensormodel = "";
             string displaymode = "";
@@ -53,7 +52,7 @@ namespace PelvaNix
             int number_of_fixes = 0;
             int number_of_nofixes = 0;
             double totaldistance = 0;
-            double v_to_home = 0;
+            double fixSpeed = 0;
             double avv = 0;
 
             string localsensordata = "", localsensorresponse = "";
@@ -309,8 +308,8 @@ namespace PelvaNix
 
                                             // The first fix with a timestamp sets the start time.
                                             // Later fixes leave it unchanged.
-                                            if (test_duration == 0)
-                                                test_duration = gpsTimestamp_new;
+                                            if (firstFixTimestamp == 0)
+                                                firstFixTimestamp = gpsTimestamp_new;
 
                                             // On the first fix the old timestamp is set to the new
                                             // one, so the first interval is 0 rather than the full
@@ -373,8 +372,8 @@ namespace PelvaNix
 
                                                 double lap = bestLatitude;
                                                 double lop = bestLongitude;
-                                                v_to_home = bestVelocity;
-                                                avv = avv + v_to_home;
+                                                fixSpeed = bestVelocity;
+                                                avv = avv + fixSpeed;
                                                 numval = numval + 1;
                                                 // The first timestamped fix fixes velocity_start.
                                                 // Speed samples with an earlier timestamp are then
@@ -384,19 +383,19 @@ namespace PelvaNix
                                                 {
                                                     VxPos point = new VxPos();
                                                     point.timestamp = gpsTimestamp_new;
-                                                    point.Velocity = v_to_home;
+                                                    point.Velocity = fixSpeed;
                                                     form.VxPosList.Add(point);
                                                 }
-                                                if (v_to_home > speedvmax)
+                                                if (fixSpeed > speedvmax)
                                                 {
-                                                    speedvmax = v_to_home;
+                                                    speedvmax = fixSpeed;
                                                 }
 
                                                 // Buckets are 10 units wide and offset by 5. For
                                                 // example, 27 gives floor(22/10) = 2, 3 gives -1 and
                                                 // is clamped to 0, and anything at 205 or above goes
                                                 // into bucket 20.
-                                                int speedIndex = v_to_home >= 205 ? 20 : (int)Math.Floor((v_to_home - 5.0) / 10.0);
+                                                int speedIndex = fixSpeed >= 205 ? 20 : (int)Math.Floor((fixSpeed - 5.0) / 10.0);
                                                 if (speedIndex < 0)
                                                     speedIndex = 0;
                                                 if (speedIndex >= 0 && speedIndex < form.SpeedHistogram.Length)
@@ -562,7 +561,7 @@ namespace PelvaNix
                     form.testdate.Text = testdate;
                     form.testtime.Text = testtime;
                     // For example, 150000 ms gives "2.5 min".
-                    form.testduration.Text = $"{((gpsTimestamp_new >= test_duration ? gpsTimestamp_new - test_duration : 0) / 1000.0 / 60):N1} min";
+                    form.testduration.Text = $"{((gpsTimestamp_new >= firstFixTimestamp ? gpsTimestamp_new - firstFixTimestamp : 0) / 1000.0 / 60):N1} min";
                     form.centerLAT.Text = "-/-";
                     form.centerLON.Text = "-/-";
 
