@@ -760,7 +760,7 @@ namespace PelvaNix
                 {
                     // Only supported extensions larger than 100000 bytes are listed, so small
                     // files stay out of the tree.
-                    if (IsSupportedDataSetFile(file.Extension) && file.Length>100000)
+                    if (IsSupportedDataSetFile(file.Extension) && file.Length>ImportHelper.MinimumLogFileSizeBytes)
                     {
                         directoryNode.Nodes.Add(new TreeNode(file.Name)
                         {

@@ -507,7 +507,7 @@ namespace PelvaNix
                 double dv = previousUsable ? (speed - previousSpeed) * frequency : 0;
                 double lateral = previousUsable ? speed * Math.Sin(Math.Atan2(Math.Sin(course - previousCourse), Math.Cos(course - previousCourse))) * frequency : 0;
                 previousSpeed = speed; previousCourse = course; previousUsable = true;
-                if (Math.Sqrt(dv * dv + lateral * lateral) <= 10.0 && speedKilometersPerHour <= 250.0 && satelliteCount >= 5)
+                if (Math.Sqrt(dv * dv + lateral * lateral) <= MaximumResultantAccelerationMetersPerSecondSquared && speedKilometersPerHour <= MaximumSpeedKilometersPerHour && satelliteCount >= MinimumSatelliteCount)
                 {
                     result.Add(new GnssAccelerationEntry { Timestamp = samples[i].timestamp, SpeedMetersPerSecond = speed, CourseRadians = course, LongitudinalMetersPerSecondSquared = dv, LateralMetersPerSecondSquared = lateral });
                 }
@@ -534,7 +534,7 @@ namespace PelvaNix
                 if ((i & 4095) == 0) cancellation.ThrowIfCancellationRequested();
                 // 7 km/h expressed in m/s and compared against smoothed speed; timestamp and
                 // course stay the raw values of each kept entry.
-                if (speed2[i] < 7.0 / 3.6) continue;
+                if (speed2[i] < MinimumSmoothedSpeedKilometersPerHour / 3.6) continue;
                 var item = result[i];
                 item.SpeedMetersPerSecond = speed2[i];
                 item.LongitudinalMetersPerSecondSquared = longitudinal[i];

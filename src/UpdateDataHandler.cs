@@ -288,7 +288,7 @@ namespace PelvaNix
                         var fi = new FileInfo(dateipfad);
                         // Files of 100,000 bytes or less produce no row, even when they passed the
                         // size check above.
-                        if (fi.Length > 100000)
+                        if (fi.Length > ImportHelper.MinimumLogFileSizeBytes)
                         {
                             // The import fills form.GPSposList and the other shared lists that the
                             // following calculations read.
