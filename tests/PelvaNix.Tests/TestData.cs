@@ -2,7 +2,6 @@
  * Writes deterministic test recordings (no randomness beyond fixed-seed System.Random) for the
  * importers: a binary logger recording (.hex, ImportConti40 / LogFileMetadata / ValidateHexFile),
  * a GNSS receiver text log (.txt, ImportGPStxt) and a reference CSV (ImportReferenceCsv).
- * Ported in compact form from shared/samples/*.py; see shared/plan/formats.md sections 2-4.
  *
  * The drive (same for every file with the same `seconds`): standstill for min(20 s, T/6), then
  * 2.0 m/s² up to 22.5 m/s (81 km/h), cruise with a left curve (60°, R 150 m, from 300 m) and a
