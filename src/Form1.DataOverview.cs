@@ -578,8 +578,8 @@ namespace PelvaNix
             var setColumn     = new DataGridViewTextBoxColumn { HeaderText = "Set",        DataPropertyName = "Set",     Name = "Set",     FillWeight = 10.0f };
             var driverColumn  = new DataGridViewTextBoxColumn { HeaderText = "Driver",     DataPropertyName = "Driver",                       FillWeight = 20.0f };
             var measDateColumn = new DataGridViewTextBoxColumn { HeaderText = "Meas.Date", DataPropertyName = "MeasDate", Name = "MeasDate", FillWeight = 10.0f, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleCenter }, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } };
-            var meetSumColumn = new DataGridViewTextBoxColumn { HeaderText = "Sum g (GPS)", DataPropertyName = "SumGpsG",      Name = "SumGpsG", FillWeight = 10.0f, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleCenter }, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } };
-            var pf            = new DataGridViewTextBoxColumn { HeaderText = "Dateipfad",  DataPropertyName = "Dateipfad", Name = "Dateipfad", FillWeight = 50.0f };
+            var sumGpsGColumn = new DataGridViewTextBoxColumn { HeaderText = "Sum g (GPS)", DataPropertyName = "SumGpsG",      Name = "SumGpsG", FillWeight = 10.0f, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleCenter }, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } };
+            var filePathColumn = new DataGridViewTextBoxColumn { HeaderText = "Dateipfad",  DataPropertyName = "Dateipfad", Name = "Dateipfad", FillWeight = 50.0f };
             var anzahl        = new DataGridViewTextBoxColumn { HeaderText = "Anzahl",     DataPropertyName = "Anzahl",    FillWeight = 5.0f, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleCenter }, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } };
             var distanceColumn = new DataGridViewTextBoxColumn { HeaderText = "Distance (km)",  DataPropertyName = "Distance",  FillWeight = 10.0f, DefaultCellStyle = new DataGridViewCellStyle { Alignment = DataGridViewContentAlignment.MiddleCenter }, HeaderCell = { Style = { Alignment = DataGridViewContentAlignment.MiddleCenter } } };
             // The lower-case property names are matched without regard to case when sorting,
@@ -591,7 +591,7 @@ namespace PelvaNix
 
             dataOverviewGrid.Columns.AddRange(new DataGridViewColumn[]
             {
-                jobColumn, setColumn, driverColumn, distanceColumn, vmeanColumn, vmaxColumn, measDateColumn, meetSumColumn, pf, gpshzColumn, notesColumn
+                jobColumn, setColumn, driverColumn, distanceColumn, vmeanColumn, vmaxColumn, measDateColumn, sumGpsGColumn, filePathColumn, gpshzColumn, notesColumn
             });
 
             // Programmatic sort mode turns off the grid's built-in sorting. Header clicks go to

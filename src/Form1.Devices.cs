@@ -494,18 +494,18 @@ namespace PelvaNix
         /// </summary>
         private void FtpSyncTimer_Tick(object sender, EventArgs e)
         {
-            string pathMdf = datastoragepath.Text.Trim();
-            if (!Directory.Exists(pathMdf))
+            string dataStorageBasePath = datastoragepath.Text.Trim();
+            if (!Directory.Exists(dataStorageBasePath))
             {
                 try
                 {
-                    Directory.CreateDirectory(pathMdf);
+                    Directory.CreateDirectory(dataStorageBasePath);
                 }
                 catch (Exception) { }
             }
             // The selectors cast each grid row's bound item to Device to get its IP and name, so
             // the grid must stay bound to Device objects.
-            FtpSyncHandler.TickHandler(dataGridViewDevices, runningFtpIps, row => ((Device)row.DataBoundItem).IPAdresse, row => ((Device)row.DataBoundItem).DeviceName, pathMdf, SysLog);
+            FtpSyncHandler.TickHandler(dataGridViewDevices, runningFtpIps, row => ((Device)row.DataBoundItem).IPAdresse, row => ((Device)row.DataBoundItem).DeviceName, dataStorageBasePath, SysLog);
         }
 
         private void button4_Click(object sender, EventArgs e)

@@ -92,7 +92,7 @@ namespace PelvaNix {
             string vehicleId = null;
             bool hasFileFormatRecord = false;
             bool hasPt100Id = false;
-            bool hasWasherId = false;
+            bool hasWiperId = false;
             // These start values let Math.Min and Math.Max take the first valid timestamp;
             // lastTimestamp still 0 afterwards means none passed the range check.
             ulong firstTimestamp = ulong.MaxValue, lastTimestamp = 0;
@@ -245,7 +245,7 @@ namespace PelvaNix {
                             string identifier = Encoding.UTF8.GetString(data);
                             if (identifier.Length != 0 && !ImportHelper.IsPrintableMetadataText(identifier)) break;
                             result.Add(result.Dwo, type == 0x5B ? "PT100 ID" : "Wischer ID", identifier.Length == 0 ? "(leer)" : identifier);
-                            if (type == 0x5B) hasPt100Id = true; else hasWasherId = true;
+                            if (type == 0x5B) hasPt100Id = true; else hasWiperId = true;
                             break;
                         case 0x51:
                             // The first byte is signed hours and the second is minutes: 0xFE with
@@ -291,7 +291,7 @@ namespace PelvaNix {
             else result.Add(result.Dwo, "Odometer", "Nicht in der Datei vorhanden.");
             result.Add(result.Dwo, "Marker", markers);
             if (!hasPt100Id) result.Add(result.Dwo, "PT100 ID", "Nicht in der Datei vorhanden.");
-            if (!hasWasherId) result.Add(result.Dwo, "Wischer ID", "Nicht in der Datei vorhanden.");
+            if (!hasWiperId) result.Add(result.Dwo, "Wischer ID", "Nicht in der Datei vorhanden.");
             if (powerOn > 0) result.Add(result.Dwo, "Power-on-Marker", powerOn);
             if (hits > 0) result.Add(result.Dwo, "Photosensor-Hit-Marker", hits);
             // lastTimestamp > 0 proves that at least one timestamp passed, so firstTimestamp no
