@@ -321,8 +321,9 @@ namespace PelvaNix
                     double courseDelta = courseRadians - previousCourseRadians;
                     double normalizedCourseDelta = Math.Atan2(Math.Sin(courseDelta), Math.Cos(courseDelta));
 
-                    rawLongitudinalAcceleration = speedDelta * sampleFrequencyHz;
-                    rawLateralAcceleration = speedMetersPerSecond * Math.Sin(normalizedCourseDelta) * sampleFrequencyHz;
+                    double stepSeconds = (position.timestamp - previousTimestamp) / 1000.0;
+                    rawLongitudinalAcceleration = speedDelta / stepSeconds;
+                    rawLateralAcceleration = speedMetersPerSecond * Math.Sin(normalizedCourseDelta) / stepSeconds;
                 }
 
                 bool acceptedSample =

@@ -261,13 +261,14 @@ namespace PelvaNix
                     double wrappedCourseDeltaRadians =
                         Math.Atan2(Math.Sin(courseDeltaRadians), Math.Cos(courseDeltaRadians));
 
-                    // The speed difference is multiplied by the estimated rate instead of being
-                    // divided by the actual timestamp step. At 10 Hz, a 0.3 m/s rise gives 3 m/s².
-                    derivedLongitudinalAcceleration = speedDeltaMetersPerSecond * sampleFrequencyHz;
-                    // Speed times the sine of the heading change per sample, scaled to per second.
-                    // At 20 m/s with a 1° change at 10 Hz this is 20 × 0.01745 × 10 ≈ 3.49 m/s².
+                    // The speed difference is divided by the actual timestamp step, so a step over
+                    // one missing sample gives the same rate. A 0.3 m/s rise in 100 ms gives 3 m/s².
+                    double stepSeconds = (position.timestamp - previousTimestampMilliseconds) / 1000.0;
+                    derivedLongitudinalAcceleration = speedDeltaMetersPerSecond / stepSeconds;
+                    // Speed times the sine of the heading change per step, scaled to per second.
+                    // At 20 m/s with a 1° change in 100 ms this is 20 × 0.01745 × 10 ≈ 3.49 m/s².
                     derivedLateralAcceleration =
-                        (speedMetersPerSecond * Math.Sin(wrappedCourseDeltaRadians)) * sampleFrequencyHz;
+                        (speedMetersPerSecond * Math.Sin(wrappedCourseDeltaRadians)) / stepSeconds;
                 }
 
                 bool plausibleSample = Math.Sqrt(
@@ -504,8 +505,11 @@ namespace PelvaNix
                 // The first readable sample, and any sample following an unreadable one, gets zero
                 // accelerations. The previous speed and course advance even when the sample then
                 // fails plausibility, so the next derivative is taken from the rejected reading.
-                double dv = previousUsable ? (speed - previousSpeed) * frequency : 0;
-                double lateral = previousUsable ? speed * Math.Sin(Math.Atan2(Math.Sin(course - previousCourse), Math.Cos(course - previousCourse))) * frequency : 0;
+                // Changes are divided by the actual step; a repeated timestamp uses the estimated rate.
+                ulong step = i > 0 ? samples[i].timestamp - samples[i - 1].timestamp : 0;
+                double rate = step > 0 ? 1000.0 / step : frequency;
+                double dv = previousUsable ? (speed - previousSpeed) * rate : 0;
+                double lateral = previousUsable ? speed * Math.Sin(Math.Atan2(Math.Sin(course - previousCourse), Math.Cos(course - previousCourse))) * rate : 0;
                 previousSpeed = speed; previousCourse = course; previousUsable = true;
                 if (Math.Sqrt(dv * dv + lateral * lateral) <= MaximumResultantAccelerationMetersPerSecondSquared && speedKilometersPerHour <= MaximumSpeedKilometersPerHour && satelliteCount >= MinimumSatelliteCount)
                 {

@@ -167,13 +167,13 @@ namespace PelvaNix.Tests
         [Fact]
         public void GnssAccelerationNeedsMoreThan2HzRestartsAfterAGapAndDropsSlowDriving()
         {
-            List<GnssAccelerationEntry> Run(double kmh, int stepMs, int gapMs = 0, CalculationVersion version = CalculationVersion.GarleraOctober2026)
+            List<GnssAccelerationEntry> Run(double kmh, int stepMs, int gapMs = 0, CalculationVersion version = CalculationVersion.GarleraOctober2026, double kmhPerSecond = 0)
             {
                 var fixes = new List<GPSpos>();
                 ulong t = 1750140707000;
                 for (int i = 0; i < 60; i++, t += (ulong)(i == 30 && gapMs > 0 ? gapMs : stepMs))
                 {
-                    fixes.Add(new GPSpos { timestamp = t, numSats = 12, ReferenceSpeedKilometersPerHour = kmh, ReferenceCourseDegrees = 70 });
+                    fixes.Add(new GPSpos { timestamp = t, numSats = 12, ReferenceSpeedKilometersPerHour = kmh + kmhPerSecond * (t - 1750140707000) / 1000, ReferenceCourseDegrees = 70 });
                 }
                 return GnssAccelerationCalculator.Calculate(fixes, out _, CancellationToken.None, null, version);
             }
@@ -187,6 +187,12 @@ namespace PelvaNix.Tests
             Assert.Equal(41, Run(8, 100).Count);
             Assert.Empty(Run(6, 100, version: CalculationVersion.EceNovember2026));
             Assert.Equal(60, Run(8, 100, version: CalculationVersion.EceNovember2026).Count);
+
+            // Speed rising by 1 m/s each second: a step across one missing fix gives the same 1 m/s² as the regular steps.
+            foreach (CalculationVersion version in new[] { CalculationVersion.GarleraOctober2026, CalculationVersion.EceNovember2026 })
+            {
+                Assert.All(Run(50, 100, 200, version, 3.6).Skip(15), entry => Assert.Equal(1, entry.LongitudinalMetersPerSecondSquared, 2));
+            }
         }
 
         [Fact]
