@@ -201,6 +201,12 @@ public static class FtpSyncHelper
 
     public static void SetProgress(DataGridView grid, string ip, string text, Color color)
     {
+        if (grid.InvokeRequired)
+        {
+            grid.Invoke((Action)(() => SetProgress(grid, ip, text, color)));
+            return;
+        }
+
         int rowIndex = FindRowIndexByIp(ip, grid);
         if (rowIndex < 0) return;
 
